@@ -1,0 +1,38 @@
+using System;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Security.Cryptography;
+using System.Text.Json.Serialization;
+
+namespace IxmeTia;
+
+/// <summary>
+/// All switches default to on, so a record built with no arguments enables every feature.
+/// </summary>
+internal sealed record AppFeatures(bool ResourceBrowser = true, bool ModpackCatalog = true, bool CrashTelemetry = true);
+
+internal sealed record AppCatalog(AppServer[] Servers, AppModpack[] Modpacks);
+internal sealed record AppServer(string Name, string Address, string Description = "");
+internal sealed record AppModpack(string Name, string McVersion, string DownloadUrl, string Description = "");
+internal sealed record AppRelease(string Version, string Notes, string DownloadUrl);
+
+internal sealed record AssistantSettings(string Endpoint = "https://api.deepseek.com/v1",
+    string Model = "deepseek-chat", string ProtectedKey = "")
+{
+    /// <summary>
+    /// Only length is checked, so any non-empty string counts as a key; a key that fails to
+    /// unprotect still reports true.
+    /// </summary>
+    public bool HasKey => ProtectedKey.Length > 0;
+}
+
+internal sealed record AssistantContext(string InstanceName, string Version, string Loader, int ModCount,
+    string Hardware, string LatestCrash, string GuardianSummary)
+{
+    /// <summary>
+    /// Lines are separated by \n only; GuardianSummary is appended last with no label.
+    /// </summary>
+    public string Text =>
+        $"当前实例：{InstanceName}（{Version}，{Loader}），已安装 {ModCount} 个 Mod。\n" +
+        $"硬件：{Hardware}\n最近崩溃：{LatestCrash}\n{GuardianSummary}";
+}
