@@ -54,9 +54,9 @@ internal sealed record LaunchSettings
         var needs = Isolation switch
         {
             IsolationMode.Shared => false,
-            IsolationMode.Mods   => instance.EffectiveLoader != ModLoader.None,
+            IsolationMode.Mods   => instance.EffectiveLoader != LoaderKind.None,
             IsolationMode.NonRelease => nonRelease,
-            IsolationMode.ModsAndNonRelease => instance.EffectiveLoader != ModLoader.None || nonRelease,
+            IsolationMode.ModsAndNonRelease => instance.EffectiveLoader != LoaderKind.None || nonRelease,
             _ => true  // 其余模式：全部隔离
         };
         // 共享目录位于启动器数据目录下的 shared-game
@@ -69,7 +69,7 @@ internal sealed record LaunchSettings
     {
         GameMemoryMode.Automatic => (int)Math.Clamp(
             GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024L * 1024 * 4) / 256 * 256,
-            1024, instance is null || instance.EffectiveLoader != ModLoader.None ? 6144 : 4096),
+            1024, instance is null || instance.EffectiveLoader != LoaderKind.None ? 6144 : 4096),
         GameMemoryMode.Custom => Math.Clamp(MemoryMb, 512, 65536),
         _ => Math.Clamp(instance?.MemoryMb ?? 4096, 512, 65536)
     };

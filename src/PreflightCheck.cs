@@ -41,7 +41,7 @@ internal static class PreflightCheck
                 // The client jar is checked only for a vanilla instance whose installed version
                 // equals its configured version. For other loaders the installed version names a
                 // different folder.
-                bool needsClientJar = instance.EffectiveLoader == ModLoaderKind.Vanilla
+                bool needsClientJar = instance.EffectiveLoader == LoaderKind.Vanilla
                     && version == instance.Version
                     && !File.Exists(Path.Combine(gameDirectory, "versions", instance.Version, $"{instance.Version}.jar"));
 

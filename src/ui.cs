@@ -11,7 +11,13 @@ internal enum PreflightFix
     None,
     FreeMemory,
     RepairInstance,
-    CreateInstance
+    CreateInstance,
+    Reinstall,
+    MemoryAdjust,
+    JavaSettings,
+    OpenGameDirectory,
+    OpenMods,
+    OpenCrashReports
 }
 
 /// <summary>

@@ -1,0 +1,9 @@
+namespace IxmeTia;
+
+// 文件来源；按此顺序排序。
+internal enum ProvenanceKind
+{
+    Modrinth,
+    Mojang,
+    Unknown
+}

@@ -1,0 +1,10 @@
+namespace IxmeTia;
+
+// 升级雷达一行的结论；按此顺序排序。
+internal enum RadarStatus
+{
+    Upgradeable,
+    Compatible,
+    Unsupported,
+    Unknown
+}
