@@ -1,7 +1,7 @@
 namespace IxmeTia;
 
 // 升级雷达一行的结论；按此顺序排序。
-internal enum RadarStatus
+public enum RadarStatus
 {
     Upgradeable,
     Compatible,
