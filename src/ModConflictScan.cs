@@ -33,7 +33,7 @@ internal static class ModConflictScan
         {
             // Disabled files are left out, so a disabled duplicate or dependency never counts as
             // installed.
-            foreach (var mod in mods.Read(showDisabled: false).Where(mod => mod.Active))
+            foreach (var mod in mods.Read(removed: false).Where(mod => mod.Active))
             {
                 try
                 {

@@ -1,7 +1,7 @@
 namespace IxmeTia;
 
 // 文件来源；按此顺序排序。
-internal enum ProvenanceKind
+public enum ProvenanceKind
 {
     Modrinth,
     Mojang,

@@ -121,7 +121,7 @@ internal static class UpgradeRadar
     {
         // Only active mods are scanned. With none, an empty report is returned without any network
         // calls.
-        var mods = new LocalMods(gameDirectory).Read().Where(add => add.Active).ToArray();
+        var mods = new LocalMods(gameDirectory).Read(false).Where(add => add.Active).ToArray();
         var rows = new List<RadarRow>();
         if (mods.Length == 0)
             return new RadarReport([], targetVersion);
