@@ -219,6 +219,27 @@ internal static class AppFeed
             new { InstallationId = installationId, AppVersion = Version, ExitCode = exitCode, Source = hasCrashReport ? "crash" : "game" }, cancellationToken);
         response.EnsureSuccessStatusCode();
     }
+
+    // 留言区：按游标分页读取，发表一条。
+    public static async Task<AppCommentPage> ReadCommentsAsync(string? after, CancellationToken cancellationToken)
+    {
+        // No cursor reads the newest page. A missing page or list becomes an empty page, never null.
+        string path = after is { Length: > 0 } ? "v1/comments?after=" + Uri.EscapeDataString(after) : "v1/comments";
+        AppCommentPage? page = await JsonHttp.GetAsync<AppCommentPage>(Http, path, cancellationToken);
+        return page is null ? new AppCommentPage(Array.Empty<PaperpostMessage>())
+            : page with { Items = page.Items ?? Array.Empty<PaperpostMessage>() };
+    }
+
+    public static async Task<PaperpostMessage> PostCommentAsync(string installationId, string author, string body,
+                                                                CancellationToken cancellationToken)
+    {
+        using HttpResponseMessage response = await Http.PostAsJsonAsync("v1/comments",
+            new { InstallationId = installationId, AppVersion = Version, Author = author, Body = body }, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        // The stored message comes back, with Pending set while it waits for review.
+        return await JsonHttp.ReadAsync<PaperpostMessage>(response.Content, cancellationToken)
+            ?? throw new HttpRequestException("服务没有返回留言。");
+    }
 }
 
 internal sealed record AppFeedResult(AppAnnouncement[] Announcements, AppRelease? Update, AppFeatures? Features, AppCatalog? Catalog);
