@@ -93,7 +93,7 @@ static class I18nManager
         // A pack with the same file name is replaced.
         File.Copy(packZipPath, destination, overwrite: true);
 
-        var pack = new LocalPack(destination, name, Missing: false, Unsupported: false, new FileInfo(destination).Length, ServerPack: false);
+        var pack = new LocalPack(destination, name, IsFolder: false, Enabled: false, new FileInfo(destination).Length, Removed: false);
         PackOptions.SetResourcePackEnabled(gameDirectory, pack, true);
         return pack with { Enabled = true };
     }
@@ -103,7 +103,7 @@ static class I18nManager
         string path = Path.Combine(gameDirectory, "resourcepacks", fileName);
         // This pack object only identifies the file for the options update. Its size and flags are
         // not read from disk.
-        var pack = new LocalPack(path, fileName, Missing: false, Unsupported: true, Size: 0L, ServerPack: false);
+        var pack = new LocalPack(path, fileName, IsFolder: false, Enabled: true, Bytes: 0L, Removed: false);
         // A failure to update the enabled list is ignored so that the file itself is still
         // deleted.
         try { PackOptions.SetResourcePackEnabled(gameDirectory, pack, false); } catch (IOException) { } catch (UnauthorizedAccessException) { }
@@ -143,7 +143,7 @@ static class I18nManager
                 if (parts[index + 2].Equals("zh_cn.json", StringComparison.OrdinalIgnoreCase)) namespaces.Add(parts[index]);
             }
         }
-        var mods = new LocalMods(gameDirectory).Read(includeDisabled: false).Where(mod => mod.Enabled).ToArray();
+        var mods = new LocalMods(gameDirectory).Read(false).Where(mod => mod.Enabled).ToArray();
         // A mod with a blank Id can never match a namespace, so it is always listed as missing.
         var missing = mods.Where(mod => string.IsNullOrWhiteSpace(mod.Id) || !namespaces.Contains(mod.Id)).Select(mod => mod.FileName).ToArray();
         return new I18nAnalysis(mods.Length, mods.Length - missing.Length, missing, namespaces.Count, packPath);

@@ -180,7 +180,7 @@ public partial class MainWindow : Window
         var files = GetDatapackFiles();
         if (files is not null)
         {
-            try { _localDatapacks = files.Read(ViewingRemovedDatapacks); }
+            try { _localDatapacks = files.Read(ViewingRemovedDatapacks, false); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 readError = "无法读取数据包目录。" + ErrorText(exception);
@@ -280,7 +280,7 @@ public partial class MainWindow : Window
                 {
                     // Existing packs are not overwritten; each failing file is recorded and the
                     // rest still import.
-                    await files.ImportAsync(source, overwrite: false, token);
+                    await files.ImportAsync(source, shaders: false, token);
                     imported++;
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException

@@ -165,7 +165,7 @@ public partial class MainWindow : Window
         int installed = 0;
         await RunOperationAsync("正在安装推荐优化模组…", async token =>
         {
-            installed = await OptimizationMods.InstallAsync(directory, item.Version, item.EffectiveLoader, token);
+            installed = await OptimizationMods.InstallAsync(item, directory, message => Interlocked.Exchange(ref _progress, new GameProgress(message, 0, 0)), token);
         });
         Status(installed > 0 ? $"已安装 {installed} 个优化模组文件，下次启动生效（可在 Mod 管理里查看）。" : "推荐优化模组已是新版本或没有兼容版本，无需下载。");
     }

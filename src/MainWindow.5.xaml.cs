@@ -72,12 +72,7 @@ public partial class MainWindow : Window
         }
         var destination = dialog.FileName;
         ModpackExportResult? result = null;
-        await RunOperationAsync("正在导出整合包…", async token => result = await Task.Run(
-            () => format == ModpackExportFormat.CurseForge
-                ? ModpackExport.ExportCurseForge(item, ActiveGameDirectory(item), destination)
-                : format == ModpackExportFormat.MultiMc
-                    ? ModpackExport.ExportMultiMc(item, ActiveGameDirectory(item), destination, ".minecraft")
-                    : ModpackExport.Export(item, ActiveGameDirectory(item), destination, new SemaphoreSlim(1), token), token));
+        await RunOperationAsync("正在导出整合包…", async token => result = await ExportModpackAsync(item, destination, format, token));
         // Null when the operation was skipped, cancelled or failed, because RunOperationAsync
         // reports those itself.
         if (result == null)
@@ -139,8 +134,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        await RunOperationAsync("正在增量更新「" + item.Name + "」…", async token => await Task.Run(() =>
-            ModpackImport.ApplyUpdate(item, directory, dialog.FileName, new SemaphoreSlim(1), token), token));
+        await RunOperationAsync("正在增量更新「" + item.Name + "」…", token => UpdateModpackAsync(dialog, item, token));
     }
 
     private bool Commit(LauncherData next)

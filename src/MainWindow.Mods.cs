@@ -13,7 +13,7 @@ public partial class MainWindow
     private async void CheckModDependenciesClicked(object sender, RoutedEventArgs e)
     {
         if (Busy || ModInstance is not { } instance) return;
-        DependencyReport? report = null;
+        ModDependencyReport? report = null;
         await RunOperationAsync("正在检查 Mod 依赖…", async token =>
             report = await ModDependencies.CheckAsync(instance, ActiveGameDirectory(instance), token));
         // report stays null when the operation failed or was cancelled, and a closing window
@@ -172,7 +172,7 @@ public partial class MainWindow
         if (!instance.SupportsMods) return [];
         try
         {
-            return new LocalMods(ActiveGameDirectory(instance)).Read()
+            return new LocalMods(ActiveGameDirectory(instance)).Read(false)
                 .Where(mod => mod.Active)
                 .Select(mod => new AppRoomMod(
                     string.IsNullOrWhiteSpace(mod.Id) ? Path.GetFileNameWithoutExtension(mod.FileName) : mod.Id,

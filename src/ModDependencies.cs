@@ -320,12 +320,16 @@ internal static class ModDependencies
         return comment >= 0 ? value[..comment].Trim() : value;
     }
 
+    // ---- 在后台线程分析一个实例（Mod 页「检查依赖」） ----
+    public static Task<ModDependencyReport> CheckAsync(GameInstance instance, string gameDirectory, CancellationToken cancellationToken)
+        => Task.Run(() => Analyze(instance, gameDirectory), cancellationToken);
+
     // ---- 分析一个实例：重复 Mod、依赖缺失（使用新模型） ----
     public static ModDependencyReport Analyze(GameInstance instance, string gameDirectory)
     {
         // Only active mods count, both as providers and as dependents.
         var mods = new LocalMods(gameDirectory)
-            .Read()
+            .Read(false)
             .Where(mod => mod.Active)
             .ToArray();
         var owners = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);

@@ -39,8 +39,8 @@ static class ModrinthApi
         var facet = LoaderFacet(loader);
         if (facet is not null) facets.Add(new[] { "categories:" + facet });
         var facetsJson = JsonSerializer.Serialize(facets);
-        // The offset maps to the API's index parameter and pages by 24 results.
-        var url = $"search?query={Uri.EscapeDataString(query)}&facets={Uri.EscapeDataString(facetsJson)}&index={offset}&limit=24";
+        // The offset maps to the API's offset parameter (index is the sort order) and pages by 24 results.
+        var url = $"search?query={Uri.EscapeDataString(query)}&facets={Uri.EscapeDataString(facetsJson)}&offset={offset}&limit=24";
         var result = await JsonHttp.GetAsync<ModrinthSearch>(Http, url, cancellationToken)
                      ?? throw new InvalidDataException("Modrinth 返回了空结果。");
         // A missing hits array becomes empty so callers can enumerate without a null check.

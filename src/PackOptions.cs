@@ -9,7 +9,7 @@ namespace IxmeTia;
 internal static class PackOptions
 {
     /// <summary>
-    /// 读取 resourcePacks 列表，返回带前缀的名称：folder/xxx、file/aaa.zip、vanilla。
+    /// 读取 resourcePacks 列表，返回带前缀的名称：file/xxx（文件夹同样是 file/）、file/aaa.zip、vanilla。
     /// </summary>
     public static string[] ReadResourcePacks(string gameDirectory)
     {
@@ -49,7 +49,7 @@ internal static class PackOptions
         {
             EnsureOptionsFile(gameDirectory);
             var packs = ReadResourcePacks(gameDirectory).ToList();
-            string unit = (pack.IsFolder ? "folder/" : "file/") + pack.FileName;
+            string unit = "file/" + pack.FileName;
 
             // Matching ignores the prefix, so both "folder/x" and "file/x" are removed. This also
             // leaves no duplicate behind when the pack is re-enabled.
