@@ -94,7 +94,7 @@ internal static class AssistantService
         {
             // Mod and crash data are best-effort. An IO or format error leaves the defaults in
             // place, so the mod count stays 0 and the crash text stays "无".
-            mods = new LocalMods(gameDirectory).Read().Count(mod => mod.Active);
+            mods = new LocalMods(gameDirectory).Read(false).Count(mod => mod.Active);
             var reports = CrashAnalyzer.ListReports(gameDirectory);
             if (reports.Length > 0)
             {
@@ -124,7 +124,8 @@ internal static class AssistantService
             var info = PerformanceProfile.Read();
             hardware = $"{info.GpuText} / {info.Cpu} / {info.Ram}";
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException
+            or DllNotFoundException or PlatformNotSupportedException)
         {
         }
 

@@ -378,7 +378,7 @@ internal static class CrashAnalyzer
                 ? Directory.EnumerateFiles(modDir)
                     .Where(path => path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)
                         || path.EndsWith(".jar.disabled", StringComparison.OrdinalIgnoreCase))
-                    .Select(path => ModMetadata.Read(path).ModId)
+                    .Select(path => ModMetadata.Read(path).Id)
                     .Where(id => id is not null)
                     .Cast<string>()
                     .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -127,9 +127,9 @@ public partial class MainWindow : Window
             await Task.Run(() =>
             {
                 // 恢复前先自动备份当前存档，再回写备份；走同一条保留策略。
-                WorldState.BackupWorld(world.Path);
+                WorldState.BackupWorld(world.Directory);
                 RetainWorldBackups(world, retention);
-                WorldState.RestoreWorld(backup.Path, world.Path);
+                WorldState.RestoreWorld(backup.Path, world.Directory);
             }, _lifetime.Token);
             WorldsStatusText.Text = $"已恢复世界「{world.Name}」（恢复前已自动备份）。";
             LoadWorlds();

@@ -76,7 +76,7 @@ public partial class StorageWindow : Window
             // Cleanup deletes files synchronously, so it runs on the thread pool to keep the
             // window responsive.
             var result = await Task.Run(() => StorageAudit.CleanSafe(message => Dispatcher.BeginInvoke(() => StatusText.Text = message), _lifetime.Token), _lifetime.Token);
-            StatusText.Text = result.Removed == 0 ? "没有需要清理的文件。" : $"已清理 {result.Removed} 个文件，释放 {StorageReport.Size(result.Bytes)}。";
+            StatusText.Text = result.FilesDeleted == 0 ? "没有需要清理的文件。" : $"已清理 {result.FilesDeleted} 个文件，释放 {StorageReport.Size(result.Freed)}。";
             // Cleared before the rescan because ScanAsync returns at once while the flag is set,
             // and the totals would stay stale.
             _busy = false;

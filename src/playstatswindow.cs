@@ -57,7 +57,7 @@ public partial class PlayStatsWindow : Window
         CrashText.Text = $"{report.Crashes} 次";
         AllTimeText.Text = $"累计：{FormatMinutes(report.AllTimeMinutes)} · 共启动 {report.AllTimeLaunches} 次";
 
-        BadgeList.ItemsSource = report.Badges.Select(badge => new { badge.Value, badge.Description }).ToArray();
+        BadgeList.ItemsSource = report.Badges.Select(badge => new { Value = badge.Title, Description = badge.Detail }).ToArray();
 
         // 月度柱状图：进度条宽度由实测的面板宽度现算，跟随窗口自适应。
         UpdateMonthRows(force: true);
