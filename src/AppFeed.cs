@@ -163,6 +163,38 @@ internal static class AppFeed
         return (await JsonHttp.GetAsync<AppSkinRoster>(Http, "v1/skins", cancellationToken))?.Skins ?? Array.Empty<AppSkin>();
     }
 
+    /// <summary>
+    /// Downloads a skin from the library into destination: https only, at most the size
+    /// OfflineSkinSetup reads, staged in a temporary file and moved into place only when it is a
+    /// PNG of a skin's size, so a bad download never replaces the earlier file.
+    /// </summary>
+    public static async Task DownloadSkinAsync(string url, string destination, CancellationToken cancellationToken)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || uri.Scheme != Uri.UriSchemeHttps)
+            throw new InvalidDataException("皮肤地址无效。");
+        using HttpResponseMessage response = await Transfer.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        if (response.Content.Headers.ContentLength is > OfflineSkinSetup.MaxSkinBytes) throw new InvalidDataException("皮肤文件过大。");
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+        string staging = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try {
+            await using (Stream input = await response.Content.ReadAsStreamAsync(cancellationToken))
+            await using (FileStream output = new(staging, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true)) {
+                byte[] buffer = new byte[65536];
+                int read;
+                while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0) {
+                    // Counted as it arrives, since a reply without Content-Length is not checked above.
+                    if (output.Length + read > OfflineSkinSetup.MaxSkinBytes) throw new InvalidDataException("皮肤文件过大。");
+                    await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                }
+            }
+            if (!OfflineSkinSetup.IsSkinPng(staging)) throw new InvalidDataException("下载的文件不是 Minecraft 皮肤 PNG。");
+            File.Move(staging, destination, true);
+        } finally {
+            try { File.Delete(staging); } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
     public static string RoomShareUrl(string code)
     {
         return "https://api.launcher.example/Minecraft/room/" + code;

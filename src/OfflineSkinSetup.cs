@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.IO;
 using System.Windows.Media.Imaging;
 
@@ -81,7 +82,7 @@ internal static class OfflineSkinSetup
         var height = frame.PixelHeight;
         // Width must be a multiple of 64 from 64 to 2048, and height must equal the width or half
         // of it; for example 128×64 and 128×128 pass, 100×100 fails.
-        if (width < 64 || width > 2048 || width % 64 != 0 || (height != width && height != width / 2))
+        if (!IsSkinSize(width, height))
             throw new InvalidDataException("请选择 64×64、64×32 或等比例的 Minecraft 皮肤图片。");
 
         // Re-encoding to PNG stores one PNG frame whatever the source format was.
@@ -90,6 +91,28 @@ internal static class OfflineSkinSetup
         using var buffer = new MemoryStream();
         encoder.Save(buffer);
         return buffer.ToArray();
+    }
+
+    internal const int MaxSkinBytes = 8 * 1024 * 1024;
+    private static ReadOnlySpan<byte> PngSignature => [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+
+    internal static bool IsSkinSize(int width, int height)
+        => width is >= 64 and <= 2048 && width % 64 == 0 && (height == width || height == width / 2);
+
+    /// <summary>
+    /// A PNG (signature, then the IHDR chunk) whose size is a skin's; only the header is read,
+    /// nothing is decoded.
+    /// </summary>
+    internal static bool IsSkinPng(string path)
+    {
+        Span<byte> header = stackalloc byte[24];
+        using (var stream = File.OpenRead(path))
+        {
+            if (stream.Length > MaxSkinBytes || stream.ReadAtLeast(header, header.Length, false) < header.Length) return false;
+        }
+        return header[..8].SequenceEqual(PngSignature)
+               && header[12..16].SequenceEqual("IHDR"u8)
+               && IsSkinSize(BinaryPrimitives.ReadInt32BigEndian(header[16..]), BinaryPrimitives.ReadInt32BigEndian(header[20..]));
     }
 
     private static void Configure(string gameDirectory, string name, byte[]? png)

@@ -14,7 +14,6 @@ using System.Text;
 using System.Text.Json;
 using System.Windows.Threading;
 using CmlLib.Core;
-using CmlLib.Core.Installer.Forge;
 
 namespace IxmeTia;
 
