@@ -59,6 +59,8 @@ internal static class SkinSiteLogin
                 if (token is not { AccessToken.Length: > 0, IdToken.Length: > 0 })
                     throw new InvalidDataException("皮肤站返回的令牌无效。");
                 (string id, string name) = ReadSelectedProfile(token.IdToken);
+                // A new sign-in may be another account: its roles are read again on demand.
+                Roles = [];
                 return new ThirdPartyLoginResult(token.AccessToken, Guid.NewGuid().ToString("N"), id, name,
                     await ReadPropertiesAsync(id, "[]", cancellationToken));
             }
