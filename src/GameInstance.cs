@@ -46,7 +46,7 @@ internal sealed record GameInstance
     public LoaderKind EffectiveLoader => Loader == LoaderKind.None && Fabric ? LoaderKind.Fabric : Loader;
 
     [JsonIgnore]
-    public bool SupportsMods => EffectiveLoader is LoaderKind.Fabric or LoaderKind.Forge or LoaderKind.OptiFine;
+    public bool SupportsMods => EffectiveLoader is LoaderKind.Fabric or LoaderKind.Forge or LoaderKind.NeoForge or LoaderKind.OptiFine;
 
     [JsonIgnore]
     public string VersionLabel => $"{Version}  ·  {(EffectiveLoader == LoaderKind.None ? "原版" : EffectiveLoader.ToString())}{(string.IsNullOrEmpty(LoaderVersion) ? "" : " " + LoaderVersion)}";

@@ -168,5 +168,46 @@ public partial class InstanceDialog : Window
 
     private void InstallClicked(object sender, RoutedEventArgs e) => Complete(true);
 
+    /// <summary>
+    /// Checks the name, the loader build and, for OptiFine, the chosen installer jar, then closes
+    /// with the new instance; install asks the caller to install it at once.
+    /// </summary>
+    private void Complete(bool install)
+    {
+        string name = NameInput.Text.Trim();
+        if (name.Length == 0)
+        {
+            DialogError.Text = "请填写实例名称。";
+            return;
+        }
+        if (LoaderInput.SelectedItem is not Choice choice)
+        {
+            return;
+        }
+        LoaderVersion? build = LoaderVersions.SelectedItem as LoaderVersion;
+        if (choice.Kind != LoaderKind.Vanilla && build is null)
+        {
+            DialogError.Text = $"请选择一个 {choice.Label} 版本；列表为空时可稍后重试或换用其他组件。";
+            return;
+        }
+        if (choice.Kind == LoaderKind.OptiFine && _optifineJar is null)
+        {
+            DialogError.Text = "请先打开 OptiFine 下载页下载安装包，再点「选择安装包…」。";
+            return;
+        }
+        Instance = new GameInstance
+        {
+            Id = Guid.NewGuid(),
+            Name = name.Length > 48 ? name[..48] : name,
+            Version = _version.Id,
+            VersionType = _version.Type,
+            Loader = choice.Kind,
+            LoaderVersion = build?.Version ?? "",
+            OptiFineInstaller = _optifineJar ?? ""
+        };
+        InstallImmediately = install;
+        DialogResult = true;
+    }
+
     private sealed record Choice(LoaderKind Kind, string Label);
 }

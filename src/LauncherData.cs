@@ -150,6 +150,9 @@ internal sealed record LauncherData
     }
 
     public static string CatalogPath => Path.Combine(Root, "versions.json");
+
+    /// <summary>未指定 Java 时，启动器按游戏版本准备的 Java 运行时所在目录。</summary>
+    [JsonIgnore] public string RuntimePath => Path.Combine(Root, "runtime");
     private static string SettingsPath => Path.Combine(Root, "launcher.json");
 
     public List<GameInstance> Instances { get; set; } = [];

@@ -25,7 +25,7 @@ internal static class PreflightCheck
         var items = new List<PreflightItem>();
 
         string? version = instance.InstalledVersion;
-        if (version is null)
+        if (string.IsNullOrEmpty(version))
         {
             items.Add(new PreflightItem("游戏文件", "尚未安装，首次启动会自动下载安装。", PreflightLevel.Warning, PreflightFix.None));
         }
