@@ -182,7 +182,7 @@ internal static class PreflightCheck
             string fullGameDirectory = Path.GetFullPath(gameDirectory);
             // Only the game and version directories are measured, not the files created under
             // them. The 240 warning band leaves 20 characters of headroom for those files.
-            string fullVersionDirectory = version is null
+            string fullVersionDirectory = string.IsNullOrEmpty(version)
                 ? fullGameDirectory
                 : Path.Combine(fullGameDirectory, "versions", version);
             int longestPath = Math.Max(fullGameDirectory.Length, fullVersionDirectory.Length);

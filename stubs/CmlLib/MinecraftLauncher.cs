@@ -60,7 +60,10 @@ public class MinecraftLauncher
                     ?? throw new InvalidDataException($"Mojang 版本清单中没有 {next}。");
                 await Downloader.FetchAsync(HttpClient, new DownloadFile(path, Json.Str(entry, "url") ?? "", Json.Str(entry, "sha1"), 0), cancellationToken);
             }
-            chain.Add(Json.ReadFile(path));
+            var json = Json.ReadFile(path);
+            // The folder name is the version's id, even where another launcher renamed the folder only.
+            json["id"] = next;
+            chain.Add(json);
         }
         return new MinecraftVersion(id, chain);
     }

@@ -22,7 +22,7 @@ public sealed record LibraryFile(string Name, string Path, string Url, string? S
 
 public sealed class MinecraftVersion
 {
-    /// <param name="chain">The version's JSON first, then each JSON it inherits from.</param>
+    /// <param name="chain">The version's JSON first, then each JSON it inherits from, each with its folder's id.</param>
     internal MinecraftVersion(string id, IReadOnlyList<JsonObject> chain)
     {
         Id = id;
@@ -34,7 +34,7 @@ public sealed class MinecraftVersion
         JarId = Json.Str(chain[0], "jar") ?? id;
         var withClient = chain.FirstOrDefault(json => json["downloads"]?["client"] is JsonObject);
         ClientDownload = withClient?["downloads"]?["client"] as JsonObject;
-        ClientId = withClient is null ? null : ReferenceEquals(withClient, chain[0]) ? id : Json.Str(withClient, "id");
+        ClientId = Json.Str(withClient, "id");
         AssetIndex = FirstObject(json => json["assetIndex"]);
         AssetsId = Json.Str(AssetIndex, "id") ?? First("assets") ?? "legacy";
         Logging = FirstObject(json => json["logging"]?["client"]);
