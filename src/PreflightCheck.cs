@@ -25,7 +25,7 @@ internal static class PreflightCheck
         var items = new List<PreflightItem>();
 
         string? version = instance.InstalledVersion;
-        if (version is null)
+        if (string.IsNullOrEmpty(version))
         {
             items.Add(new PreflightItem("游戏文件", "尚未安装，首次启动会自动下载安装。", PreflightLevel.Warning, PreflightFix.None));
         }
@@ -182,7 +182,7 @@ internal static class PreflightCheck
             string fullGameDirectory = Path.GetFullPath(gameDirectory);
             // Only the game and version directories are measured, not the files created under
             // them. The 240 warning band leaves 20 characters of headroom for those files.
-            string fullVersionDirectory = version is null
+            string fullVersionDirectory = string.IsNullOrEmpty(version)
                 ? fullGameDirectory
                 : Path.Combine(fullGameDirectory, "versions", version);
             int longestPath = Math.Max(fullGameDirectory.Length, fullVersionDirectory.Length);
