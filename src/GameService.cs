@@ -337,22 +337,9 @@ internal static class GameService
         await InstallGameAsync(instance, null, java, runtimePath, token);
         string target = Path.GetFullPath(instance.GameDirectory);
         using var archive = ZipFile.OpenRead(packPath);
-        if (archive.GetEntry("modrinth.index.json") is { } index)
-        {
-            var files = new List<(string Path, string[] Urls, string? Sha1)>();
-            foreach (var file in (ReadJson(index)["files"] as JsonArray ?? []).OfType<JsonObject>())
-            {
-                if (Text(file["env"], "client") == "unsupported")
-                    continue;
-                string[] urls = [.. (file["downloads"] as JsonArray ?? []).Select(url => url?.GetValue<string>() ?? "")
-                    .Where(url => url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))];
-                files.Add((SafePath(target, Text(file, "path") ?? ""), urls, Text(file["hashes"], "sha1")));
-            }
-            await Parallel.ForEachAsync(files, new ParallelOptions { MaxDegreeOfParallelism = 6, CancellationToken = token },
-                async (file, cancel) => await DownloadPackFileAsync(file.Path, file.Urls, file.Sha1, cancel));
-            ExtractFolder(archive, "overrides/", target);
-            ExtractFolder(archive, "client-overrides/", target);
-        }
+        // .mrpack: the same download and overrides as a modpack update, into an empty folder.
+        if (archive.GetEntry("modrinth.index.json") is not null)
+            await ModpackImport.UpdateAsync(packPath, instance, _ => { }, token);
         else if (archive.GetEntry("manifest.json") is { } manifestEntry)
         {
             var manifest = ReadJson(manifestEntry);
@@ -364,9 +351,7 @@ internal static class GameService
         else
         {
             // MultiMC: the folder with instance.cfg holds the game in .minecraft (or minecraft).
-            var config = archive.Entries.FirstOrDefault(entry => entry.Name == "instance.cfg")
-                ?? throw new InvalidDataException("无法识别的整合包格式。");
-            string root = config.FullName[..^config.Name.Length];
+            string root = MultiMcImport.FindRoot(archive) ?? throw new InvalidDataException("无法识别的整合包格式。");
             ExtractFolder(archive, archive.Entries.Any(entry => entry.FullName.StartsWith(root + ".minecraft/", StringComparison.Ordinal))
                 ? root + ".minecraft/" : root + "minecraft/", target);
         }
