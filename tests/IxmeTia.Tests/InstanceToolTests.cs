@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace IxmeTia.Tests;
 
-// Jobs 27, 34 to 38: the instance tools over folders made here. Every Modrinth or Mojang call
+// Jobs 27, 34 to 38 and 40: the instance tools over folders made here. Every Modrinth or Mojang call
 // sits after the local work, so the tests stop short of it.
 public class InstanceToolTests
 {
@@ -129,5 +129,85 @@ public class InstanceToolTests
         // No packs: nothing is asked of Modrinth.
         Assert.Equal("本地还没有资源包 / 光影 / 数据包。",
             ContentUpdates.Describe(await ContentUpdates.CheckAsync(TestData.NewFolder(), "1.21.4", CancellationToken.None)));
+    }
+
+    static void Mod(string game, string file, string json)
+    {
+        string path = Path.Combine(game, "mods", file);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var archive = ZipFile.Open(path, ZipArchiveMode.Create);
+        using var writer = new StreamWriter(archive.CreateEntry("fabric.mod.json").Open());
+        writer.Write(json);
+    }
+
+    // Job 37: a duplicate id, a missing dependency (only present disabled) and a version range not
+    // met; warnings sort before errors.
+    [Fact]
+    public void ConflictScanFindsDuplicatesMissingDependenciesAndRanges()
+    {
+        string game = TestData.NewFolder();
+        Mod(game, "gamma-1.jar", """{"id":"gamma","version":"1.0"}""");
+        Mod(game, "gamma-2.jar", """{"id":"gamma","version":"2.0"}""");
+        Mod(game, "alpha.jar", """{"id":"alpha","name":"Alpha","version":"1","depends":{"beta":"*","fabricloader":">=0.15"}}""");
+        Mod(game, "beta.jar.disabled", """{"id":"beta","version":"1"}""");
+        Mod(game, "lib.jar", """{"id":"lib","version":"1.4.2"}""");
+        Mod(game, "user.jar", """{"id":"user","version":"1","depends":{"lib":">=2.0 <3"}}""");
+
+        var report = ModConflictScan.Analyze(game, "Fabric");
+        Assert.Equal(5, report.ModCount);
+        Assert.Equal(["版本区间不满足：lib", "缺少必需依赖：beta", "重复的 Mod ID：gamma"],
+            report.Issues.Select(issue => issue.Title));
+        Assert.Equal(2, report.ErrorCount);
+        Assert.Equal(["gamma-1.jar", "gamma-2.jar"], report.Issues.Single(issue => issue.Title.Contains("gamma")).Files.Order());
+        Assert.True(ModConflictScan.Satisfies("1.20.1", "[1.20,1.21)"));
+        Assert.False(ModConflictScan.Satisfies("1.21", "[1.20,1.21)"));
+        Assert.True(ModConflictScan.Satisfies("1.2.9", "~1.2.0"));
+    }
+
+    // Job 34: an empty mods folder gives the empty verdict without asking Modrinth; an upgrade
+    // whose file name leaves mods/ is refused before anything is downloaded.
+    [Fact]
+    public async Task UpgradeRadarGuardsItsFolder()
+    {
+        string game = TestData.NewFolder();
+        var report = await UpgradeRadar.AnalyzeAsync(game, LoaderKind.Fabric, "1.21.4", CancellationToken.None);
+        Assert.Equal("没有找到可扫描的 Mod。", report.Summary);
+
+        var row = new RadarRow("a.jar", "A", "1", RadarStatus.Upgradeable, "2", "",
+            new ModrinthDownload("https://cdn.modrinth.com/data/x/a.jar", "../a.jar", ""), "");
+        Assert.True(row.CanUpgrade);
+        await Assert.ThrowsAsync<InvalidDataException>(() => UpgradeRadar.UpgradeAsync(row, game, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidDataException>(() => UpgradeRadar.UpgradeAsync(row with { Download = null }, game, CancellationToken.None));
+    }
+
+    // Job 40: the phone pack holds mods, config and loose files under .minecraft/, not the worlds.
+    [Fact]
+    public async Task MobilePackKeepsTheDesktopLayoutWithoutSaves()
+    {
+        string game = TestData.NewFolder();
+        foreach (string file in new[] { "mods/a.jar", "config/a/b.toml", "options.txt", "saves/W/level.dat", "resourcepacks/r.zip" })
+            Write(game, file);
+        var instance = new GameInstance { Id = Guid.NewGuid(), Name = "测试", Version = "1.20.1", Loader = LoaderKind.Fabric, GameDirectoryOverride = game };
+        string zip = Path.Combine(TestData.NewFolder(), "phone.zip");
+        var reported = new List<GameProgress>();
+
+        Assert.Equal(zip, await MobileExport.ExportAsync(instance, zip, includePacks: false, reported.Add, CancellationToken.None));
+        using (var archive = ZipFile.OpenRead(zip))
+        {
+            Assert.Equal([".minecraft/config/a/b.toml", ".minecraft/mods/a.jar", ".minecraft/options.txt", "instance.json", "导入说明.txt"],
+                archive.Entries.Select(entry => entry.FullName));
+            using var meta = new StreamReader(archive.GetEntry("instance.json")!.Open());
+            string json = meta.ReadToEnd();
+            Assert.Contains("\"modCount\": 1", json);
+            Assert.Contains("\"loader\": \"Fabric\"", json);
+            Assert.Contains("\"javaMajor\": 17", json);
+        }
+        Assert.Equal(new GameProgress("options.txt", 3, 5), reported[^1]);
+
+        // A cancelled export leaves no partial zip behind, and the earlier one stays.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            MobileExport.ExportAsync(instance, zip, true, _ => { }, new CancellationToken(true)));
+        Assert.False(File.Exists(zip + ".tmp"));
+        Assert.True(File.Exists(zip));
     }
 }
