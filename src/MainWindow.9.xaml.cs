@@ -166,7 +166,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            await ConfigureOfflineSkinAsync(current, new OfflineSkinRequest(skinPath, _data.Launch.OfflineName), fromApp: false);
+            await ConfigureOfflineSkinAsync(current, new OfflineSkinRequest(skinPath, _data.Launch.OfflineName), installGame: false);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or OperationCanceledException or JsonException)
         {

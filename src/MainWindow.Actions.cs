@@ -115,7 +115,7 @@ public partial class MainWindow
         renderCheck.Start();
         MicroMotion.FadeIn(HomeHero, 350, 16);
         // The network refreshes run last, after the UI is already usable from local data.
-        await Task.WhenAll(RefreshCatalogAsync(), RefreshAppFeedAsync(true), ApplyAppearanceAsync());
+        await Task.WhenAll(RefreshCatalogAsync(), CheckUpdatesAsync(true), ApplyAppearanceAsync());
     }
 
     void WindowClosing(object? sender, System.ComponentModel.CancelEventArgs e)

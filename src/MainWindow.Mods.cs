@@ -385,7 +385,7 @@ public partial class MainWindow
             Status("该实例的游戏正在运行。", error: true);
             return;
         }
-        await RunGameAsync(instance, autoJoin: true, serverAddress: address);
+        await RunGameAsync(instance, launch: true, serverAddress: address);
     }
 
     private static string DescribeJoin(AppJoinResult result)
@@ -593,7 +593,7 @@ public partial class MainWindow
             {
             }
         }
-        bool played = _data.Instances.Any(item => item.LastPlayedUtc is not null);
+        bool played = _data.Instances.Any(item => item.LastPlayed is not null);
         return
         [
             new OnboardingTask("选择游戏账号",

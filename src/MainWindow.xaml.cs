@@ -45,9 +45,9 @@ public partial class MainWindow : Window
     private GameInstance _searchInstance;
     private int _searchTotal;
     private bool _syncingResourceInstance;
-    private static readonly (string, string, string)[] SidebarItems;
+    private static readonly (string Key, string Title, string Short)[] SidebarItems;
     private static readonly string[] SidebarLocked;
-    private static readonly (string, string, string)[] HomeCards;
+    private static readonly (string Key, string Title, string Subtitle)[] HomeCards;
     private bool _sidebarCollapsed;
     private const string SkinSiteLoginLabel = "通过 user 登录方境皮肤站";
     private CancellationTokenSource _skinSiteSignIn;
