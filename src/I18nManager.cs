@@ -149,7 +149,8 @@ static class I18nManager
         return new I18nAnalysis(mods.Length, mods.Length - missing.Length, missing, namespaces.Count, packPath);
     }
 
-    private sealed record Release(string TagName, string Name, DateTimeOffset PublishedAt, Asset[]? Assets);
+    private sealed record Release([property: JsonPropertyName("tag_name")] string TagName, string Name,
+        [property: JsonPropertyName("published_at")] DateTimeOffset PublishedAt, Asset[]? Assets);
 
     private sealed record Asset(
         string Name,
