@@ -77,7 +77,8 @@ internal sealed class LocalPacks
                 }
             }
         }
-        else
+        // A folder the game has not made yet (a new instance, an old world) holds no packs.
+        else if (Directory.Exists(ActiveDirectory))
         {
             foreach (string path in Directory.EnumerateFileSystemEntries(ActiveDirectory))
             {

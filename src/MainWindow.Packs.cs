@@ -77,7 +77,7 @@ public partial class MainWindow
             {
                 // A game that never ran has no resourcepacks or shaderpacks folder yet: that is an
                 // empty list, not a read error.
-                LocalPack[] packs = !removed && !Directory.Exists(files.ActiveDirectory) ? [] : files.Read(removed, shaders);
+                LocalPack[] packs = files.Read(removed, shaders);
                 _localPacks = removed ? packs : MarkEnabledPacks(directory, packs, shaders, shader);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
