@@ -45,9 +45,24 @@ public partial class MainWindow : Window
     private GameInstance _searchInstance;
     private int _searchTotal;
     private bool _syncingResourceInstance;
-    private static readonly (string Key, string Title, string Short)[] SidebarItems;
-    private static readonly string[] SidebarLocked;
-    private static readonly (string Key, string Title, string Subtitle)[] HomeCards;
+    private static readonly (string Key, string Title, string Short)[] SidebarItems =
+    [
+        ("home", "主页", "主"), ("instances", "实例", "实"), ("versions", "版本", "版"), ("mods", "Mod 管理", "模"),
+        ("packs", "资源包与光影", "包"), ("multiplayer", "多人联机", "联"), ("news", "官方动态", "讯"), ("worlds", "世界", "世"),
+        ("skins", "皮肤库", "皮"), ("datapacks", "数据包", "数"), ("resources", "资源库", "库"), ("comments", "社区评论", "评"),
+        ("settings", "设置", "设"),
+    ];
+    private static readonly string[] SidebarLocked = ["home", "settings"];
+    private static readonly (string Key, string Title, string Subtitle)[] HomeCards =
+    [
+        ("update", "启动器更新", "有新版本时提示下载"),
+        ("status", "当前实例与 Java", "所选实例、切换实例与 Java 状态"),
+        ("recent", "最近游玩", "最近启动过的实例，可直接启动"),
+        ("announcements", "公告", "启动器公告，有公告时显示"),
+        ("recommended", "推荐服务器与整合包", "一键加入服务器、导入整合包"),
+        ("community", "社区统计", "活跃玩家、联机房间与安装数"),
+        ("account", "游戏账号", "离线、正版与外置登录，始终显示"),
+    ];
     private bool _sidebarCollapsed;
     private const string SkinSiteLoginLabel = "通过 user 登录方境皮肤站";
     private CancellationTokenSource _skinSiteSignIn;
