@@ -126,10 +126,10 @@ public partial class MainWindow : Window
             var retention = Math.Clamp(_data.WorldBackupRetention, 1, 20);
             await Task.Run(() =>
             {
-                // 恢复前先自动备份当前存档，再回写备份；走同一条保留策略。
+                // 恢复前先自动备份当前存档，再回写备份，最后才按保留策略清理，所选备份读完前不会被删。
                 WorldState.BackupWorld(world.Directory);
-                RetainWorldBackups(world, retention);
                 WorldState.RestoreWorld(backup.Path, world.Directory);
+                RetainWorldBackups(world, retention);
             }, _lifetime.Token);
             WorldsStatusText.Text = $"已恢复世界「{world.Name}」（恢复前已自动备份）。";
             LoadWorlds();
