@@ -68,7 +68,7 @@ public partial class MainWindow : Window
             CommunityStatsCard.Visibility = Visibility.Visible;
         }
         catch (Exception exception) when (
-            exception is HttpRequestException or JsonException or OperationCanceledException) { }
+            exception is HttpRequestException or JsonException or InvalidDataException or OperationCanceledException) { }
         finally
         {
             _loadingCommunity = false;

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
                         LauncherDiagnostics.Write("远程配置签名不可用，使用未签名配置");
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException or JsonException or OperationCanceledException or FormatException or System.Security.Cryptography.CryptographicException)
+                catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidDataException or OperationCanceledException or FormatException or System.Security.Cryptography.CryptographicException)
                 {
                     LauncherDiagnostics.Write("远程配置读取失败，使用未签名配置", ex);
                 }
@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                         LauncherDiagnostics.Write($"已加载远程崩溃规则 {CrashAnalyzer.RemoteRuleCount} 条");
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException or JsonException or OperationCanceledException)
+                catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidDataException or OperationCanceledException)
                 {
                     LauncherDiagnostics.Write("远程崩溃规则读取失败", ex);
                 }
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
                 AppUpdateCard.Visibility = _releaseDownload is null ? Visibility.Collapsed : Visibility.Visible;
                 return true;
             }
-            catch (Exception ex) when (ex is HttpRequestException or JsonException or OperationCanceledException)
+            catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidDataException or OperationCanceledException)
             {
                 return false;
             }

@@ -223,7 +223,7 @@ public partial class MainWindow
             StartRoomHeartbeat();
             Status($"房间已创建：{created.Code}（房间列表不公开，请把房号私下发给朋友）", error: false);
         }
-        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or InvalidDataException
             or OperationCanceledException)
         {
             // Only the first line of the error text is shown so a multi-line server message does
@@ -356,7 +356,7 @@ public partial class MainWindow
             Status($"正在启动游戏并加入房间 {code}…", error: false);
             await RunGameAsync(instance, true, serverAddress);
         }
-        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or InvalidDataException
             or OperationCanceledException)
         {
             Status("加入房间失败：" + ex.Message.Split('\r', '\n')[0], error: true);
@@ -432,7 +432,7 @@ public partial class MainWindow
             NewsEmpty.Visibility = items.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
             NewsEmpty.Text = items.Length == 0 ? "暂时没有官方动态，请稍后刷新。" : "";
         }
-        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException
+        catch (Exception ex) when (ex is HttpRequestException or System.Text.Json.JsonException or InvalidDataException
             or OperationCanceledException)
         {
             NewsList.ItemsSource = null;
