@@ -51,6 +51,8 @@ public partial class MainWindow
         // Only the content group can empty out (home and settings are locked); its divider goes with it.
         NavContentGroup.Visibility = NavDividerContent.Visibility =
             NavContentGroup.Children.OfType<Button>().Any() ? Visibility.Visible : Visibility.Collapsed;
+        // The resource browser's entry follows the user's switch from the start, before the feed arrives.
+        ApplyRemoteFeatures();
         ApplySidebarMode(_data.SidebarMode == "collapsed");
     }
 
