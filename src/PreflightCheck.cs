@@ -31,7 +31,7 @@ internal static class PreflightCheck
         }
         else
         {
-            string versionJson = Path.Combine(gameDirectory, "versions", version, $"{version}.json");
+            string versionJson = Path.Combine(instance.GameDirectory, "versions", version, $"{version}.json");
             if (!File.Exists(versionJson))
             {
                 items.Add(new PreflightItem("游戏文件", $"缺少版本文件 {version}.json，需要修复安装。", PreflightLevel.Error, PreflightFix.Reinstall, "修复安装"));
@@ -43,7 +43,7 @@ internal static class PreflightCheck
                 // different folder.
                 bool needsClientJar = instance.EffectiveLoader == LoaderKind.Vanilla
                     && version == instance.Version
-                    && !File.Exists(Path.Combine(gameDirectory, "versions", instance.Version, $"{instance.Version}.jar"));
+                    && !File.Exists(Path.Combine(instance.GameDirectory, "versions", instance.Version, $"{instance.Version}.jar"));
 
                 items.Add(needsClientJar
                     ? new PreflightItem("游戏文件", $"缺少客户端 {instance.Version}.jar，需要修复安装。", PreflightLevel.Error, PreflightFix.Reinstall, "修复安装")
@@ -184,7 +184,7 @@ internal static class PreflightCheck
             // them. The 240 warning band leaves 20 characters of headroom for those files.
             string fullVersionDirectory = string.IsNullOrEmpty(version)
                 ? fullGameDirectory
-                : Path.Combine(fullGameDirectory, "versions", version);
+                : Path.Combine(Path.GetFullPath(instance.GameDirectory), "versions", version);
             int longestPath = Math.Max(fullGameDirectory.Length, fullVersionDirectory.Length);
 
             if (longestPath > 260)
