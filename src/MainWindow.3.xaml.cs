@@ -245,8 +245,8 @@ public partial class MainWindow : Window
         {
             case PreflightFix.Reinstall:
                 Status("开始修复安装「" + item.Name + "」…");
-                // The game is run with preflight not skipped, so the repair install goes through
-                // the checks again. The task is not awaited.
+                // An install alone skips the preflight, which would only report the missing files
+                // again. The task is not awaited.
                 _ = RunGameAsync(item, false);
                 break;
             case PreflightFix.JavaSettings:

@@ -204,11 +204,8 @@ public partial class MainWindow
         await RunOperationAsync($"正在导入{PackNoun}…", token => ImportPackPathsAsync(files, shaders, dialog.FileNames, token));
     }
 
-    private void PacksDragOver(object sender, DragEventArgs e)
-    {
-        e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
-        e.Handled = true;
-    }
+    // Files are dropped on the pack list as on the mod list.
+    private void PacksDragOver(object sender, DragEventArgs e) => ModsDragOver(sender, e);
 
     private async void PacksDropped(object sender, DragEventArgs e)
     {
