@@ -14,6 +14,7 @@ using System.Text;
 using System.Text.Json;
 using System.Windows.Threading;
 using CmlLib.Core;
+using CmlLib.Core.Installer.Forge;
 
 namespace IxmeTia;
 
