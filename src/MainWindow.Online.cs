@@ -114,27 +114,12 @@ public partial class MainWindow
         }
     }
 
-    private async void JoinRecommendedServerClicked(object sender, RoutedEventArgs e)
+    // 推荐服务器卡片的「加入」：把卡片的地址填进直连框，走直连启动的同一条路。
+    private void JoinRecommendedServerClicked(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is not AppServer server) return;
-        var address = (server.Address ?? "").Trim();
-        if (!GameService.IsValidServerAddress(address))
-        {
-            Status($"推荐服务器「{server.Name}」的地址无效。", error: true);
-            return;
-        }
-        if (Current is not { } instance)
-        {
-            Status("请先在实例页选择一个实例，再加入服务器。", error: true);
-            return;
-        }
-        if (IsRunning(instance))
-        {
-            Status("该实例的游戏正在运行。", error: true);
-            return;
-        }
-        Status($"正在启动游戏并连接「{server.Name}」（{address}）…");
-        await RunGameAsync(instance, launch: true, serverAddress: address);
+        QuickPlayAddress.Text = server.Address ?? "";
+        QuickPlayClicked(sender, e);
     }
 
     // ---- 社区评论 ----
