@@ -43,7 +43,7 @@ internal sealed record LaunchSettings
     public static bool ValidOfflineName(string name)
         => name is { Length: >= 3 and <= 16 } && name.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
 
-    // 实际使用的游戏目录：需要隔离时用实例自己的目录，否则用共享目录。
+    // 实际使用的游戏目录：选定了目录或需要隔离时用实例自己的目录，否则用共享目录。
     public string GameDirectory(GameInstance instance, string catalogType)
     {
         var local = instance.VersionType ?? catalogType;    // 版本类型（实例没有时用归类类型）
@@ -60,7 +60,7 @@ internal sealed record LaunchSettings
             _ => true  // 其余模式：全部隔离
         };
         // 共享目录位于启动器数据目录下的 shared-game
-        return needs ? instance.GameDirectory : Path.Combine(LauncherData.Root, "shared-game");
+        return needs || !string.IsNullOrWhiteSpace(instance.GameDirectoryOverride) ? instance.GameDirectory : Path.Combine(LauncherData.Root, "shared-game");
     }
 
     // 实际生效的最大内存(MB)：自动模式取可用内存的 1/4（按 256 对齐），限制在 1024 到 4096 之间
