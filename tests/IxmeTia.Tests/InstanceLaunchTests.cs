@@ -23,4 +23,14 @@ public class InstanceLaunchTests
         File.Delete(Path.Combine(versions, "1.20.1.jar"));
         Assert.Equal(PreflightFix.Reinstall, PreflightCheck.Run(instance, runDirectory, "", 4096, 4096)[0].Fix);
     }
+
+    // Job 6: by default each instance runs in its own folder; a chosen folder is used in every mode.
+    [Fact]
+    public void GameRunsInTheInstanceFolderByDefaultAndInAChosenOneInEveryMode()
+    {
+        var instance = new GameInstance { Id = Guid.NewGuid(), Name = "默认", Version = "1.20.1" };
+        Assert.Equal(instance.GameDirectory, new LaunchSettings().GameDirectory(instance, "release"));
+        var chosen = instance with { GameDirectoryOverride = TestData.NewFolder() };
+        Assert.Equal(chosen.GameDirectoryOverride, new LaunchSettings { Isolation = IsolationMode.Shared }.GameDirectory(chosen, "release"));
+    }
 }
