@@ -332,9 +332,9 @@ internal static class GameService
     /// (manifest.json; files resolved through the CurseForge API) or a MultiMC .zip (the
     /// instance's .minecraft folder).
     /// </summary>
-    public static async Task InstallModpackAsync(GameInstance instance, string packPath, string java, string runtimePath, CancellationToken token)
+    public static async Task<string> InstallModpackAsync(GameInstance instance, string packPath, string java, string runtimePath, CancellationToken token)
     {
-        await InstallGameAsync(instance, null, java, runtimePath, token);
+        string version = await InstallGameAsync(instance, null, java, runtimePath, token);
         string target = Path.GetFullPath(instance.GameDirectory);
         using var archive = ZipFile.OpenRead(packPath);
         // .mrpack: the same download and overrides as a modpack update, into an empty folder.
@@ -355,6 +355,7 @@ internal static class GameService
             ExtractFolder(archive, archive.Entries.Any(entry => entry.FullName.StartsWith(root + ".minecraft/", StringComparison.Ordinal))
                 ? root + ".minecraft/" : root + "minecraft/", target);
         }
+        return version;
     }
 
     /// <summary>Downloads the pack's CurseForge files into mods, resourcepacks or shaderpacks; returns the names authors keep off third-party downloads.</summary>

@@ -344,7 +344,11 @@ public partial class MainWindow
         ShowPage(InstancesPage, InstancesNav);
         Status("已创建实例「" + name + "」，开始安装整合包…");
         await RunOperationAsync("正在安装整合包…", async token =>
-            await GameService.InstallModpackAsync(instance, path, _data.JavaPath, _data.RuntimePath, token));
+        {
+            string version = await GameService.InstallModpackAsync(instance, path, _data.JavaPath, _data.RuntimePath, token);
+            if (ReplaceInstance(instance with { InstalledVersion = version }))
+                Status("整合包「" + name + "」已安装。");
+        });
     }
 
     void ShowVersionsForNewInstance()
