@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace IxmeTia;
 
 /// <summary>
-/// 导入器的文件搬运：复制 versions 版本文件夹 + mods/config/saves/资源包等游戏数据
+/// 导入器的文件搬运：复制 versions 版本文件夹 + libraries + mods/config/saves/资源包等游戏数据
 /// 到方境自己的目录。硬链接模式使用 NTFS CreateHardLinkW，失败时回退为普通拷贝。
 /// </summary>
 internal static class MigrationCopier
@@ -13,7 +13,7 @@ internal static class MigrationCopier
     /// These are whole directory trees copied per instance; a tree is skipped when the source lacks
     /// it.
     /// </summary>
-    private static readonly string[] Files = ["mods", "config", "saves", "resourcepacks", "shaderpacks"];
+    private static readonly string[] Files = ["libraries", "mods", "config", "saves", "resourcepacks", "shaderpacks"];
     // 这些是源目录里存在时才搬运的散装文件。
     private static readonly string[] LooseFiles = ["options.txt", "servers.dat", "usercache.json"];
 
