@@ -201,7 +201,7 @@ public class InstallTests
             using (var writer = new StreamWriter(zip.CreateEntry("modrinth.index.json").Open())) writer.Write(index.ToJsonString());
             using (var writer = new StreamWriter(zip.CreateEntry("overrides/config/a.toml").Open())) writer.Write("x=1");
         }
-        await GameService.InstallModpackAsync(instance, pack, "", "", CancellationToken.None);
+        Assert.Equal("1.20.1", await GameService.InstallModpackAsync(instance, pack, "", "", CancellationToken.None));
         Assert.Equal("x=1", File.ReadAllText(Path.Combine(root, "config", "a.toml")));
         Assert.False(File.Exists(Path.Combine(root, "mods", "server.jar")));
 
@@ -222,7 +222,8 @@ public class InstallTests
     public async Task MigrationCopiesAnotherLaunchersVersionAndGameData()
     {
         string source = Path.Combine(TestData.NewFolder(), ".minecraft");
-        foreach (var file in new[] { "versions/1.20.1-forge/1.20.1-forge.json", "versions/other/other.json", "mods/a.jar", "saves/World/level.dat", "options.txt" })
+        foreach (var file in new[] { "versions/1.20.1-forge/1.20.1-forge.json", "versions/other/other.json",
+            "libraries/net/minecraftforge/forge/1.20.1-47.2.0/forge-1.20.1-47.2.0-client.jar", "mods/a.jar", "saves/World/level.dat", "options.txt" })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, file))!);
             File.WriteAllText(Path.Combine(source, file), "{}");
@@ -232,8 +233,10 @@ public class InstallTests
         await MigrationCopier.CopyInstanceAsync(source, target, "1.20.1-forge", false, reports.Add, CancellationToken.None);
 
         Assert.True(File.Exists(Path.Combine(target, "saves", "World", "level.dat")) && File.Exists(Path.Combine(target, "mods", "a.jar")) && File.Exists(Path.Combine(target, "options.txt")));
+        // The installer's output has no download address, so the libraries come along.
+        Assert.True(File.Exists(Path.Combine(target, "libraries", "net", "minecraftforge", "forge", "1.20.1-47.2.0", "forge-1.20.1-47.2.0-client.jar")));
         Assert.False(Directory.Exists(Path.Combine(target, "versions", "other")));
-        Assert.Equal("已复制 4 个文件", reports[^1]);
+        Assert.Equal("已复制 5 个文件", reports[^1]);
         Assert.True(Instance(target, "1.20.1-forge", LoaderKind.Forge).IsInstalled);
     }
 
