@@ -296,9 +296,7 @@ public partial class MainWindow
                     {
                         var manifest = ModpackImport.ReadManifest(path);
                         (loader, loaderVersion) = ModpackImport.ParseLoader(manifest.Dependencies);
-                        // Indexing throws KeyNotFoundException if the manifest has no "minecraft"
-                        // dependency; only InvalidDataException is caught below.
-                        gameVersion = manifest.Dependencies["minecraft"];
+                        gameVersion = manifest.Dependencies.GetValueOrDefault("minecraft") ?? throw new InvalidDataException("整合包没有标明 Minecraft 版本。");
                         name = string.IsNullOrWhiteSpace(manifest.Name) ? "整合包 " + gameVersion : manifest.Name.Trim();
                         break;
                     }
