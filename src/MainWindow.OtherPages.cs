@@ -69,7 +69,6 @@ public partial class MainWindow
 		{
 			try
 			{
-				// Only IO and access errors are caught; other exceptions propagate.
 				_localMods = GetModFiles(instance).Read(ViewingRemovedMods);
 			}
 			catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

@@ -42,12 +42,12 @@ internal static class ModMetadata
                     foreach (var mod in EnumerateInfoMods(document.RootElement))
                     {
                         if (mod.TryGetProperty("name", out var modName)
-                            && modName.GetString() is { Length: > 0 })
+                            && Text(modName) is { Length: > 0 })
                             return (
                                 Clean(modName.GetString(), MaxNameLength),
                                 CleanVersion(mod),
                                 CleanId(mod.TryGetProperty("modid", out var modId)
-                                    ? modId.GetString()
+                                    ? Text(modId)
                                     : null)
                             );
                     }
@@ -55,15 +55,15 @@ internal static class ModMetadata
                 {
                     var root = document.RootElement;
                     if (root.TryGetProperty("name", out var name)
-                        && name.GetString() is { Length: > 0 })
+                        && Text(name) is { Length: > 0 })
                         return (
                             Clean(name.GetString(), MaxNameLength),
                             CleanVersion(root),
-                            CleanId(root.TryGetProperty("id", out var id) ? id.GetString() : null)
+                            CleanId(root.TryGetProperty("id", out var id) ? Text(id) : null)
                         );
                     // With no name, the id doubles as the display name.
                     if (root.TryGetProperty("id", out var plainId)
-                        && plainId.GetString() is { Length: > 0 })
+                        && Text(plainId) is { Length: > 0 })
                         return (
                             Clean(plainId.GetString(), MaxNameLength),
                             CleanVersion(root),
@@ -204,8 +204,12 @@ internal static class ModMetadata
     }
 
     private static string? CleanVersion(JsonElement mod)
-        => mod.TryGetProperty("version", out var version) && version.GetString() is { Length: > 0 } text
+        => mod.TryGetProperty("version", out var version) && Text(version) is { Length: > 0 } text
             ? Clean(text, MaxVersionLength) : null;
+
+    /// <summary>非字符串的字段（如 "version": 1.2）视为没有该字段。</summary>
+    private static string? Text(JsonElement value)
+        => value.ValueKind == JsonValueKind.String ? value.GetString() : null;
 
     /// <summary>
     /// Keeps only ASCII letters, digits, '_', '-' and '.', capped at MaxNameLength; e.g. " my mod!"

@@ -49,6 +49,13 @@ public class ContentTests
     }
 
     [Fact]
+    public void ModMetadataReadsNonStringFieldAsMissing()
+    {
+        string jar = Zip(Path.Combine(TestData.NewFolder(), "a.jar"), ("fabric.mod.json", """{"id":"alpha","name":"Alpha","version":1.2}"""));
+        Assert.Equal(("Alpha", null, "alpha"), ModMetadata.Read(jar));
+    }
+
+    [Fact]
     public async Task DependencyCheckFindsMissingAndDuplicateIds()
     {
         string dir = TestData.NewFolder();
