@@ -70,6 +70,8 @@ public partial class SnapshotsWindow : Window
         {
             StatusText.Text = "创建快照失败：" + ex.Message;
         }
+        // The window closed, which cancels the work.
+        catch (OperationCanceledException) { }
         finally
         {
             _busy = false;
@@ -115,6 +117,8 @@ public partial class SnapshotsWindow : Window
         {
             StatusText.Text = "恢复失败：" + ex.Message;
         }
+        // The window closed, which cancels the work.
+        catch (OperationCanceledException) { }
         finally
         {
             _busy = false;
