@@ -207,7 +207,7 @@ public partial class CrashReportWindow : Window
             Clipboard.SetText(url);
             ViewerStatus.Text = "已上传并复制链接：" + url;
         }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or InvalidDataException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException or InvalidDataException)
         {
             // Only the first line of the exception message is shown, keeping the status bar to one
             // line.
