@@ -66,7 +66,7 @@ internal static class SecurityAudit
                     known[hash] = version;
                 }
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidDataException)
             {
                 // Offline audit should still return local blocklist results instead of looking frozen.
                 report("无法连接 Modrinth，来源识别将不完整。");
