@@ -242,6 +242,11 @@ internal static class AssistantService
         {
             throw new InvalidDataException("未配置 API 端点。");
         }
+        // An endpoint typed without http:// or https:// is refused before any request.
+        if (!Uri.TryCreate(endpoint, UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
+        {
+            throw new InvalidDataException("API 端点无效：" + endpoint);
+        }
 
         // A new HttpClient is created and disposed on every call. The 60-second timeout applies to
         // the whole request, in addition to the cancellation token.

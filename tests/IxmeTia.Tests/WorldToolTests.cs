@@ -253,6 +253,15 @@ public class WorldToolTests
     }
 
     [Fact]
+    public async Task AssistantRefusesAnEndpointWithoutScheme()
+    {
+        var context = new AssistantContext("助手实例", "1.20.1", "Fabric", 1, "GPU", "", "");
+        foreach (string endpoint in new[] { "api.example.com/v1", "localhost:8080/v1" })
+            await Assert.ThrowsAsync<InvalidDataException>(() => AssistantService.CompleteAsync(
+                new AssistantSettings(endpoint), "key", [(true, "你好")], context, CancellationToken.None));
+    }
+
+    [Fact]
     public void AssistantAnswersFromItsContextWithoutAService()
     {
         // BuildContext reads the hardware through kernel32, so the context is made here.
