@@ -118,7 +118,10 @@ public partial class LogViewerWindow : Window
                 return;
             }
 
-            Clipboard.SetText(File.ReadAllText(_logPath, Encoding.UTF8));
+            // Shared for writing, as in LoadLog, so the game can keep writing latest.log.
+            using FileStream stream = new(_logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using StreamReader reader = new(stream, Encoding.UTF8);
+            Clipboard.SetText(reader.ReadToEnd());
             ViewerStatus.Text = "已复制完整日志。";
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
