@@ -203,8 +203,13 @@ public partial class MainWindow : Window
         var path = Path.Combine(LauncherData.Root, "cache", safeName + ".mrpack");
         try
         {
-            await RunOperationAsync("正在下载推荐整合包…", ct => DownloadModpackAsync(modpack, path, ct));
-            if (_lifetime.IsCancellationRequested) return;
+            var downloaded = false;
+            await RunOperationAsync("正在下载推荐整合包…", async ct =>
+            {
+                await DownloadModpackAsync(modpack, path, ct);
+                downloaded = true;
+            });
+            if (!downloaded || _lifetime.IsCancellationRequested) return;
             await ImportModpackFromPathAsync(path);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or OperationCanceledException or JsonException)
