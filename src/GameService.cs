@@ -418,7 +418,7 @@ internal static class GameService
                 last = exception;
             }
         }
-        throw new HttpRequestException("无法下载整合包文件：" + Path.GetFileName(path), last);
+        throw new HttpRequestException("无法下载整合包文件：" + Path.GetFileName(path) + (last is null ? "" : "：" + last.Message));
     }
 
     private static void ExtractFolder(ZipArchive archive, string prefix, string target)

@@ -160,7 +160,7 @@ internal static class ModpackImport
                 last = exception;
             }
         }
-        throw new InvalidDataException("无法下载 " + file.Path + (last is null ? "：清单没有下载地址。" : "：" + last.Message), last);
+        throw new InvalidDataException("无法下载 " + file.Path + (last is null ? "：清单没有下载地址。" : "：" + last.Message));
     }
 
     /// <summary>A pack path must stay inside the game directory: no rooted path, no "..".</summary>

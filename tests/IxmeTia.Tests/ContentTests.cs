@@ -202,6 +202,17 @@ public class ContentTests
     }
 
     [Fact]
+    public async Task ModpackUpdateNamesTheFileItCannotDownload()
+    {
+        string dir = TestData.NewFolder();
+        string pack = Zip(Path.Combine(dir, "p.mrpack"), ("modrinth.index.json",
+            """{"name":"e","versionId":"1","dependencies":{},"files":[{"path":"mods/lost.jar","downloads":["https://evil.example/x"]}]}"""));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => ModpackImport.UpdateAsync(pack, Instance(dir), _ => { }, CancellationToken.None));
+        // The status bar shows the innermost message.
+        Assert.Contains("mods/lost.jar", error.GetBaseException().Message);
+    }
+
+    [Fact]
     public void TranslationPackIsInstalledAnalyzedAndRemoved()
     {
         string dir = TestData.NewFolder();
