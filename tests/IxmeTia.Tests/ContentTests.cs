@@ -49,6 +49,13 @@ public class ContentTests
     }
 
     [Fact]
+    public void ModMetadataReadsNonStringFieldAsMissing()
+    {
+        string jar = Zip(Path.Combine(TestData.NewFolder(), "a.jar"), ("fabric.mod.json", """{"id":"alpha","name":"Alpha","version":1.2}"""));
+        Assert.Equal(("Alpha", null, "alpha"), ModMetadata.Read(jar));
+    }
+
+    [Fact]
     public async Task DependencyCheckFindsMissingAndDuplicateIds()
     {
         string dir = TestData.NewFolder();
@@ -192,6 +199,17 @@ public class ContentTests
         // A path that leaves the game directory is refused.
         string evil = Zip(Path.Combine(dir, "evil.mrpack"), ("modrinth.index.json", """{"name":"e","versionId":"1","dependencies":{},"files":[]}"""), ("overrides/../../x.txt", "x"));
         await Assert.ThrowsAsync<InvalidDataException>(() => ModpackImport.UpdateAsync(evil, Instance(dir), _ => { }, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ModpackUpdateNamesTheFileItCannotDownload()
+    {
+        string dir = TestData.NewFolder();
+        string pack = Zip(Path.Combine(dir, "p.mrpack"), ("modrinth.index.json",
+            """{"name":"e","versionId":"1","dependencies":{},"files":[{"path":"mods/lost.jar","downloads":["https://evil.example/x"]}]}"""));
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() => ModpackImport.UpdateAsync(pack, Instance(dir), _ => { }, CancellationToken.None));
+        // The status bar shows the innermost message.
+        Assert.Contains("mods/lost.jar", error.GetBaseException().Message);
     }
 
     [Fact]
