@@ -379,7 +379,7 @@ public partial class MainWindow
         if (offlineGuide) SetOfflineSkinGuide(false);
         RefreshInstances(); ShowPage(InstancesPage, InstancesNav); Status("已创建实例「" + instance.Name + "」。");
         if (offlineSkin is not null) await ConfigureOfflineSkinAsync(instance, offlineSkin, dialog.InstallImmediately);
-        else if (dialog.InstallImmediately) await RunGameAsync(instance);
+        else if (dialog.InstallImmediately) await RunGameAsync(instance, false);
     }
 
     // 分组方式切换：持久化到 LauncherData.InstanceGroupBy 并立即重渲染。
