@@ -142,7 +142,7 @@ public partial class MainWindow
 
     /// <summary>
     /// Installs (launch false: install, verify or repair) or launches an instance: the preflight
-    /// first when launching, then the safety snapshot, then PrepareAndRunAsync as one operation.
+    /// and the safety snapshot first when launching, then PrepareAndRunAsync as one operation.
     /// </summary>
     private async Task RunGameAsync(GameInstance instance, bool launch = true, string? serverAddress = null, bool skipPreflight = false)
     {
@@ -178,7 +178,7 @@ public partial class MainWindow
         {
             // Only the snapshot taken for this run can be offered after a crash.
             _safetySnapshots.Remove(item.Id);
-            if (_data.SafetySnapshot && Directory.Exists(directory) && !IsGameDirectoryInUse(directory))
+            if (launch && _data.SafetySnapshot && Directory.Exists(directory) && !IsGameDirectoryInUse(directory))
             {
                 Status("正在创建启动保险快照…");
                 try
@@ -217,8 +217,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Drops the instance from the list. Its game folder stays on disk, with a safety snapshot of
-    /// mods, config and options.txt taken first when that setting is on.
+    /// Drops the instance from the list. Its game folder stays on disk.
     /// </summary>
     private async void RemoveInstanceClicked(object sender, RoutedEventArgs e)
     {
@@ -233,30 +232,15 @@ public partial class MainWindow
         {
             return;
         }
-        string directory = ActiveGameDirectory(item);
-        await RunOperationAsync($"正在删除实例「{item.Name}」…", async token =>
+        await RunOperationAsync($"正在删除实例「{item.Name}」…", token =>
         {
-            if (_data.SafetySnapshot && Directory.Exists(directory) && !IsGameDirectoryInUse(directory))
-            {
-                try
-                {
-                    await Task.Run(() => CreateSafetySnapshot(directory), token);
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
-                {
-                    // Nothing is removed without its copy.
-                    LauncherDiagnostics.Write("删除实例前快照失败", ex);
-                    Status("删除前快照失败，已取消删除。" + ErrorText(ex), true);
-                    return;
-                }
-            }
-            token.ThrowIfCancellationRequested();
             var rest = _data.Instances.Where(instance => instance.Id != item.Id).ToList();
-            if (!Commit(_data with { Instances = rest, SelectedInstance = rest.FirstOrDefault()?.Id })) return;
+            if (!Commit(_data with { Instances = rest, SelectedInstance = rest.FirstOrDefault()?.Id })) return Task.CompletedTask;
             _safetySnapshots.Remove(item.Id);
             DeleteUnusedIcon(item.Icon);
             RefreshInstances();
             Status($"已删除实例「{item.Name}」。游戏文件仍保留在 {item.GameDirectory}。");
+            return Task.CompletedTask;
         });
     }
 
