@@ -121,10 +121,10 @@ public partial class MainWindow : Window
                 // recommendation must match the folder as it is now.
                 var recommended = PerformanceProfile.RecommendMemoryMb(hardware, CountMods(directory));   // 按实际模组数与硬件推荐
                 // The memory mode is switched to Instance so that the MemoryMb written below is
-                // the value ResolveMemory actually uses.
+                // the value ResolveMemory actually uses; the others keep the memory they run with now.
                 var launch = _data.Launch with { MemoryMode = GameMemoryMode.Instance };
                 var instances = _data.Instances
-                    .Select(instance => instance.Id == current.Id ? instance with { MemoryMb = recommended } : instance)
+                    .Select(instance => instance with { MemoryMb = instance.Id == current.Id ? recommended : _data.Launch.ResolveMemory(instance) })
                     .ToList();
                 if (Commit(_data with { Launch = launch, Instances = instances })) Status($"已把「{current.Name}」内存调整为 {recommended} MB。");
                 break;
@@ -149,6 +149,7 @@ public partial class MainWindow : Window
                 break;
             case PerfAction.OpenJavaSettings:
                 ShowPage(SettingsPage, SettingsNav);
+                ApplySettingsCategory("启动");
                 Status("请在设置中选择 Java，或在实例页单独指定。");
                 break;
             case PerfAction.OpenMods:
@@ -210,6 +211,8 @@ public partial class MainWindow : Window
 
     PreflightItem[] BuildPreflightItems(GameInstance item)
     {
+        // Looked up again in _data, as BuildPerfItems does: an applied fix may have committed a newer copy.
+        item = _data.Instances.FirstOrDefault(instance => instance.Id == item.Id) ?? item;
         var directory = ResolveGameDirectory(item);
         var java = item.JavaPath.Length > 0 ? item.JavaPath : _data.JavaPath;
         var memory = _data.Launch.ResolveMemory(item);
@@ -251,6 +254,7 @@ public partial class MainWindow : Window
                 break;
             case PreflightFix.JavaSettings:
                 ShowPage(SettingsPage, SettingsNav);
+                ApplySettingsCategory("启动");
                 Status("请在设置中选择合适的 Java（实例页也可单独指定 Java）。");
                 break;
             case PreflightFix.MemoryAdjust:
@@ -258,9 +262,10 @@ public partial class MainWindow : Window
                 // This uses the same quarter-of-RAM, 2048–8192 MB rule as BuildPreflightItems, so
                 // the fix matches what the check expects.
                 var recommended = Math.Clamp(physical / 4, 2048, 8192);
+                // Under the Instance mode the others keep the memory they run with now.
                 var launch = _data.Launch with { MemoryMode = GameMemoryMode.Instance };
                 var instances = _data.Instances
-                    .Select(instance => instance.Id == item.Id ? instance with { MemoryMb = recommended } : instance)
+                    .Select(instance => instance with { MemoryMb = instance.Id == item.Id ? recommended : _data.Launch.ResolveMemory(instance) })
                     .ToList();
                 if (Commit(_data with { Launch = launch, Instances = instances })) Status($"已把「{item.Name}」内存调整为 {recommended} MB。");
                 break;
