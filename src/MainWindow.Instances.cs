@@ -158,6 +158,11 @@ public partial class MainWindow
             Status("此实例的游戏仍在运行。", true);
             return;
         }
+        if (launch && !GuardianControls.CanLaunch(GuardianControls.Load(), out int played))
+        {
+            Status($"今日已游玩 {played} 分钟，已达家长模式的每日上限，无法启动游戏。", true);
+            return;
+        }
         if (launch && !skipPreflight && !await EnsurePreflightAsync(item))
         {
             Status("启动体检有未解决的问题，已取消启动。", true);
