@@ -281,7 +281,7 @@ public partial class MainWindow : Window
             // Today's minutes are captured once here; the tick adds elapsed session time to this
             // value.
             _playReminderBaseMinutes = GuardianControls.TodayMinutes();
-            _playReminderShown = false;
+            _playRemindersShown = 0;
             _playLimit80Shown = false;
             _playLimit100Shown = false;
             _playReminderTimer.Start();
@@ -299,7 +299,7 @@ public partial class MainWindow : Window
         _playReminderInstanceId = null;
         _playReminderStarted = default;
         _playReminderBaseMinutes = 0;
-        _playReminderShown = false;
+        _playRemindersShown = 0;
         _playLimit80Shown = false;
         _playLimit100Shown = false;
     }
@@ -332,11 +332,11 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            // Each flag makes its reminder fire at most once per session, even if the popup is
-            // suppressed because the window is hidden.
-            if (!_playReminderShown && settings.ReminderMinutes > 0 && sessionMinutes >= settings.ReminderMinutes)
+            // The rest reminder fires once every ReminderMinutes; each limit flag makes its reminder
+            // fire at most once per session, even if the popup is suppressed because the window is hidden.
+            if (settings.ReminderMinutes > 0 && sessionMinutes / settings.ReminderMinutes > _playRemindersShown)
             {
-                _playReminderShown = true;
+                _playRemindersShown = sessionMinutes / settings.ReminderMinutes;
                 Status($"已游玩 {sessionMinutes} 分钟，注意休息。", false);
                 ShowGuardianReminder($"已游玩 {sessionMinutes} 分钟，注意休息。\n\n起身活动一下，保护视力。");
             }

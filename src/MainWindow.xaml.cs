@@ -84,7 +84,7 @@ public partial class MainWindow : Window
     private Guid? _playReminderInstanceId;
     private DateTime _playReminderStarted;
     private int _playReminderBaseMinutes;
-    private bool _playReminderShown;
+    private int _playRemindersShown;
     private bool _playLimit80Shown;
     private bool _playLimit100Shown;
     private bool _sessionEnding;
