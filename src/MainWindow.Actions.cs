@@ -381,7 +381,7 @@ public partial class MainWindow
         if (offlineGuide) SetOfflineSkinGuide(false);
         RefreshInstances(); ShowPage(InstancesPage, InstancesNav); Status("已创建实例「" + instance.Name + "」。");
         if (offlineSkin is not null) await ConfigureOfflineSkinAsync(instance, offlineSkin, dialog.InstallImmediately);
-        else if (dialog.InstallImmediately) await RunGameAsync(instance);
+        else if (dialog.InstallImmediately) await RunGameAsync(instance, false);
     }
 
     // 分组方式切换：持久化到 LauncherData.InstanceGroupBy 并立即重渲染。
@@ -433,6 +433,10 @@ public partial class MainWindow
         if (e.OriginalSource is DependencyObject src
             && ItemsControl.ContainerFromElement(InstanceList, src) is ListBoxItem { DataContext: GameInstance hit })
             target = hit.Group;
+        // On a group header: the group its instances share.
+        else if (e.OriginalSource is DependencyObject header
+            && ItemsControl.ContainerFromElement(InstanceList, header) is GroupItem { DataContext: System.Windows.Data.CollectionViewGroup { Items: [GameInstance first, ..] } })
+            target = first.Group;
         if (ReplaceInstance(item with { Group = target }))
             Status(target.Length == 0 ? "已把「" + item.Name + "」移出分组。" : $"已把「{item.Name}」加入分组「{target}」。");
     }
