@@ -60,7 +60,8 @@ public partial class MainWindow
             {
                 UserAccount.OpenBrowser(address);
                 SkinSiteLoginButton.Content = "重新打开授权网页";
-                SkinSiteStatus.Text = "正在等待浏览器授权。选好角色后会自动返回方境。";
+                SkinSiteStatus.Text = _skinSiteUserCode is null ? "正在等待浏览器授权。选好角色后会自动返回方境。"
+                    : $"正在等待浏览器授权：输入授权码 {_skinSiteUserCode}，选好角色后会自动返回方境。";
                 LauncherDiagnostics.Write("已打开皮肤站授权网页");
             }
             catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
@@ -86,12 +87,14 @@ public partial class MainWindow
             UpdateThirdPartyAvailability();
             // SignInAsync runs off the UI thread. Its address callback is marshalled back through
             // the Dispatcher with the attempt token, so a cancelled attempt never updates the UI.
-            var result = await Task.Run(() => SkinSiteLogin.SignInAsync(address =>
+            var result = await Task.Run(() => SkinSiteLogin.SignInAsync((address, userCode) =>
                 Dispatcher.InvokeAsync(() =>
                 {
                     _skinSiteAuthorization = address;
+                    _skinSiteUserCode = userCode;
                     SkinSiteLoginButton.Content = "在浏览器打开授权";
-                    SkinSiteStatus.Text = "授权已就绪，请打开浏览器登录并选择角色。";
+                    SkinSiteStatus.Text = userCode is null ? "授权已就绪，请打开浏览器登录并选择角色。"
+                        : $"授权已就绪，请打开浏览器登录，输入授权码 {userCode} 并选择角色。";
                     UpdateThirdPartyAvailability();
                     LauncherDiagnostics.Write("皮肤站授权已就绪");
                 }, DispatcherPriority.Normal, token).Task, token), token);

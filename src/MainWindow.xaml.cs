@@ -67,6 +67,7 @@ public partial class MainWindow : Window
     private const string SkinSiteLoginLabel = "通过 user 登录方境皮肤站";
     private CancellationTokenSource _skinSiteSignIn;
     private Uri _skinSiteAuthorization;
+    private string _skinSiteUserCode;
     private WorldInfo _selectedWorld;
     private AppSecurity _remoteSecurity;
     private CollectionViewSource _instanceView;

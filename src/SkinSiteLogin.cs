@@ -26,7 +26,7 @@ internal static class SkinSiteLogin
     /// <summary>最近一次读到的账号下全部角色，供角色选择框列出。</summary>
     public static IReadOnlyList<SkinSiteRole> Roles { get; private set; } = [];
 
-    public static async Task<ThirdPartyLoginResult> SignInAsync(Func<Uri, Task> onAuthorizationReady,
+    public static async Task<ThirdPartyLoginResult> SignInAsync(Func<Uri, string?, Task> onAuthorizationReady,
         CancellationToken cancellationToken)
     {
         SiteConfiguration site = await ReadConfigurationAsync(cancellationToken);
@@ -38,7 +38,8 @@ internal static class SkinSiteLogin
         if (!Uri.TryCreate(device.VerificationUriComplete ?? device.VerificationUri, UriKind.Absolute, out Uri? address)
             || address.Scheme != Uri.UriSchemeHttps || device.DeviceCode is not { Length: > 0 })
             throw new InvalidDataException("皮肤站返回的授权地址无效。");
-        await onAuthorizationReady(address);
+        // Without the complete address the user types user_code on the page, so it is shown with it.
+        await onAuthorizationReady(address, device.VerificationUriComplete is null ? device.UserCode : null);
 
         // RFC 8628: poll no faster than the interval (5 s by default), 5 s slower after slow_down.
         TimeSpan interval = TimeSpan.FromSeconds(Math.Max(device.Interval, 5));
@@ -193,6 +194,7 @@ internal static class SkinSiteLogin
         [property: JsonPropertyName("userinfo_endpoint")] string UserinfoEndpoint);
     private sealed record DeviceAuthorization(
         [property: JsonPropertyName("device_code")] string DeviceCode,
+        [property: JsonPropertyName("user_code")] string? UserCode,
         [property: JsonPropertyName("verification_uri")] string? VerificationUri,
         [property: JsonPropertyName("verification_uri_complete")] string? VerificationUriComplete,
         [property: JsonPropertyName("expires_in")] int ExpiresIn,

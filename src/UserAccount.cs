@@ -191,7 +191,9 @@ internal sealed class UserAccount
                 : [];
             if (query.GetValueOrDefault("state") != state)
             {
-                await RespondAsync(stream, "404 Not Found", "", cancellationToken);
+                // A spare connection that closed without a request cannot take the answer.
+                try { await RespondAsync(stream, "404 Not Found", "", cancellationToken); }
+                catch (IOException) { }
                 continue;
             }
             if (query.GetValueOrDefault("code") is { Length: > 0 } code)
