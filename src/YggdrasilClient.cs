@@ -259,21 +259,20 @@ internal static class YggdrasilClient
     }
 
     /// <summary>
-    /// 用认证服务器重新签发令牌并把角色绑定回账号。
+    /// 用认证服务器重新签发令牌。令牌已绑定角色，不再发送 selectedProfile（服务器会拒绝）。
     /// </summary>
     public static async Task<ThirdPartyLoginResult?> RefreshAsync(
-        string apiRoot, ThirdPartyAuth current, CancellationToken cancellationToken)
+        string apiRoot, ThirdPartyAuth current, CancellationToken cancellationToken, HttpClient? client = null)
     {
         var body = new
         {
             accessToken = current.AccessToken,
             clientToken = current.ClientToken,
-            selectedProfile = new { id = current.ProfileUuid, name = current.ProfileName },
             requestUser = true
         };
         try
         {
-            using HttpResponseMessage response = await Http.PostAsJsonAsync(
+            using HttpResponseMessage response = await (client ?? Http).PostAsJsonAsync(
                 apiRoot + "authserver/refresh", body, cancellationToken);
             if (!response.IsSuccessStatusCode)
                 return null;
