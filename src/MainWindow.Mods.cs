@@ -294,8 +294,8 @@ public partial class MainWindow
         if (_roomCode is not { } code || _lifetime.IsCancellationRequested) return;
         try
         {
-            // A true result means the room is still alive; any other result means the server no
-            // longer knows it.
+            // A true result means the room is still alive; false (a 404) means the server no longer
+            // knows it. Other failures throw and wait for the next beat.
             if (await AppFeed.HeartbeatRoomAsync(code, _lifetime.Token)) return;
             // 服务端判定房间已过期/被清理：本地停止心跳并恢复为未创建状态，避免继续向一个不存在的房间发送
             ResetRoom();
