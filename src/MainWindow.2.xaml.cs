@@ -573,7 +573,7 @@ public partial class MainWindow : Window
             lines.Add("网络与时钟：");
             // Both endpoints are probed in parallel; each probe catches its own failures, so one
             // unreachable host does not hide the other.
-            var checks = await Task.WhenAll(new[] { "https://api.mirror.example/Minecraft/", "https://skin.launcher.example/" }
+            var checks = await Task.WhenAll(new[] { "https://api.mirror.example/Minecraft/", "https://auth-portal.example/" }
                 .Select(CheckLoginEndpointAsync));
             lines.AddRange(checks);
             MessageBox.Show(this, string.Join(Environment.NewLine, lines), "登录诊断", MessageBoxButton.OK, MessageBoxImage.Information);
