@@ -59,10 +59,9 @@ public partial class App : Application
                     "启动器遇到错误：\n" + summary + "\n\n是否发送错误报告帮助我们修复？\n只包含错误信息、堆栈与系统环境，不包含账号、存档或本地文件内容。",
                     "方境 · 错误报告", MessageBoxButton.YesNo, MessageBoxImage.Error) == MessageBoxResult.Yes;
             }
-            // Fire-and-forget: the report runs without blocking the caller, and
-            // SendErrorReportAsync catches its own expected failures so the discarded task carries
-            // none of them.
-            if (send) _ = SendErrorReportAsync(exception, source);
+            // The process ends after an unhandled error, so the report is waited for, at most 15
+            // seconds; SendErrorReportAsync catches its own expected failures.
+            if (send) SendErrorReportAsync(exception, source).Wait(TimeSpan.FromSeconds(15));
         }
         catch (Exception notificationError) when (notificationError is InvalidOperationException or System.Runtime.InteropServices.ExternalException)
         {
@@ -77,7 +76,8 @@ public partial class App : Application
             LauncherData data = LauncherData.Load();
             using System.Threading.CancellationTokenSource timeout = new(TimeSpan.FromSeconds(15));
             AppErrorReport report = BuildErrorReport(data, exception, source);
-            await AppFeed.ReportErrorAsync(report, timeout.Token);
+            // Off the UI thread, whose dispatcher is blocked by the wait in ReportError.
+            await Task.Run(() => AppFeed.ReportErrorAsync(report, timeout.Token)).ConfigureAwait(false);
         }
         catch (Exception reportError) when (reportError is IOException or HttpRequestException or OperationCanceledException or System.Text.Json.JsonException or UnauthorizedAccessException)
         {
