@@ -404,9 +404,9 @@ public partial class MainWindow : Window
                 Status("数据已迁移到新目录。", false);
             }
             // The new root is recorded after migration, so if the move throws, the pointer still
-            // names the old root.
+            // names the old root. After a move the old folder is emptied: restart without asking.
             LauncherData.SetCustomRoot(target);
-            if (MessageBox.Show(this, "数据目录已更新，需要重启启动器生效。现在重启吗？", "更改数据目录",
+            if (answer == MessageBoxResult.Yes || MessageBox.Show(this, "数据目录已更新，需要重启启动器生效。现在重启吗？", "更改数据目录",
                 MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 RestartLauncher();
             else
@@ -464,7 +464,11 @@ public partial class MainWindow : Window
     private static void MoveDataDirectory(string source, string target)
     {
         Directory.CreateDirectory(target);
-        foreach (var entry in Directory.EnumerateFileSystemEntries(source))
+        var copied = new List<string>();
+        // launcher.json goes last, so the target of a failed move is not refused as another
+        // launcher's folder on a retry.
+        foreach (var entry in Directory.EnumerateFileSystemEntries(source)
+                     .OrderBy(entry => Path.GetFileName(entry).Equals("launcher.json", StringComparison.OrdinalIgnoreCase)))
         {
             string name = Path.GetFileName(entry);
             // The lock file stays behind because this process still holds it open; every other
@@ -473,28 +477,27 @@ public partial class MainWindow : Window
             string destination = Path.Combine(target, name);
             if (Directory.Exists(entry))
             {
-                // An existing folder at the destination is never merged or overwritten; the source
-                // folder is left in place, so a partial migration keeps both copies.
-                if (Directory.Exists(destination) || File.Exists(destination)) continue;
-                try
-                {
-                    Directory.Move(entry, destination);
-                }
-                catch (IOException)
-                {
-                    // Directory.Move throws IOException when source and target sit on different
-                    // volumes, so the tree is copied and then deleted. A failure during copy
-                    // leaves a partial target and the source intact.
-                    CopyDirectory(entry, destination);
-                    Directory.Delete(entry, recursive: true);
-                }
+                // Every entry is copied first, over what a failed earlier move left in the target;
+                // a failure midway leaves the old folder whole.
+                CopyDirectory(entry, destination);
             }
             else
             {
-                // Files, unlike folders, replace any same-named file in the target.
-                if (File.Exists(destination)) File.Delete(destination);
-                File.Move(entry, destination);
+                // A same-named file in the target is replaced.
+                File.Copy(entry, destination, overwrite: true);
             }
+            copied.Add(entry);
+        }
+        // The originals are removed only after every entry reached the new folder; one that
+        // cannot be removed (still open) stays behind, its copy already in the new folder.
+        foreach (var entry in copied)
+        {
+            try
+            {
+                if (Directory.Exists(entry)) Directory.Delete(entry, recursive: true);
+                else File.Delete(entry);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
         }
     }
 
