@@ -205,9 +205,9 @@ internal static class ModDependencies
         bool inMod = false, inDependency = false;
         string? pendingModId = null, pendingRange = null;
 
-        // A dependency is kept only when mandatory was explicitly "true"; optional ones, and ones
-        // with no mandatory key, are dropped. The pending state is cleared either way so it can't
-        // leak into the next table.
+        // A dependency is kept only when mandatory was explicitly "true" (Forge) or type was
+        // "required" (NeoForge); optional ones, and ones with neither key, are dropped. The
+        // pending state is cleared either way so it can't leak into the next table.
         void CommitDependency()
         {
             if (pendingModId is { Length: > 0 })
@@ -267,6 +267,8 @@ internal static class ModDependencies
                         pendingModId = val; break;
                     case "mandatory":
                         pendingMandatory = val.Equals("true", StringComparison.OrdinalIgnoreCase); break;
+                    case "type":
+                        pendingMandatory = val.Equals("required", StringComparison.OrdinalIgnoreCase); break;
                     case "versionRange":
                         pendingRange = val; break;
                 }
@@ -334,20 +336,23 @@ internal static class ModDependencies
             .ToArray();
         var owners = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         var missing = new List<MissingDependency>();
+        var available = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var mod in mods)
         {
             // Each jar is opened twice, once here and once in the second loop. A mod without an id
             // is left out of both duplicate detection and the available set.
-            var id = ReadDetails(mod.Path).Id;
+            var details = ReadDetails(mod.Path);
+            var id = details.Id;
             if (string.IsNullOrEmpty(id)) continue;
+            available.UnionWith(details.Provides);
             if (!owners.TryGetValue(id, out var list)) owners[id] = list = new();
             list.Add(mod.FileName);
         }
 
-        // Only primary ids count as available here; provided ids from Provides are not added, so a
-        // dependency met only through provides is still reported missing.
-        var available = new HashSet<string>(owners.Keys, StringComparer.OrdinalIgnoreCase);
+        // Primary ids and the ids each jar provides (its provides list and nested jars) count as
+        // available.
+        available.UnionWith(owners.Keys);
 
         foreach (var mod in mods)
         {

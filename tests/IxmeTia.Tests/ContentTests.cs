@@ -67,6 +67,38 @@ public class ContentTests
     }
 
     [Fact]
+    public async Task DependencyCheckCountsProvidedIds()
+    {
+        string dir = TestData.NewFolder();
+        Zip(Path.Combine(dir, "mods", "fabric-api.jar"), ("fabric.mod.json", """{"id":"fabric-api","provides":["fabric"]}"""));
+        FabricJar(dir, "a.jar", "alpha", """{"fabric":"*"}""");
+
+        var report = await ModDependencies.CheckAsync(Instance(dir), dir, CancellationToken.None);
+
+        Assert.False(report.HasIssues);
+    }
+
+    [Fact]
+    public async Task DependencyCheckReadsNeoForgeRequiredType()
+    {
+        string dir = TestData.NewFolder();
+        Zip(Path.Combine(dir, "mods", "n.jar"), ("META-INF/neoforge.mods.toml", """
+            [[mods]]
+            modId="needsjei"
+            [[dependencies.needsjei]]
+            modId="jei"
+            type="required"
+            [[dependencies.needsjei]]
+            modId="emi"
+            type="optional"
+            """));
+
+        var report = await ModDependencies.CheckAsync(Instance(dir), dir, CancellationToken.None);
+
+        Assert.Equal("jei", Assert.Single(report.Missing).ModId);
+    }
+
+    [Fact]
     public async Task ResourcePacksAreEnabledAndMovedInOptions()
     {
         string dir = TestData.NewFolder();
