@@ -12,7 +12,7 @@ namespace IxmeTia;
 /// - <b>重复的 Mod ID</b>：两个文件以同一个 ID 加载，加载器必然报错；
 /// - <b>版本区间不满足</b>：某个 Mod 的 <c>depends</c> 指向的 Mod 已安装，但版本不在声明的区间内；
 /// - <b>缺少必需依赖</b>：某个 Mod 的 <c>depends</c> 指向的 ID 在 mods 目录里找不到；
-/// - <b>不兼容声明</b>：某个 Mod 的 <c>breaks</c> 同时装了其声明冲突的 ID；
+/// - <b>不兼容声明</b>：某个 Mod 的 <c>breaks</c> 声明冲突的 ID 已安装，且版本落在声明的区间内；
 /// - <b>仅服务端 Mod</b>：元数据声明 <c>environment=server</c>；
 /// - <b>加载器不匹配</b>：元数据里写明了加载器，而当前实例又不是它（仅在元数据明确时提示）。
 ///
@@ -152,9 +152,10 @@ internal static class ModConflictScan
                 }
             }
 
-            foreach (var modId in details.Breaks)
+            foreach (var (modId, breakRange) in details.Breaks)
             {
-                if (!ModDependencies.IsBuiltin(modId) && installedIds.Contains(modId))
+                if (!ModDependencies.IsBuiltin(modId) && byId.TryGetValue(modId, out var broken)
+                    && broken.Any(file => Satisfies(file.Version ?? "", breakRange)))
                 {
                     issues.Add(new ConflictIssue(
                         ConflictLevel.Warning,
@@ -442,9 +443,8 @@ internal static class ModConflictScan
             }
         }
 
-        // When the numbers tie, case-insensitive ordinal text decides. The result is zero only
-        // when both strings are equal ignoring case.
-        return string.Compare(left, right, StringComparison.OrdinalIgnoreCase);
+        // When the numbers tie the versions count as equal, so "1.2" meets ">=1.2.0".
+        return 0;
     }
 
     /// <summary>把报告文本化，供日志或复制用。</summary>

@@ -57,7 +57,7 @@ internal static class ModDependencies
                     var version = root.TryGetProperty("version", out var v) ? v.GetString() : null;
                     var environment = root.TryGetProperty("environment", out var env) && env.ValueKind == JsonValueKind.String ? env.GetString() ?? "both" : "both";
                     var dependsDetails = ReadJsonRanges(root, "depends");
-                    var breaks = ReadJsonKeys(root, "breaks");
+                    var breaks = ReadJsonRanges(root, "breaks");
                     var provides = new List<string>();
 
                     if (root.TryGetProperty("provides", out var providesArray) && providesArray.ValueKind == JsonValueKind.Array)
@@ -121,7 +121,7 @@ internal static class ModDependencies
                 {
                     var (id, name, version, dependsDetails) = ReadToml(ReadEntry(entry));
                     var loader = entryName.Contains("neoforge", StringComparison.OrdinalIgnoreCase) ? "neoforge" : "forge";
-                    return new ModFileDetails(id, name, version, dependsDetails, Array.Empty<string>(), "both", loader, Array.Empty<string>());
+                    return new ModFileDetails(id, name, version, dependsDetails, new(), "both", loader, Array.Empty<string>());
                 }
             }
 
@@ -136,7 +136,7 @@ internal static class ModDependencies
 
         // Fallback for unreadable jars or jars with no known metadata file: all fields null,
         // loader "unknown", and an empty case-insensitive dependency map.
-        return new ModFileDetails(null, null, null, new(StringComparer.OrdinalIgnoreCase), Array.Empty<string>(), "both", "unknown", Array.Empty<string>());
+        return new ModFileDetails(null, null, null, new(StringComparer.OrdinalIgnoreCase), new(), "both", "unknown", Array.Empty<string>());
     }
 
     private static Dictionary<string, string> ReadJsonRanges(JsonElement root, string propertyName)
@@ -164,11 +164,6 @@ internal static class ModDependencies
 
         return result;
     }
-
-    private static string[] ReadJsonKeys(JsonElement root, string propertyName)
-        => root.TryGetProperty(propertyName, out var values) && values.ValueKind == JsonValueKind.Object
-            ? values.EnumerateObject().Select(property => property.Name).ToArray()
-            : Array.Empty<string>();
 
     /// <summary>
     /// GetEntry is case-sensitive, so a second, case-insensitive pass catches jars whose entry
@@ -288,7 +283,7 @@ internal static class ModDependencies
         if (root.ValueKind == JsonValueKind.Array)
         {
             if (root.GetArrayLength() == 0)
-                return new(null, null, null, new(StringComparer.OrdinalIgnoreCase), Array.Empty<string>(), "both", "forge", Array.Empty<string>());
+                return new(null, null, null, new(StringComparer.OrdinalIgnoreCase), new(), "both", "forge", Array.Empty<string>());
             // Only the first mod of an mcmod.info array is used; an empty array yields a forge
             // result with no id.
             root = root[0];
@@ -309,7 +304,7 @@ internal static class ModDependencies
             }
         }
 
-        return new(id, name, version, deps, Array.Empty<string>(), "both", "forge", Array.Empty<string>());
+        return new(id, name, version, deps, new(), "both", "forge", Array.Empty<string>());
     }
 
     private static string Unquote(string value)

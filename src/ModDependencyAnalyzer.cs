@@ -21,7 +21,7 @@ sealed record ModFileDetails(
     string Name,
     string Version,
     Dictionary<string, string> Depends,
-    string[] Breaks,
+    Dictionary<string, string> Breaks,
     string Environment,
     string Loader,
     string[] Provides)

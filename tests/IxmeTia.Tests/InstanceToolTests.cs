@@ -164,6 +164,21 @@ public class InstanceToolTests
         Assert.True(ModConflictScan.Satisfies("1.2.9", "~1.2.0"));
     }
 
+    // Job 37: a break counts only when the installed version is in its range, and "1.2" meets
+    // ">=1.2.0".
+    [Fact]
+    public void ConflictScanReportsABreakOnlyInItsRange()
+    {
+        string game = TestData.NewFolder();
+        Mod(game, "sodium.jar", """{"id":"sodium","name":"Sodium","version":"0.5.8","breaks":{"iris":"<1.8.7","oldlib":"<2"}}""");
+        Mod(game, "iris.jar", """{"id":"iris","version":"1.8.8"}""");
+        Mod(game, "oldlib.jar", """{"id":"oldlib","version":"1.0"}""");
+
+        var issue = Assert.Single(ModConflictScan.Analyze(game, "Fabric").Issues);
+        Assert.Equal("不兼容声明：Sodium 与 oldlib", issue.Title);
+        Assert.True(ModConflictScan.Satisfies("1.2", ">=1.2.0"));
+    }
+
     // Job 34: an empty mods folder gives the empty verdict without asking Modrinth; an upgrade
     // whose file name leaves mods/ is refused before anything is downloaded.
     [Fact]
