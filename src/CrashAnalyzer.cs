@@ -283,15 +283,10 @@ internal static class CrashAnalyzer
                 {
                     rootCause = line.Trim();
                 }
-                if (line.StartsWith("\tat ", StringComparison.Ordinal) || line.StartsWith("Caused by:", StringComparison.Ordinal))
+                // Frames are kept up to 40 stack lines; every Caused by is kept and reading goes on.
+                if ((line.StartsWith("\tat ", StringComparison.Ordinal) && stack.Count < 40) || line.StartsWith("Caused by:", StringComparison.Ordinal))
                 {
                     stack.Add(line.Trim());
-                }
-                // Parsing stops after 40 stack lines, so description, mods or exceptions appearing
-                // later in the file are not collected.
-                if (stack.Count >= 40)
-                {
-                    break;
                 }
             }
 
@@ -396,6 +391,9 @@ internal static class CrashAnalyzer
         // Reads the whole file with no size cap, unlike Parse; an id that is a substring of
         // unrelated text also counts as a match.
         var haystack = File.Exists(report.FilePath) ? File.ReadAllText(report.FilePath).ToLowerInvariant() : "";
+        // System Details lists every loaded mod, so only the text before it is searched.
+        var details = haystack.IndexOf("-- system details --", StringComparison.Ordinal);
+        if (details >= 0) haystack = haystack[..details];
         return InstalledModIds(gameDirectory).Where(id => haystack.Contains(id.ToLowerInvariant(), StringComparison.Ordinal)).ToArray();
     }
 }

@@ -153,6 +153,34 @@ public class WorldToolTests
     }
 
     [Fact]
+    public void SuspectModsLeaveOutTheSystemDetailsList()
+    {
+        string game = TestData.NewFolder();
+        string report = Write(Path.Combine(game, "crash-reports", "crash.txt"), Crash.Replace("examplemod", "badmod") + """
+
+            -- System Details --
+            	Mod List:
+            		Bad Mod (badmod)
+            		Good Mod (goodmod)
+            		Other Mod (othermod)
+            """);
+        foreach (string id in new[] { "badmod", "goodmod", "othermod" })
+            Jar(Path.Combine(game, "mods", id + ".jar"), $$"""{"id":"{{id}}"}""");
+
+        Assert.Equal(["badmod"], CrashAnalyzer.SuspectMods(CrashAnalyzer.Parse(report)!, game));
+    }
+
+    [Fact]
+    public void CrashCauseBelowALongStackIsRead()
+    {
+        string report = Write(Path.Combine(TestData.NewFolder(), "crash.txt"), "java.lang.RuntimeException: boom\n"
+            + string.Concat(Enumerable.Repeat("\tat a.B.c(B.java:1)\n", 45))
+            + "Caused by: java.lang.ClassNotFoundException: x.Y\n");
+
+        Assert.Equal("缺少前置依赖", CrashAnalyzer.Diagnose(CrashAnalyzer.Parse(report)!)!.Title);
+    }
+
+    [Fact]
     public void CrashRulesNameTheModAndRemoteRulesComeSecond()
     {
         var info = new CrashReportInfo("x", DateTimeOffset.Now, null,
