@@ -162,11 +162,13 @@ public partial class MainWindow : Window
         var directory = ResolveGameDirectory(item);
         if (IsGameDirectoryInUse(directory)) { Status("请先退出游戏，再安装优化模组。", true); return; }
         if (!_data.DownloadsAllowed) { Status("游戏下载已关闭（设置 → 下载源），无法安装优化模组。", true); return; }
-        int installed = 0;
+        int? installed = null;
         await RunOperationAsync("正在安装推荐优化模组…", async token =>
         {
             installed = await OptimizationMods.InstallAsync(item, directory, message => Interlocked.Exchange(ref _progress, new GameProgress(message, 0, 0)), token);
         });
+        // installed stays null when the install failed, was cancelled or did not run.
+        if (installed is null) return;
         Status(installed > 0 ? $"已安装 {installed} 个优化模组文件，下次启动生效（可在 Mod 管理里查看）。" : "推荐优化模组已是新版本或没有兼容版本，无需下载。");
     }
 

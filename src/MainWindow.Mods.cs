@@ -51,10 +51,11 @@ public partial class MainWindow
         // Updates are only offered when the mod files can be edited; EditableModFiles returning
         // null stops the check before any network call.
         if (Busy || ModInstance is not { } instance || EditableModFiles() is null) return;
-        ModUpdate[] updates = [];
+        ModUpdate[]? updates = null;
         await RunOperationAsync("正在检查 Mod 更新…", async token =>
             updates = await ModUpdates.CheckAsync(instance, ActiveGameDirectory(instance), token));
-        if (_lifetime.IsCancellationRequested) return;
+        // updates stays null when the check failed, was cancelled or did not run.
+        if (updates is null || _lifetime.IsCancellationRequested) return;
         if (updates.Length == 0)
         {
             Status("所有 Mod 都已是最新版本。");
