@@ -456,6 +456,7 @@ public partial class MainWindow : Window
             var modsDirectory = Path.Combine(gameDirectory, "mods");
             Directory.CreateDirectory(modsDirectory);
             var modsRoot = Path.GetFullPath(modsDirectory);
+            var projects = await ModrinthApi.GetInstalledProjectsAsync(new LocalMods(gameDirectory).Read(false), token);
             long done = 0;
             foreach (var item in downloads)
             {
@@ -466,8 +467,8 @@ public partial class MainWindow : Window
                 var path = Path.GetFullPath(Path.Combine(modsRoot, item.Filename));
                 if (!IsInsideDirectory(modsRoot, path))
                     throw new InvalidOperationException($"文件名无效：{item.Filename}");
-                // 同名：--.disabled 也算已有，不重下、不恢复
-                if (!File.Exists(path) && !File.Exists(path + ".disabled"))
+                // 同名或同一项目（含 .disabled、旧版）也算已有，不重下、不恢复
+                if (!File.Exists(path) && !File.Exists(path + ".disabled") && !projects.Contains(item.ProjectId))
                     await ModrinthApi.DownloadAsync(item, path, token);
                 // Skipped files are counted too, so progress always reaches the total.
                 done++;

@@ -9,8 +9,8 @@ using System.Linq;
 
 namespace IxmeTia;
 
-// Modrinth v2 托管的依赖：url + 文件名 + sha1，与 library 同构。
-public sealed record ModrinthDownload(string Url, string Filename, string Sha1);
+// Modrinth v2 托管的依赖：url + 文件名 + sha1，与 library 同构；展开依赖时带上所属项目。
+public sealed record ModrinthDownload(string Url, string Filename, string Sha1, string ProjectId = "");
 
 static class ModrinthApi
 {
@@ -126,6 +126,22 @@ static class ModrinthApi
                ?? new();
     }
 
+    // 已装 Mod（含已禁用）按 SHA1 对应的 Modrinth 项目，补装时据此跳过已装的 Mod。
+    public static async Task<HashSet<string>> GetInstalledProjectsAsync(IEnumerable<LocalMod> mods, CancellationToken cancellationToken)
+    {
+        var hashes = new List<string>();
+        foreach (var mod in mods)
+        {
+            await using var stream = File.OpenRead(mod.Path);
+            hashes.Add(Convert.ToHexStringLower(await SHA1.HashDataAsync(stream, cancellationToken)));
+        }
+        var projects = new HashSet<string>();
+        foreach (var chunk in hashes.Chunk(100))
+            foreach (var version in (await GetVersionsByHashesAsync(chunk, cancellationToken)).Values)
+                if (version.ProjectId is { Length: > 0 }) projects.Add(version.ProjectId);
+        return projects;
+    }
+
     // 实例模组搜索的版本列表：预装加载器分面 + 实例 MC 版本。
     public static async Task<ModrinthVersion[]> GetVersionsAsync(string projectId, string gameVersion,
         LoaderKind loader, CancellationToken cancellationToken)
@@ -162,7 +178,7 @@ static class ModrinthApi
         // Dedupe key is the SHA1, or the URL when no hash is present. A dependency reached twice,
         // or through a cycle, is added once and not expanded again.
         if (!visited.Add(file.Hashes?.Sha1 ?? file.Url)) return;   // 去重
-        downloads.Add(new ModrinthDownload(file.Url, file.Filename, file.Hashes?.Sha1 ?? ""));
+        downloads.Add(new ModrinthDownload(file.Url, file.Filename, file.Hashes?.Sha1 ?? "", version.ProjectId));
         // The file at depth 3 is still added, but its own dependencies are not followed, so
         // expansion stops after three levels below the root.
         if (depth >= 3) return;

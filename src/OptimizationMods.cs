@@ -66,11 +66,18 @@ internal static class OptimizationMods
         // The full path is used as the reference directory so that every destination can be
         // compared against it below.
         string modsRoot = Path.GetFullPath(modsDir);
+        LocalMod[] mods = new LocalMods(gameDirectory).Read(false);
+        HashSet<string> projects = await ModrinthApi.GetInstalledProjectsAsync(mods, cancellationToken);
 
         int installed = 0;
         foreach ((string slug, string name) in list)
         {
             cancellationToken.ThrowIfCancellationRequested();
+            // A mod already installed under this id (an older or disabled copy) is left alone.
+            if (mods.Any(mod => slug.Equals(mod.Id, StringComparison.OrdinalIgnoreCase)))
+            {
+                continue;
+            }
             report($"正在查询 {name}…");
 
             // Only the first returned version is installed, together with its required
@@ -99,9 +106,10 @@ internal static class OptimizationMods
                     continue;
                 }
 
-                // An existing file with the same name is kept as is. It is neither overwritten nor
-                // counted, so a second run installs nothing new.
-                if (File.Exists(destination))
+                // An existing file with the same name, or any installed file of the same Modrinth
+                // project, is kept as is. It is neither overwritten nor counted, so a second run
+                // installs nothing new and no mod id gets a second jar.
+                if (File.Exists(destination) || projects.Contains(download.ProjectId))
                 {
                     continue;
                 }
