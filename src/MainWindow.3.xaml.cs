@@ -163,11 +163,13 @@ public partial class MainWindow : Window
         var directory = ResolveGameDirectory(item);
         if (IsGameDirectoryInUse(directory)) { Status("请先退出游戏，再安装优化模组。", true); return; }
         if (!_data.DownloadsAllowed) { Status("游戏下载已关闭（设置 → 下载源），无法安装优化模组。", true); return; }
-        int installed = 0;
+        int? installed = null;
         await RunOperationAsync("正在安装推荐优化模组…", async token =>
         {
             installed = await OptimizationMods.InstallAsync(item, directory, message => Interlocked.Exchange(ref _progress, new GameProgress(message, 0, 0)), token);
         });
+        // installed stays null when the install failed, was cancelled or did not run.
+        if (installed is null) return;
         Status(installed > 0 ? $"已安装 {installed} 个优化模组文件，下次启动生效（可在 Mod 管理里查看）。" : "推荐优化模组已是新版本或没有兼容版本，无需下载。");
     }
 
@@ -459,6 +461,7 @@ public partial class MainWindow : Window
             var modsDirectory = Path.Combine(gameDirectory, "mods");
             Directory.CreateDirectory(modsDirectory);
             var modsRoot = Path.GetFullPath(modsDirectory);
+            var projects = await ModrinthApi.GetInstalledProjectsAsync(new LocalMods(gameDirectory).Read(false), token);
             long done = 0;
             foreach (var item in downloads)
             {
@@ -469,8 +472,8 @@ public partial class MainWindow : Window
                 var path = Path.GetFullPath(Path.Combine(modsRoot, item.Filename));
                 if (!IsInsideDirectory(modsRoot, path))
                     throw new InvalidOperationException($"文件名无效：{item.Filename}");
-                // 同名：--.disabled 也算已有，不重下、不恢复
-                if (!File.Exists(path) && !File.Exists(path + ".disabled"))
+                // 同名或同一项目（含 .disabled、旧版）也算已有，不重下、不恢复
+                if (!File.Exists(path) && !File.Exists(path + ".disabled") && !projects.Contains(item.ProjectId))
                     await ModrinthApi.DownloadAsync(item, path, token);
                 // Skipped files are counted too, so progress always reaches the total.
                 done++;

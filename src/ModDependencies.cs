@@ -57,7 +57,7 @@ internal static class ModDependencies
                     var version = root.TryGetProperty("version", out var v) ? v.GetString() : null;
                     var environment = root.TryGetProperty("environment", out var env) && env.ValueKind == JsonValueKind.String ? env.GetString() ?? "both" : "both";
                     var dependsDetails = ReadJsonRanges(root, "depends");
-                    var breaks = ReadJsonKeys(root, "breaks");
+                    var breaks = ReadJsonRanges(root, "breaks");
                     var provides = new List<string>();
 
                     if (root.TryGetProperty("provides", out var providesArray) && providesArray.ValueKind == JsonValueKind.Array)
@@ -121,7 +121,7 @@ internal static class ModDependencies
                 {
                     var (id, name, version, dependsDetails) = ReadToml(ReadEntry(entry));
                     var loader = entryName.Contains("neoforge", StringComparison.OrdinalIgnoreCase) ? "neoforge" : "forge";
-                    return new ModFileDetails(id, name, version, dependsDetails, Array.Empty<string>(), "both", loader, Array.Empty<string>());
+                    return new ModFileDetails(id, name, version, dependsDetails, new(), "both", loader, Array.Empty<string>());
                 }
             }
 
@@ -136,7 +136,7 @@ internal static class ModDependencies
 
         // Fallback for unreadable jars or jars with no known metadata file: all fields null,
         // loader "unknown", and an empty case-insensitive dependency map.
-        return new ModFileDetails(null, null, null, new(StringComparer.OrdinalIgnoreCase), Array.Empty<string>(), "both", "unknown", Array.Empty<string>());
+        return new ModFileDetails(null, null, null, new(StringComparer.OrdinalIgnoreCase), new(), "both", "unknown", Array.Empty<string>());
     }
 
     private static Dictionary<string, string> ReadJsonRanges(JsonElement root, string propertyName)
@@ -164,11 +164,6 @@ internal static class ModDependencies
 
         return result;
     }
-
-    private static string[] ReadJsonKeys(JsonElement root, string propertyName)
-        => root.TryGetProperty(propertyName, out var values) && values.ValueKind == JsonValueKind.Object
-            ? values.EnumerateObject().Select(property => property.Name).ToArray()
-            : Array.Empty<string>();
 
     /// <summary>
     /// GetEntry is case-sensitive, so a second, case-insensitive pass catches jars whose entry
@@ -205,9 +200,9 @@ internal static class ModDependencies
         bool inMod = false, inDependency = false;
         string? pendingModId = null, pendingRange = null;
 
-        // A dependency is kept only when mandatory was explicitly "true"; optional ones, and ones
-        // with no mandatory key, are dropped. The pending state is cleared either way so it can't
-        // leak into the next table.
+        // A dependency is kept only when mandatory was explicitly "true" (Forge) or type was
+        // "required" (NeoForge); optional ones, and ones with neither key, are dropped. The
+        // pending state is cleared either way so it can't leak into the next table.
         void CommitDependency()
         {
             if (pendingModId is { Length: > 0 })
@@ -267,6 +262,8 @@ internal static class ModDependencies
                         pendingModId = val; break;
                     case "mandatory":
                         pendingMandatory = val.Equals("true", StringComparison.OrdinalIgnoreCase); break;
+                    case "type":
+                        pendingMandatory = val.Equals("required", StringComparison.OrdinalIgnoreCase); break;
                     case "versionRange":
                         pendingRange = val; break;
                 }
@@ -286,7 +283,7 @@ internal static class ModDependencies
         if (root.ValueKind == JsonValueKind.Array)
         {
             if (root.GetArrayLength() == 0)
-                return new(null, null, null, new(StringComparer.OrdinalIgnoreCase), Array.Empty<string>(), "both", "forge", Array.Empty<string>());
+                return new(null, null, null, new(StringComparer.OrdinalIgnoreCase), new(), "both", "forge", Array.Empty<string>());
             // Only the first mod of an mcmod.info array is used; an empty array yields a forge
             // result with no id.
             root = root[0];
@@ -307,7 +304,7 @@ internal static class ModDependencies
             }
         }
 
-        return new(id, name, version, deps, Array.Empty<string>(), "both", "forge", Array.Empty<string>());
+        return new(id, name, version, deps, new(), "both", "forge", Array.Empty<string>());
     }
 
     private static string Unquote(string value)
@@ -334,20 +331,23 @@ internal static class ModDependencies
             .ToArray();
         var owners = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         var missing = new List<MissingDependency>();
+        var available = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var mod in mods)
         {
             // Each jar is opened twice, once here and once in the second loop. A mod without an id
             // is left out of both duplicate detection and the available set.
-            var id = ReadDetails(mod.Path).Id;
+            var details = ReadDetails(mod.Path);
+            var id = details.Id;
             if (string.IsNullOrEmpty(id)) continue;
+            available.UnionWith(details.Provides);
             if (!owners.TryGetValue(id, out var list)) owners[id] = list = new();
             list.Add(mod.FileName);
         }
 
-        // Only primary ids count as available here; provided ids from Provides are not added, so a
-        // dependency met only through provides is still reported missing.
-        var available = new HashSet<string>(owners.Keys, StringComparer.OrdinalIgnoreCase);
+        // Primary ids and the ids each jar provides (its provides list and nested jars) count as
+        // available.
+        available.UnionWith(owners.Keys);
 
         foreach (var mod in mods)
         {
