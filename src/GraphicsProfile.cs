@@ -91,19 +91,20 @@ internal static class GraphicsProfile
 
         GraphicsSettings settings = tier switch
         {
-            GpuTier.High => new GraphicsSettings(24, 12, 260, false, 2, true, 0, true, true, ""),
-            GpuTier.Mid => new GraphicsSettings(16, 10, 144, false, 2, true, 1, true, true, ""),
-            GpuTier.Low => new GraphicsSettings(12, 8, 90, false, 1, true, 2, true, true, ""),
-            GpuTier.Integrated => new GraphicsSettings(8, 6, 60, true, 0, false, 3, false, false, ""),
-            _ => new GraphicsSettings(10, 8, 60, true, 1, true, 2, true, true, ""),
+            GpuTier.High => new GraphicsSettings(24, 12, 260, false, 2, true, 0, true, true, null),
+            GpuTier.Mid => new GraphicsSettings(16, 10, 144, false, 2, true, 1, true, true, null),
+            GpuTier.Low => new GraphicsSettings(12, 8, 90, false, 1, true, 2, true, true, null),
+            GpuTier.Integrated => new GraphicsSettings(8, 6, 60, true, 0, false, 2, false, false, null),
+            _ => new GraphicsSettings(10, 8, 60, true, 1, true, 2, true, true, null),
         };
         // High and Mid get their own fallback; Low, Integrated and Unknown share the most
-        // conservative one.
+        // conservative one. The recommended plan leaves the shader choice alone (null); the
+        // fallback's "" turns shaders off.
         GraphicsSettings compatSettings = tier switch
         {
             GpuTier.High => new GraphicsSettings(16, 10, 120, true, 1, true, 2, false, false, ""),
-            GpuTier.Mid => new GraphicsSettings(12, 8, 60, true, 0, false, 3, false, false, ""),
-            _ => new GraphicsSettings(6, 4, 45, true, 0, false, 3, false, false, ""),
+            GpuTier.Mid => new GraphicsSettings(12, 8, 60, true, 0, false, 2, false, false, ""),
+            _ => new GraphicsSettings(6, 4, 45, true, 0, false, 2, false, false, ""),
         };
 
         var shader = tier switch
@@ -166,7 +167,6 @@ internal static class GraphicsProfile
             ["particles"] = settings.Particles.ToString(CultureInfo.InvariantCulture),
             ["entityShadows"] = settings.EntityShadows ? "true" : "false",
             ["renderClouds"] = settings.RenderClouds ? "true" : "false",
-            ["shaderPack"] = settings.ShaderPack,
         };
         // A missing file starts from an empty list, so every desired key is appended below.
         var lines = File.Exists(optionsFile)
@@ -209,6 +209,12 @@ internal static class GraphicsProfile
         }
         // Written as UTF-8 without a byte-order mark, so the first key does not gain a BOM prefix.
         File.WriteAllLines(optionsFile, lines, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+        // The game does not read shaders from options.txt: Iris and OptiFine keep them in their
+        // own files.
+        if (settings.ShaderPack is "")
+        {
+            ShaderStatus.Disable(gameDirectory);
+        }
         return optionsFile;
     }
 

@@ -13,7 +13,7 @@ public sealed record GraphicsSettings(
     int Particles,
     bool EntityShadows,
     bool RenderClouds,
-    string ShaderPack)
+    string? ShaderPack)
 {
     /// <summary>
     /// Modes outside 0 to 2 show their raw number instead of throwing, so unexpected values still

@@ -5,7 +5,7 @@ namespace IxmeTia;
 
 /// <summary>
 /// Reads the currently configured shader pack for an instance: Iris (``config/iris.properties``)
-/// first, then OptiFine's legacy ``optionsshaders.txt``.
+/// first, then OptiFine's legacy ``optionsshaders.txt``; turns it off there.
 /// </summary>
 internal static partial class ShaderStatus
 {
@@ -93,5 +93,43 @@ internal static partial class ShaderStatus
         }
 
         return null;
+    }
+
+    /// <summary>Turns shaders off in the files <see cref="Read"/> reads, where they exist.</summary>
+    public static void Disable(string gameDirectory)
+    {
+        Set(Path.Combine(gameDirectory, "config", "iris.properties"), "enableShaders", _ => "false");
+        Set(Path.Combine(gameDirectory, "optionsshaders.txt"), "shaderPack", _ => "");
+    }
+
+    /// <summary>
+    /// Gives every <paramref name="key"/> line of an existing file the value <paramref name="change"/>
+    /// makes of its old one; a file without the key gains it when change(null) is not null.
+    /// </summary>
+    private static void Set(string file, string key, Func<string?, string?> change)
+    {
+        if (!File.Exists(file))
+        {
+            return;
+        }
+
+        var lines = File.ReadAllLines(file).ToList();
+        var found = false;
+        for (var i = 0; i < lines.Count; i++)
+        {
+            var separator = lines[i].IndexOf('=');
+            if (separator > 0 && lines[i][..separator].Trim().Equals(key, StringComparison.OrdinalIgnoreCase))
+            {
+                found = true;
+                lines[i] = key + "=" + change(lines[i][(separator + 1)..].Trim());
+            }
+        }
+
+        if (!found && change(null) is { } value)
+        {
+            lines.Add(key + "=" + value);
+        }
+
+        File.WriteAllLines(file, lines);
     }
 }

@@ -230,13 +230,19 @@ public class WorldToolTests
         Assert.Equal(GpuTier.Unknown, GraphicsProfile.Classify(hardware with { Gpus = [new GpuInfo("Microsoft Basic Display Adapter", "")] }));
         GraphicsPlan plan = GraphicsProfile.Build(hardware, Instance());
         Assert.Equal(24, plan.Settings.RenderDistance);
+        // Minecraft's fewest particles is 2; 3 wraps round to all.
+        GraphicsPlan light = GraphicsProfile.Build(hardware with { Gpus = [new GpuInfo("Intel(R) UHD Graphics 630", "1")] }, Instance());
+        Assert.Equal((2, 2), (light.Settings.Particles, light.CompatSettings.Particles));
 
         string game = TestData.NewFolder();
         Write(Path.Combine(game, "options.txt"), "renderDistance:8\nfov:0.5\nmaxFps:30");
+        Write(Path.Combine(game, "config", "iris.properties"), "enableShaders=true\nshaderPack=BSL.zip");
+        Write(Path.Combine(game, "optionsshaders.txt"), "shaderPack=BSL.zip");
         string file = GraphicsProfile.Apply(game, plan.CompatSettings);
         string[] lines = File.ReadAllLines(file);
         Assert.Equal(["renderDistance:16", "fov:0.5", "maxFps:120"], lines[..3]);
         Assert.Contains("renderClouds:false", lines);
+        Assert.Null(ShaderStatus.Read(game));
         Assert.Equal("renderDistance:8\nfov:0.5\nmaxFps:30", File.ReadAllText(file + ".ixmetia-backup"));
     }
 
