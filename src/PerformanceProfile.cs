@@ -307,11 +307,8 @@ internal static class PerformanceProfile
             var exe = File.Exists(Path.Combine(dir, "javaw.exe")) ? Path.Combine(dir, "javaw.exe") : javaPath;
             if (key.GetValue(exe) is string v)
                 return v.Contains("GpuPreference=2", StringComparison.OrdinalIgnoreCase);
-            // When the exact path has no entry, any javaw.exe with the high-performance value
-            // counts, so a preference set for another Java install also satisfies the check.
-            return key.GetValueNames().Any(name => name.EndsWith("javaw.exe", StringComparison.OrdinalIgnoreCase) &&
-                                                   key.GetValue(name) is string s &&
-                                                   s.Contains("GpuPreference=2", StringComparison.OrdinalIgnoreCase));
+            // Only this Java's own entry counts, not one set for another Java install.
+            return false;
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException)
         {
