@@ -25,6 +25,7 @@ public partial class ModConflictsWindow : Window
     /// the button or constructor fires twice.
     /// </summary>
     private bool _busy;
+    private ConflictScanReport? _report;
 
     internal ModConflictsWindow(string instanceName, string gameDirectory, string loaderKind)
     {
@@ -73,6 +74,7 @@ public partial class ModConflictsWindow : Window
             }
 
             SummaryText.Text = report.Summary;
+            _report = report;
             // Copy is enabled only when there is something to copy. It stays enabled from an
             // earlier scan if a later scan fails.
             CopyButton.IsEnabled = report.Issues.Length > 0;
@@ -123,10 +125,9 @@ public partial class ModConflictsWindow : Window
     {
         try
         {
-            // The copied report is rebuilt from the visible rows, and its time stamp is the copy
-            // time, not the scan time.
-            var report = new ConflictScanReport([.. Rows.Select(row => row.Issue)], Rows.Count, DateTimeOffset.Now);
-            Clipboard.SetText(ModConflictScan.Describe(report));
+            // The copied report is the last scan's own, with its mod count and time.
+            if (_report is null) return;
+            Clipboard.SetText(ModConflictScan.Describe(_report));
             StatusText.Text = "扫描结果已复制到剪贴板。";
         }
         catch (Exception error) when (error is System.Runtime.InteropServices.ExternalException)
