@@ -17,6 +17,8 @@ namespace IxmeTia {
             InstanceText.Text = $"· {instanceName}（{modCount} 个已启用模组）";
             _start = start;
             _stop = stop;
+            // Closing the window any way, its title bar too, stops the run.
+            Closed += (_, _) => _stop();
             UpdateLog();
         }
 
@@ -81,9 +83,6 @@ namespace IxmeTia {
                     MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) {
                     return;
                 }
-                // Closing while running first stops the search so nothing runs on after the window
-                // is gone.
-                _stop();
             }
             Close();
         }

@@ -424,7 +424,7 @@ public partial class MainWindow
                 var keep = _bisectPlanner.NextTest;
                 window.ShowStage(_bisectPlanner.StageText,
                     $"本轮启用 {keep.Length}/{_bisectPlanner.All.Count} 个模组。游戏启动后请重现问题，退出游戏即记录本轮结果。");
-                foreach (var mod in mods.Read(false)) mods.SetEnabled(mod, keep.Contains(mod.FileName));
+                foreach (var mod in mods.Read(false)) mods.SetEnabled(mod, keep.Contains(mod.FileName, StringComparer.OrdinalIgnoreCase));
                 var exit = _bisectExit = new TaskCompletionSource<(int, bool)>(TaskCreationOptions.RunContinuationsAsynchronously);
                 var current = _data.Instances.Find(instance => instance.Id == item.Id)
                     ?? throw new InvalidOperationException("实例已被移除。");
@@ -478,7 +478,7 @@ public partial class MainWindow
         {
             foreach (var mod in mods.Read(false))
             {
-                try { mods.SetEnabled(mod, enabled.Contains(mod.FileName)); }
+                try { mods.SetEnabled(mod, enabled.Contains(mod.FileName, StringComparer.OrdinalIgnoreCase)); }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
                     problems.Add(mod.FileName + "：" + ErrorText(exception));
