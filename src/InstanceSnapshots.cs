@@ -212,5 +212,17 @@ internal static class InstanceSnapshots
             // Existing files are overwritten, but files not in the snapshot are never deleted.
             entry.ExtractToFile(destination, true);
         }
+
+        // Mod jars the snapshot lacks, such as a newer version added since, are disabled so they
+        // do not load beside the restored ones.
+        var names = archive.Entries.Select(entry => entry.FullName.Replace('\\', '/'))
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var mod in new LocalMods(rootFull).Read(false))
+        {
+            if (mod.Enabled && !names.Contains("mods/" + mod.FileName))
+            {
+                File.Move(mod.Path, mod.Path + ".disabled", true);
+            }
+        }
     }
 }

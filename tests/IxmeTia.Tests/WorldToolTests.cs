@@ -111,6 +111,7 @@ public class WorldToolTests
         string game = TestData.NewFolder();
         Write(Path.Combine(game, "options.txt"), "fov:0.5");
         Write(Path.Combine(game, "config", "a.toml"), "x=1");
+        Jar(Path.Combine(game, "mods", "sodium-0.5.3.jar"), "{}");
         Write(Path.Combine(game, "snapshots", "rollback-1.zip"), "not a snapshot");
         string stale = Write(Path.Combine(game, "snapshots", "safety-20200101-000000.zip"), "old");
         File.SetLastWriteTime(stale, new DateTime(2020, 1, 1));
@@ -124,9 +125,13 @@ public class WorldToolTests
 
         File.WriteAllText(Path.Combine(game, "options.txt"), "fov:1.0");
         File.Delete(Path.Combine(game, "config", "a.toml"));
+        File.Move(Path.Combine(game, "mods", "sodium-0.5.3.jar"), Path.Combine(game, "mods", "sodium-0.5.8.jar"));
         InstanceSnapshots.Restore(game, snapshot, _ => { }, CancellationToken.None);
         Assert.Equal("fov:0.5", File.ReadAllText(Path.Combine(game, "options.txt")));
         Assert.Equal("x=1", File.ReadAllText(Path.Combine(game, "config", "a.toml")));
+        // The jar added since the snapshot is set aside, not deleted.
+        Assert.Equal(["sodium-0.5.3.jar", "sodium-0.5.8.jar.disabled"],
+            Directory.GetFiles(Path.Combine(game, "mods")).Select(Path.GetFileName).Order());
     }
 
     [Fact]
