@@ -215,8 +215,7 @@ internal static class UpgradeRadar
                 continue;
             }
             // Results are cached per project, so several files from one project cost a single
-            // query. A failed query is cached as empty, and every file of that project then reads
-            // as unsupported.
+            // query. A failed query is not cached, and its file reads as unknown.
             if (!versionCache.TryGetValue(projectId, out var candidates))
             {
                 try
@@ -230,7 +229,16 @@ internal static class UpgradeRadar
                 catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException or
                                                    InvalidDataException or JsonException)
                 {
-                    candidates = [];
+                    rows.Add(new RadarRow(
+                        mod.FileName,
+                        details?.Name ?? mod.FileName,
+                        currentVersion,
+                        RadarStatus.Unknown,
+                        "",
+                        $"https://modrinth.com/project/{projectId}",
+                        null,
+                        "查询 Modrinth 失败，暂时无法确认是否支持目标版本；可稍后重新扫描"));
+                    continue;
                 }
                 versionCache[projectId] = candidates;
             }
