@@ -482,6 +482,17 @@ internal static class ContentUpdates
             throw new InvalidDataException("替换文件失败，原文件已保留：" + ex.Message, ex);
         }
 
+        // The new file stays selected where the old one was: options.txt's resource pack list, or
+        // the shader setting of Iris and OptiFine.
+        if (row.Pack.Kind == ContentPackKind.ResourcePack)
+        {
+            PackOptions.RenameResourcePack(gameDirectory, row.Pack.FileName, download.Filename);
+        }
+        else if (row.Pack.Kind == ContentPackKind.ShaderPack)
+        {
+            ShaderStatus.Rename(gameDirectory, row.Pack.FileName, download.Filename);
+        }
+
         return download.Filename;
     }
 

@@ -99,6 +99,22 @@ internal static class PackOptions
         WriteResourcePacks(optionsPath, packs);
     }
 
+    /// <summary>
+    /// 资源包更新后换了文件名：把 options.txt 里旧名字那一项改成新名字，位置不变；未启用时不改。
+    /// </summary>
+    public static void RenameResourcePack(string gameDirectory, string fileName, string newFileName)
+    {
+        var packs = ReadResourcePacks(gameDirectory).ToList();
+        int index = packs.FindIndex(existing => Matches(existing, fileName));
+        if (index < 0)
+        {
+            return;
+        }
+
+        packs[index] = "file/" + newFileName;
+        WriteResourcePacks(Path.Combine(gameDirectory, "options.txt"), packs);
+    }
+
     private static void EnsureOptionsFile(string gameDirectory)
     {
         string path = Path.Combine(gameDirectory, "options.txt");

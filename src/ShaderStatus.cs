@@ -5,7 +5,7 @@ namespace IxmeTia;
 
 /// <summary>
 /// Reads the currently configured shader pack for an instance: Iris (``config/iris.properties``)
-/// first, then OptiFine's legacy ``optionsshaders.txt``; turns it off there.
+/// first, then OptiFine's legacy ``optionsshaders.txt``; turns it off or renames it there.
 /// </summary>
 internal static partial class ShaderStatus
 {
@@ -100,6 +100,14 @@ internal static partial class ShaderStatus
     {
         Set(Path.Combine(gameDirectory, "config", "iris.properties"), "enableShaders", _ => "false");
         Set(Path.Combine(gameDirectory, "optionsshaders.txt"), "shaderPack", _ => "");
+    }
+
+    /// <summary>Moves a shader choice of <paramref name="fileName"/> over to <paramref name="newFileName"/>.</summary>
+    public static void Rename(string gameDirectory, string fileName, string newFileName)
+    {
+        string? Swap(string? value) => fileName.Equals(value, StringComparison.OrdinalIgnoreCase) ? newFileName : value;
+        Set(Path.Combine(gameDirectory, "config", "iris.properties"), "shaderPack", Swap);
+        Set(Path.Combine(gameDirectory, "optionsshaders.txt"), "shaderPack", Swap);
     }
 
     /// <summary>
