@@ -173,16 +173,14 @@ internal static class FileProvenance
     private static async Task<Dictionary<string, string>> ReadMojangVersionsAsync(
         IReadOnlySet<string> versionIds, CancellationToken cancellationToken)
     {
-        // Within six hours of a fetch, cached ids are reused. If none of the requested ids is
-        // cached, the manifest is fetched again even while the cache is fresh.
+        // Within six hours of a fetch, cached ids are reused; the manifest is fetched only for the
+        // ids the cache lacks.
+        var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (MojangCache.Count > 0 && DateTimeOffset.Now - _mojangFetchedAt < TimeSpan.FromHours(6))
         {
-            var cached = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var id in versionIds)
-                if (MojangCache.TryGetValue(id, out var hash)) cached[id] = hash;
-            // If only some ids are cached, the cached subset is returned. The missing ids are not
-            // fetched until the six hours pass.
-            if (cached.Count > 0) return cached;
+                if (MojangCache.TryGetValue(id, out var hash)) result[id] = hash;
+            if (result.Count == versionIds.Count) return result;
         }
         try
         {
@@ -191,7 +189,6 @@ internal static class FileProvenance
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(25) };
             var manifest = await http.GetFromJsonAsync<JsonElement>(
                 "https://piston-meta.mojang.com/mc/game/version_manifest_v2.json", cancellationToken);
-            var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (manifest.TryGetProperty("versions", out var versions) && versions.ValueKind == JsonValueKind.Array)
             {
                 foreach (var version in versions.EnumerateArray())
@@ -202,7 +199,7 @@ internal static class FileProvenance
                     var url = urlProperty.GetString();
                     // Ids that are not installed are skipped before any request, so each analysis
                     // makes one manifest fetch plus one fetch per matching id.
-                    if (id is null || url is null || !versionIds.Contains(id)) continue;
+                    if (id is null || url is null || !versionIds.Contains(id) || result.ContainsKey(id)) continue;
                     cancellationToken.ThrowIfCancellationRequested();
                     try
                     {
@@ -230,9 +227,8 @@ internal static class FileProvenance
         }
         catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException or JsonException)
         {
-            // On a failed manifest fetch, the caller gets an empty map, so step 6 runs no Mojang
-            // check.
-            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            // On a failed manifest fetch, the caller gets only the cached ids.
+            return result;
         }
     }
 
