@@ -91,11 +91,12 @@ internal static class StorageAudit
 
         var duplicateJars = FindDuplicateJars(instances, cancellationToken);
 
-        // The total covers only the entries, so instance sizes are not added twice. It includes
-        // the per-instance totals gathered above, and only the four fixed folders are passed on as
-        // the entry list.
+        // The total is the four fixed folders plus each instance folder once; the per-instance
+        // totals gathered above lie inside those folders, so they are not added again. Only the
+        // four fixed folders are passed on as the entry list.
         return new StorageReport(
-            entries.Sum(entry => entry.Bytes),
+            entries.Where(entry => entry.Label is "下载缓存" or "分享卡片" or "排查报告" or "共享游戏目录").Sum(entry => entry.Bytes)
+                + mods.Sum(entry => entry.Bytes),
             entries.Where(entry => entry.Label is "下载缓存" or "分享卡片" or "排查报告" or "共享游戏目录").ToArray(),
             mods.ToArray(), hints.ToArray(), duplicateJars, cleanable);
     }

@@ -218,7 +218,8 @@ public class WorldToolTests
         Assert.True(report.Entries.Single(entry => entry.Label == "下载缓存").Bytes >= 4000);
         Assert.True(report.CleanableBytes >= 4000);
         Assert.Contains(report.Instances, entry => entry.Path == instance && entry.Detail.StartsWith("1 个 Mod"));
-        Assert.True(report.TotalBytes >= report.Entries.Sum(entry => entry.Bytes));
+        // The instance folders count once in the total.
+        Assert.Equal(report.Entries.Sum(entry => entry.Bytes) + report.Instances.Sum(entry => entry.Bytes), report.TotalBytes);
 
         (long freed, int deleted) = StorageAudit.CleanSafe(_ => { }, CancellationToken.None);
         Assert.True(deleted >= 3 && freed >= 4006);
