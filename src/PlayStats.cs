@@ -28,7 +28,7 @@ internal static class PlayStats
     {
         try
         {
-            var state = Load();
+            var state = Load(forSave: true);
             var session = new PlaySession(instance.Id.ToString("N"), instance.Name,
                 new DateTimeOffset(startedUtc, TimeSpan.Zero), minutes, exitCode, crash);
             state.Sessions.Add(session);
@@ -112,7 +112,7 @@ internal static class PlayStats
         return badges.ToArray();
     }
 
-    private static State Load()
+    private static State Load(bool forSave = false)
     {
         try
         {
@@ -120,10 +120,10 @@ internal static class PlayStats
                 ? new State()
                 : JsonSerializer.Deserialize<State>(File.ReadAllText(FilePath)) ?? new State();
         }
-        catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
+        catch (Exception ex) when (!forSave && ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // A missing or unreadable file yields an empty state. The next RecordSession then
-            // replaces the file with only the new session.
+            // An unreadable file yields an empty report; RecordSession gets the error instead, so
+            // it never saves over a history it could not read.
             return new State();
         }
     }

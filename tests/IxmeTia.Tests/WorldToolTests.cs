@@ -200,6 +200,24 @@ public class WorldToolTests
     }
 
     [Fact]
+    public void PlaySessionIsNotSavedOverAnUnreadableHistory()
+    {
+        string file = Path.Combine(LauncherData.Root, "stats.json");
+        string? kept = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            File.WriteAllText(file, "{\"Sessions\": [");
+            PlayStats.RecordSession(Instance(), new DateTime(2009, 1, 1, 10, 0, 0, DateTimeKind.Utc), 5, 0, false);
+            Assert.Equal("{\"Sessions\": [", File.ReadAllText(file));
+        }
+        finally
+        {
+            if (kept is null) File.Delete(file);
+            else File.WriteAllText(file, kept);
+        }
+    }
+
+    [Fact]
     public void StorageAuditCountsAndCleansWhatItOffers()
     {
         string root = LauncherData.Root;
