@@ -31,17 +31,18 @@ internal static class AssistantService
         }
     }
 
-    public static void SaveSettings(AssistantSettings settings)
+    /// <returns>False when the file could not be written; the old file then stays in place.</returns>
+    public static bool SaveSettings(AssistantSettings settings)
     {
         try
         {
             Directory.CreateDirectory(LauncherData.Root);
-            // Write failures are swallowed, so a failed save leaves the old file in place and the
-            // caller gets no signal.
             File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings));
+            return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
+            return false;
         }
     }
 

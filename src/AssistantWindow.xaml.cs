@@ -131,11 +131,11 @@ namespace IxmeTia {
                 Model = ModelBox.Text.Trim(),
                 ProtectedKey = protectedKey
             };
-            AssistantService.SaveSettings(_settings);
+            bool saved = AssistantService.SaveSettings(_settings);
             // Clears the plaintext key from the box as soon as it is stored protected.
             KeyBox.Clear();
             KeyStatusText.Text = _settings.HasKey ? "已保存 API Key（DPAPI 加密）" : "未配置 Key，使用本地规则模式";
-            StatusText.Text = "AI 配置已保存。";
+            StatusText.Text = saved ? "AI 配置已保存。" : "AI 配置保存失败：无法写入 assistant.json。";
         }
 
         private void ClearClicked(object sender, RoutedEventArgs e) {
