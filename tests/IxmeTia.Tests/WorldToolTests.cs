@@ -111,6 +111,7 @@ public class WorldToolTests
         string game = TestData.NewFolder();
         Write(Path.Combine(game, "options.txt"), "fov:0.5");
         Write(Path.Combine(game, "config", "a.toml"), "x=1");
+        Jar(Path.Combine(game, "mods", "sodium-0.5.3.jar"), "{}");
         Write(Path.Combine(game, "snapshots", "rollback-1.zip"), "not a snapshot");
         string stale = Write(Path.Combine(game, "snapshots", "safety-20200101-000000.zip"), "old");
         File.SetLastWriteTime(stale, new DateTime(2020, 1, 1));
@@ -124,9 +125,13 @@ public class WorldToolTests
 
         File.WriteAllText(Path.Combine(game, "options.txt"), "fov:1.0");
         File.Delete(Path.Combine(game, "config", "a.toml"));
+        File.Move(Path.Combine(game, "mods", "sodium-0.5.3.jar"), Path.Combine(game, "mods", "sodium-0.5.8.jar"));
         InstanceSnapshots.Restore(game, snapshot, _ => { }, CancellationToken.None);
         Assert.Equal("fov:0.5", File.ReadAllText(Path.Combine(game, "options.txt")));
         Assert.Equal("x=1", File.ReadAllText(Path.Combine(game, "config", "a.toml")));
+        // The jar added since the snapshot is set aside, not deleted.
+        Assert.Equal(["sodium-0.5.3.jar", "sodium-0.5.8.jar.disabled"],
+            Directory.GetFiles(Path.Combine(game, "mods")).Select(Path.GetFileName).Order());
     }
 
     [Fact]
@@ -223,6 +228,24 @@ public class WorldToolTests
     }
 
     [Fact]
+    public void PlaySessionIsNotSavedOverAnUnreadableHistory()
+    {
+        string file = Path.Combine(LauncherData.Root, "stats.json");
+        string? kept = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            File.WriteAllText(file, "{\"Sessions\": [");
+            PlayStats.RecordSession(Instance(), new DateTime(2009, 1, 1, 10, 0, 0, DateTimeKind.Utc), 5, 0, false);
+            Assert.Equal("{\"Sessions\": [", File.ReadAllText(file));
+        }
+        finally
+        {
+            if (kept is null) File.Delete(file);
+            else File.WriteAllText(file, kept);
+        }
+    }
+
+    [Fact]
     public void StorageAuditCountsAndCleansWhatItOffers()
     {
         string root = LauncherData.Root;
@@ -241,7 +264,8 @@ public class WorldToolTests
         Assert.True(report.Entries.Single(entry => entry.Label == "下载缓存").Bytes >= 4000);
         Assert.True(report.CleanableBytes >= 4000);
         Assert.Contains(report.Instances, entry => entry.Path == instance && entry.Detail.StartsWith("1 个 Mod"));
-        Assert.True(report.TotalBytes >= report.Entries.Sum(entry => entry.Bytes));
+        // The instance folders count once in the total.
+        Assert.Equal(report.Entries.Sum(entry => entry.Bytes) + report.Instances.Sum(entry => entry.Bytes), report.TotalBytes);
 
         (long freed, int deleted) = StorageAudit.CleanSafe(_ => { }, CancellationToken.None);
         Assert.True(deleted >= 3 && freed >= 4006);
@@ -258,13 +282,19 @@ public class WorldToolTests
         Assert.Equal(GpuTier.Unknown, GraphicsProfile.Classify(hardware with { Gpus = [new GpuInfo("Microsoft Basic Display Adapter", "")] }));
         GraphicsPlan plan = GraphicsProfile.Build(hardware, Instance());
         Assert.Equal(24, plan.Settings.RenderDistance);
+        // Minecraft's fewest particles is 2; 3 wraps round to all.
+        GraphicsPlan light = GraphicsProfile.Build(hardware with { Gpus = [new GpuInfo("Intel(R) UHD Graphics 630", "1")] }, Instance());
+        Assert.Equal((2, 2), (light.Settings.Particles, light.CompatSettings.Particles));
 
         string game = TestData.NewFolder();
         Write(Path.Combine(game, "options.txt"), "renderDistance:8\nfov:0.5\nmaxFps:30");
+        Write(Path.Combine(game, "config", "iris.properties"), "enableShaders=true\nshaderPack=BSL.zip");
+        Write(Path.Combine(game, "optionsshaders.txt"), "shaderPack=BSL.zip");
         string file = GraphicsProfile.Apply(game, plan.CompatSettings);
         string[] lines = File.ReadAllLines(file);
         Assert.Equal(["renderDistance:16", "fov:0.5", "maxFps:120"], lines[..3]);
         Assert.Contains("renderClouds:false", lines);
+        Assert.Null(ShaderStatus.Read(game));
         Assert.Equal("renderDistance:8\nfov:0.5\nmaxFps:30", File.ReadAllText(file + ".ixmetia-backup"));
     }
 
