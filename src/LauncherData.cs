@@ -208,7 +208,7 @@ internal sealed record LauncherData
         RegionPolicy.Evaluate(RegionPolicy.IsMainlandChina(), DownloadRegion, AllowGameDownload);
 
     /// <summary>
-    /// 错误报告开关："on"、"ask"（默认）或 "off"。
+    /// 错误报告方式："ask"（默认，每次询问）、"always" 或 "never"。
     /// </summary>
     public string ErrorReporting { get; init; } = "ask";
 

@@ -10,8 +10,8 @@ public partial class MainWindow
 {
     /// <summary>
     /// Keeps the newest retention backups of the world and deletes the rest. The backups are looked
-    /// up beside the world itself (&lt;game&gt;/saves/&lt;world&gt;), where WorldState.BackupWorld
-    /// writes them; this runs off the UI thread.
+    /// up in &lt;game&gt;/world-backups/&lt;world&gt;, where WorldState.BackupWorld writes them; this
+    /// runs off the UI thread.
     /// </summary>
     private void RetainWorldBackups(WorldInfo world, int retention)
     {
