@@ -24,7 +24,7 @@ internal sealed record OnboardingTask(string Title, string Detail, bool Done, st
 
     public string StatusColor => Done ? "#8FD18A" : "#E8C87A";
 
-    public bool HasAction => Action is not OnboardingAction.None;
+    public bool HasAction => Action is not (OnboardingAction.None or OnboardingAction.Complete);
 }
 
 /// <summary>
@@ -82,7 +82,7 @@ internal sealed class OnboardingState
 internal static class HelpScenarios
 {
     /// <summary>
-    /// Order here sets display order; the last entry has no action, so its button stays hidden.
+    /// Order here sets display order; the last entry's None reopens the guide.
     /// </summary>
     public static readonly HelpScenario[] All =
     [

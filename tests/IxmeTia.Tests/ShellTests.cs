@@ -29,6 +29,14 @@ public class ShellTests
     }
 
     [Fact]
+    public void FinishedOnboardingStepShowsNoButton()
+    {
+        // A finished step carries Complete and an empty label.
+        Assert.False(new OnboardingTask("启动一次游戏", "", true, "", OnboardingAction.Complete).HasAction);
+        Assert.True(new OnboardingTask("启动一次游戏", "", false, "启动游戏", OnboardingAction.Launch).HasAction);
+    }
+
+    [Fact]
     public void HomePageShowsTheTextOfTheHtml()
     {
         string html = "<html><head><title>t</title><style>p{color:red}</style></head><body>" +
