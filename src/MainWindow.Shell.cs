@@ -16,7 +16,6 @@ public partial class MainWindow
     /// <summary>The home mode actually shown; a custom page that cannot be read falls back to Preset.</summary>
     private LauncherHomeMode _homeShown;
     private string? _backgroundFile;
-    private Color? _heroOverlayColor;
 
     // ---- 侧栏布局 ----
 
@@ -206,8 +205,8 @@ public partial class MainWindow
         _backgroundFile = artwork is null ? null : background;
         HeroArtwork.ImageSource = artwork ?? _defaultArtwork;
         // Without any artwork the overlay is what keeps the white hero text readable, so it stays.
-        _heroOverlayColor ??= HeroOverlay.Color;
-        HeroOverlay.Color = appearance.Overlay || HeroArtwork.ImageSource is null ? _heroOverlayColor.Value : Colors.Transparent;
+        // The overlay's brush (both gradient stops) is the background of the hero's inner border.
+        ((Border)HomeHero.Child).Background.Opacity = appearance.Overlay || HeroArtwork.ImageSource is null ? 1 : 0;
 
         if (appearance.Music)
         {
