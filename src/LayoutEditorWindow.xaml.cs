@@ -15,10 +15,11 @@ public partial class LayoutEditorWindow : Window
     /// to _items.
     /// </summary>
     private readonly List<(string Key, string Title, string Subtitle, bool Visible, bool CanHide)> _defaults;
+    private readonly List<string> _defaultOrder;
     private readonly ObservableCollection<LayoutEditorItem> _items;
 
     internal LayoutEditorWindow(string title, string hint,
-        IEnumerable<(string Key, string Title, string Subtitle, bool Visible, bool CanHide)> items)
+        IEnumerable<(string Key, string Title, string Subtitle, bool Visible, bool CanHide)> items, IEnumerable<string> defaultOrder)
     {
         InitializeComponent();
         Title = title;
@@ -26,6 +27,7 @@ public partial class LayoutEditorWindow : Window
         HintText.Text = hint;
         // Materialised once so the caller's sequence is enumerated a single time.
         _defaults = items.ToList();
+        _defaultOrder = defaultOrder.ToList();
         _items = new ObservableCollection<LayoutEditorItem>(
             _defaults.Select(item => new LayoutEditorItem(item.Key, item.Title, item.Subtitle, item.Visible, item.CanHide)));
         ItemList.ItemsSource = _items;
@@ -66,7 +68,7 @@ public partial class LayoutEditorWindow : Window
         // Rows are replaced with fresh objects, discarding the user's edits. The caller sees the
         // result only if the dialog is then confirmed.
         _items.Clear();
-        foreach (var item in _defaults)
+        foreach (var item in _defaults.OrderBy(item => _defaultOrder.IndexOf(item.Key)))
             _items.Add(new LayoutEditorItem(item.Key, item.Title, item.Subtitle, item.Visible, item.CanHide));
         UpdateMoveAvailability();
         HintText.Text = "已恢复默认布局，点击「保存」生效。";

@@ -88,7 +88,8 @@ public partial class MainWindow
                 return (key, SidebarItems.First(item => item.Key == key).Title,
                     SidebarGroupName(key) + (locked ? " · 始终显示" : ""), locked || !_data.SidebarHidden.Contains(key), !locked);
             });
-        var editor = new LayoutEditorWindow("自定义侧栏", "调整侧栏入口的顺序与显示。顺序在「游戏 / 内容与社区 / 系统」各分组内生效，主页与设置始终显示。", items)
+        var editor = new LayoutEditorWindow("自定义侧栏", "调整侧栏入口的顺序与显示。顺序在「游戏 / 内容与社区 / 系统」各分组内生效，主页与设置始终显示。", items,
+            SidebarItems.Select(item => item.Key))
         {
             Owner = this
         };
@@ -140,7 +141,7 @@ public partial class MainWindow
         var hint = "调整主页卡片的顺序与显示，卡片排在横幅下方。";
         if (_data.Appearance.HomeMode != LauncherHomeMode.Preset)
             hint += "当前主页模式只显示横幅或自定义页面，卡片布局在「预设」模式下生效。";
-        var editor = new LayoutEditorWindow("自定义主页", hint, items) { Owner = this };
+        var editor = new LayoutEditorWindow("自定义主页", hint, items, HomeCards.Select(card => card.Key)) { Owner = this };
         if (editor.ShowDialog() != true) return;
         if (!Commit(_data with
         {
