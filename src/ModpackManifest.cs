@@ -14,7 +14,6 @@ internal sealed record ModpackFile(
     string Path,
     ModrinthHashes? Hashes,
     string[]? Downloads,
-    [property: JsonPropertyName("fileSize")] long FileSize,
     Dictionary<string, string>? Env);
 
 /// <summary>一次整合包更新的结果：未变化而跳过、重新下载、写入的覆盖文件，以及不在新包里的 Mod。</summary>

@@ -1,6 +1,6 @@
 namespace IxmeTia;
 
-/// <summary>新闻页的一条：模板显示标题、分类与日期、正文、配图，有 HTTPS 链接时给出「阅读全文」。</summary>
+/// <summary>新闻页的一条：模板显示标题、分类与日期、正文，有 HTTPS 链接时给出「阅读全文」。</summary>
 internal sealed record NewsEntry(AppNewsItem Item)
 {
     public string Title => Item.Title;
@@ -8,8 +8,6 @@ internal sealed record NewsEntry(AppNewsItem Item)
     /// <summary>OpenNewsLinkClicked 读它，只打开绝对 HTTPS 地址。</summary>
     public string? Link => Item.Link;
     public bool HasLink => IsHttps(Item.Link);
-    /// <summary>只显示 HTTPS 配图；没有时为 null，模板把图片收起。</summary>
-    public string? Image => IsHttps(Item.ImageUrl) ? Item.ImageUrl : null;
 
     /// <summary>例如「更新 · 2024-05-01 · 机器翻译」；缺的部分不显示。</summary>
     public string Meta => string.Join(" · ", new[]

@@ -4,5 +4,4 @@ namespace IxmeTia;
 internal sealed record SkinEntry(AppSkin Skin)
 {
     public string Name => Skin.Name;
-    public string Description => Skin.Description;
 }

@@ -6,12 +6,8 @@ namespace IxmeTia;
 /// </summary>
 internal sealed record WorldInfo(string Name, string Directory, string Subtitle, bool Damaged, DateTime LastWrite);
 
-/// <summary>世界页列表的一行；损坏的世界在名字前标 ⚠。</summary>
-internal sealed record WorldRow(WorldInfo World)
-{
-    public string Name => (World.Damaged ? "⚠ " : "") + World.Name;
-    public string Subtitle => World.Subtitle;
-}
+/// <summary>世界页列表的一行。</summary>
+internal sealed record WorldRow(WorldInfo World);
 
 /// <summary>One zip under world-backups/&lt;world&gt;/; CreatedAt is the zip's last write time.</summary>
 internal sealed record WorldBackup(string Path, DateTime CreatedAt, string Size)

@@ -35,7 +35,7 @@ public class OnlineTests
     }
 
     [Fact]
-    public async Task NewsEntriesShowMetaAndOnlyHttpsLinksAndImages()
+    public async Task NewsEntriesShowMetaAndOnlyHttpsLinks()
     {
         var items = (await Reply<AppNewsRoster>("""
             {"items":[{"id":"n1","title":"新版本","body":"正文","translated":true,"category":"更新",
@@ -44,10 +44,8 @@ public class OnlineTests
             """))!.Items.Select(item => new NewsEntry(item)).ToArray();
         Assert.Equal("更新 · " + new DateTimeOffset(2024, 5, 1, 12, 0, 0, TimeSpan.FromHours(8)).ToLocalTime().ToString("yyyy-MM-dd") + " · 机器翻译", items[0].Meta);
         Assert.True(items[0].HasLink);
-        Assert.Equal("https://example.com/n1.png", items[0].Image);
         Assert.Equal("", items[1].Meta);
         Assert.False(items[1].HasLink);
-        Assert.Null(items[1].Image);
     }
 
     [Fact]

@@ -95,7 +95,6 @@ public class WorldToolTests
 
         WorldInfo broken = WorldBackups.List(game).Single(world => world.Name == "Broken");
         Assert.True(broken.Damaged);
-        Assert.StartsWith("⚠", new WorldRow(broken).Name);
         Assert.True(WorldBackups.Repair(broken.Directory, out string message), message);
         Assert.Equal("old", File.ReadAllText(Path.Combine(broken.Directory, "level.dat")));
         Assert.False(WorldBackups.List(game).Single(world => world.Name == "Broken").Damaged);
