@@ -23,11 +23,11 @@ public partial class MainWindow
 
     private void PacksClicked(object sender, RoutedEventArgs e) => ShowPacks();
 
-    private void ShowPacks(GameInstance? instance = null)
+    private void ShowPacks()
     {
-        // Same preference as the Mods page: the explicit instance, then the one already picked,
-        // then the current one, else the first.
-        var previous = instance ?? PackInstance ?? Current;
+        // Same preference as the Mods page: the one already picked, then the current one, else
+        // the first.
+        var previous = PackInstance ?? Current;
         ShowPage(PacksPage, PacksNav);
         // The flag keeps the picker and checkbox handlers quiet while they are reset, so the list
         // is read once below.
@@ -242,7 +242,7 @@ public partial class MainWindow
             if (ViewingRemovedPacks) RemovedPacksCheck.IsChecked = false;
             else RefreshLocalPacks();
         }
-        ShowPackResult($"已导入 {imported} 项", problems);
+        ShowModResult($"已导入 {imported} 项", problems);
     }
 
     private void OpenPackFolderClicked(object sender, RoutedEventArgs e)
@@ -328,11 +328,8 @@ public partial class MainWindow
             }
         }
         RefreshLocalPacks();
-        ShowPackResult($"已{action} {changed} 项", problems);
+        ShowModResult($"已{action} {changed} 项", problems);
     }
-
-    private void ShowPackResult(string result, List<string> problems)
-        => Status(problems.Count == 0 ? result + "。" : $"{result}，{problems.Count} 项未完成。{problems[0]}", problems.Count > 0);
 
     // ---- 实例工具 ----
 
