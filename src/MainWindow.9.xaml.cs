@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         var path = Path.Combine(LauncherData.Root, "cache", safeName + ".mrpack");
         try
         {
-            await RunOperationAsync("正在下载推荐整合包…", ct => DownloadModpackAsync(modpack, path, ct));
+            await RunOperationAsync("正在下载推荐整合包…", ct => AppFeed.DownloadModpackAsync(modpack.DownloadUrl, path, ct));
             if (_lifetime.IsCancellationRequested) return;
             await ImportModpackFromPathAsync(path);
         }

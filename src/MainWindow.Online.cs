@@ -38,9 +38,9 @@ public partial class MainWindow
 
     private void ApplyRemoteFeatures()
     {
-        // 没有下发开关时全部开启；资源库还要用户自己在设置里打开，且没有从侧栏隐藏。
+        // 没有下发开关时全部开启；资源库还要用户自己在设置里打开。
         var features = _remoteFeatures ?? new AppFeatures();
-        var resources = features.ResourceBrowser && _data.EnableResourceBrowser && !_data.SidebarHidden.Contains("resources");
+        var resources = features.ResourceBrowser && _data.EnableResourceBrowser;
         ResourcesNav.Visibility = resources ? Visibility.Visible : Visibility.Collapsed;
         if (!features.ResourceBrowser && ResourcesPage.Visibility == Visibility.Visible) ShowPage(HomePage, HomeNav);
         // ModpackCatalog 由紧随其后的 ApplyCatalog 应用：关闭时不列出推荐整合包。
@@ -58,28 +58,6 @@ public partial class MainWindow
         RecommendedModpacksEmpty.Visibility = modpacks.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         // 两个列表都空时整张推荐卡片收起。
         RecommendedCard.Visibility = servers.Length + modpacks.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
-    }
-
-    private async Task DownloadModpackAsync(AppModpack modpack, string path, CancellationToken token)
-    {
-        var label = $"正在下载整合包「{modpack.Name}」…";
-        Interlocked.Exchange(ref _progress, new GameProgress(label, 0, 0));
-        var download = AppFeed.DownloadModpackAsync(modpack.DownloadUrl, path, token);
-        // AppFeed 不回报字节数：下载期间按它的临时文件（目标名.随机串.tmp）显示已下载的大小。
-        var folder = Path.GetDirectoryName(path)!;
-        var pattern = Path.GetFileName(path) + ".*.tmp";
-        while (await Task.WhenAny(download, Task.Delay(500, CancellationToken.None)) != download)
-        {
-            try
-            {
-                var staging = new DirectoryInfo(folder).EnumerateFiles(pattern)
-                    .OrderByDescending(file => file.LastWriteTimeUtc).FirstOrDefault();
-                if (staging is { Length: > 0 })
-                    Interlocked.Exchange(ref _progress, new GameProgress($"{label} 已下载 {staging.Length / 1048576.0:0.0} MB", 0, 0));
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
-        }
-        await download;
     }
 
     private async void CheckUpdatesClicked(object sender, RoutedEventArgs e)
