@@ -41,9 +41,6 @@ internal static class GameService
     private static HttpClient CreateClient(DownloadSource source)
         => new(new MirrorHttpHandler(source)) { Timeout = TimeSpan.FromMinutes(10) };
 
-    // Same folder as LauncherData.RuntimePath.
-    private static string DefaultRuntimePath => Path.Combine(LauncherData.Root, "runtime");
-
     public static async Task<VersionCatalog> FetchCatalogAsync(CancellationToken token)
     {
         var versions = await new MinecraftLauncher(LauncherData.Root, _http).GetAllVersionsAsync(token);
@@ -83,7 +80,7 @@ internal static class GameService
     /// returns the version id to launch: vanilla, or the loader's version built on it.
     /// </summary>
     public static Task<string> InstallAsync(GameInstance instance, Action<GameProgress> progress, CancellationToken token, string java)
-        => InstallGameAsync(instance, progress, java, DefaultRuntimePath, token);
+        => InstallGameAsync(instance, progress, java, new LauncherData().RuntimePath, token);
 
     private static async Task<string> InstallGameAsync(GameInstance instance, Action<GameProgress>? progress, string java, string runtimePath, CancellationToken token)
     {
@@ -213,7 +210,7 @@ internal static class GameService
         string id = instance.InstalledVersion.Length > 0 ? instance.InstalledVersion : instance.Version;
         var version = await launcher.InstallAsync(id, null, verifyHashes: false, token);
         if (java.Length == 0)
-            java = await launcher.InstallJavaAsync(DefaultRuntimePath, version, null, token);
+            java = await launcher.InstallJavaAsync(new LauncherData().RuntimePath, version, null, token);
 
         var jvm = new List<string>(injectedJvmArguments) { $"-Xmx{settings.ResolveMemory(instance)}M" };
         var custom = SplitArguments(settings.JvmArguments).Concat(SplitArguments(instance.JvmArguments)).ToList();

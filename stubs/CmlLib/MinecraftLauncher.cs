@@ -10,7 +10,7 @@ using CmlLib.Core.ProcessBuilder;
 namespace CmlLib.Core;
 
 /// <summary>One entry of Mojang's version manifest.</summary>
-public sealed record VersionMetadata(string Id, string Type, string Url, DateTimeOffset ReleaseTime, string? Sha1);
+public sealed record VersionMetadata(string Id, string Type, DateTimeOffset ReleaseTime);
 
 public class MinecraftLauncher
 {
@@ -36,9 +36,8 @@ public class MinecraftLauncher
 
     public async Task<IReadOnlyList<VersionMetadata>> GetAllVersionsAsync(CancellationToken cancellationToken = default)
         => [.. (await ManifestAsync(cancellationToken)).OfType<JsonObject>().Select(version => new VersionMetadata(
-            Json.Str(version, "id") ?? "", Json.Str(version, "type") ?? "release", Json.Str(version, "url") ?? "",
-            DateTimeOffset.TryParse(Json.Str(version, "releaseTime"), out var released) ? released : default,
-            Json.Str(version, "sha1")))];
+            Json.Str(version, "id") ?? "", Json.Str(version, "type") ?? "release",
+            DateTimeOffset.TryParse(Json.Str(version, "releaseTime"), out var released) ? released : default))];
 
     private async Task<JsonArray> ManifestAsync(CancellationToken cancellationToken)
         => _manifest ??= (await Json.GetAsync(HttpClient, VersionManifestUrl, cancellationToken))["versions"] as JsonArray
@@ -191,7 +190,7 @@ public class MinecraftLauncher
             ["auth_access_token"] = session.AccessToken ?? "",
             ["auth_session"] = $"token:{session.AccessToken}:{session.UUID}",
             ["auth_xuid"] = session.Xuid ?? "",
-            ["clientid"] = option.ClientId ?? "",
+            ["clientid"] = "",
             ["user_type"] = session.UserType ?? "legacy",
             ["user_properties"] = option.UserProperties is { Length: > 0 } properties ? properties : "{}",
             ["version_type"] = option.VersionType is { Length: > 0 } type ? type : version.Type,

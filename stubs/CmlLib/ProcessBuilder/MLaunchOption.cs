@@ -18,7 +18,6 @@ public class MLaunchOption
     public string? UserProperties { get; set; }
     /// <summary>Shown by the game as the version type; the version's own type when empty.</summary>
     public string? VersionType { get; set; }
-    public string? ClientId { get; set; }
     public string LauncherName { get; set; } = "CmlLib";
     public string LauncherVersion { get; set; } = "4";
     /// <summary>Added after the version's JVM arguments, before the main class.</summary>

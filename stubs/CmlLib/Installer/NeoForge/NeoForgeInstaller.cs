@@ -18,7 +18,7 @@ public class NeoForgeInstaller(MinecraftLauncher launcher, HttpClient httpClient
         string prefix = parts[0] == "1" && parts.Length > 1 ? $"{parts[1]}.{(parts.Length > 2 ? parts[2] : "0")}." : gameVersion + ".";
         return [.. versions.Select(item => item?.GetValue<string>()).OfType<string>()
             .Where(version => version.StartsWith(prefix, StringComparison.Ordinal)).Reverse()
-            .Select(version => new NeoForgeVersion(gameVersion, version))];
+            .Select(version => new NeoForgeVersion(version))];
     }
 
     /// <summary>Installs a NeoForge build; javaPath runs the installer's processors. Returns the version id.</summary>
@@ -28,4 +28,4 @@ public class NeoForgeInstaller(MinecraftLauncher launcher, HttpClient httpClient
             javaPath, progress, cancellationToken);
 }
 
-public sealed record NeoForgeVersion(string MinecraftVersionName, string NeoForgeVersionName);
+public sealed record NeoForgeVersion(string NeoForgeVersionName);
