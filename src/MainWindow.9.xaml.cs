@@ -206,7 +206,7 @@ public partial class MainWindow : Window
             var downloaded = false;
             await RunOperationAsync("正在下载推荐整合包…", async ct =>
             {
-                await DownloadModpackAsync(modpack, path, ct);
+                await AppFeed.DownloadModpackAsync(modpack.DownloadUrl, path, ct);
                 downloaded = true;
             });
             if (!downloaded || _lifetime.IsCancellationRequested) return;
