@@ -99,9 +99,9 @@ internal static class AppFeed
         return await JsonHttp.ReadAsync<AppJoinResult>(response.Content, cancellationToken);
     }
 
-    public static async Task<bool> HeartbeatRoomAsync(string code, CancellationToken cancellationToken, HttpClient? client = null)
+    public static async Task<bool> HeartbeatRoomAsync(string code, CancellationToken cancellationToken)
     {
-        using HttpResponseMessage response = await (client ?? Http).PostAsync($"v1/rooms/{code}/heartbeat", null, cancellationToken);
+        using HttpResponseMessage response = await Http.PostAsync($"v1/rooms/{code}/heartbeat", null, cancellationToken);
         // Only a 404 means the room is gone (false); every other failure status throws.
         if (response.StatusCode == System.Net.HttpStatusCode.NotFound) return false;
         response.EnsureSuccessStatusCode();

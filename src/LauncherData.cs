@@ -223,7 +223,7 @@ internal sealed record LauncherData
     /// </summary>
     public int WorldBackupRetention { get; init; } = 5;
 
-    /// <summary>启动游戏前自动保存配置文件快照（启动保险）；默认开启，可在维护中手动关闭。</summary>
+    /// <summary>启动游戏和整合包覆盖更新前自动保存配置文件快照；默认开启，可在维护中手动关闭。</summary>
     public bool SafetySnapshot { get; init; } = true;
 
     /// <summary>配置文件快照每个实例保留的份数。</summary>

@@ -434,8 +434,7 @@ public partial class MainWindow
             && ItemsControl.ContainerFromElement(InstanceList, src) is ListBoxItem { DataContext: GameInstance hit })
             target = hit.Group;
         // On a group header: the group its instances share.
-        else if (e.OriginalSource is DependencyObject header
-            && ItemsControl.ContainerFromElement(InstanceList, header) is GroupItem { DataContext: System.Windows.Data.CollectionViewGroup { Items: [GameInstance first, ..] } })
+        else if (e.OriginalSource is FrameworkElement { DataContext: System.Windows.Data.CollectionViewGroup { Items: [GameInstance first, ..] } })
             target = first.Group;
         if (ReplaceInstance(item with { Group = target }))
             Status(target.Length == 0 ? "已把「" + item.Name + "」移出分组。" : $"已把「{item.Name}」加入分组「{target}」。");

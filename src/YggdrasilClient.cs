@@ -262,7 +262,7 @@ internal static class YggdrasilClient
     /// 用认证服务器重新签发令牌。令牌已绑定角色，不再发送 selectedProfile（服务器会拒绝）。
     /// </summary>
     public static async Task<ThirdPartyLoginResult?> RefreshAsync(
-        string apiRoot, ThirdPartyAuth current, CancellationToken cancellationToken, HttpClient? client = null)
+        string apiRoot, ThirdPartyAuth current, CancellationToken cancellationToken)
     {
         var body = new
         {
@@ -272,7 +272,7 @@ internal static class YggdrasilClient
         };
         try
         {
-            using HttpResponseMessage response = await (client ?? Http).PostAsJsonAsync(
+            using HttpResponseMessage response = await Http.PostAsJsonAsync(
                 apiRoot + "authserver/refresh", body, cancellationToken);
             if (!response.IsSuccessStatusCode)
                 return null;

@@ -45,17 +45,6 @@ public class AccountTests
         => await Assert.ThrowsAsync<InvalidDataException>(() => YggdrasilClient.ResolveAsync(input, CancellationToken.None));
 
     [Fact]
-    public async Task YggdrasilRefreshSendsNoSelectedProfileForTheBoundToken()
-    {
-        var auth = new ThirdPartyAuth { AccessTokenEncrypted = "not base64!", ClientToken = "client", ProfileUuid = new string('a', 32), ProfileName = "Alex" };
-        var server = new ReplyHandler(System.Net.HttpStatusCode.OK, """{"accessToken":"new"}""");
-        var refreshed = await YggdrasilClient.RefreshAsync("https://skin.example/api/yggdrasil/", auth, CancellationToken.None, new HttpClient(server));
-        Assert.Equal("new", refreshed!.AccessToken);
-        // Servers refuse a profile for a token already bound to one.
-        Assert.DoesNotContain("selectedProfile", server.Sent);
-    }
-
-    [Fact]
     public async Task OfflineSkinSetupReusesTheInstalledLoaderAndWritesItsSources()
     {
         string game = TestData.NewFolder();

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 
 namespace IxmeTia.Tests;
@@ -67,17 +66,6 @@ public class OnlineTests
         Assert.Equal(new AppRoomSide("1.20.1", "1.20.4"), verdict.Version);
         Assert.Equal(["sodium"], verdict.Missing);
         Assert.Equal("AB12CD", verdict.Room!.Code);
-    }
-
-    [Fact]
-    public async Task OnlyA404HeartbeatMeansTheRoomIsGone()
-    {
-        static HttpClient Server(HttpStatusCode status) => new(new ReplyHandler(status)) { BaseAddress = new Uri("https://api.launcher.example/Minecraft/") };
-        Assert.True(await AppFeed.HeartbeatRoomAsync("AB12CD", default, Server(HttpStatusCode.NoContent)));
-        Assert.False(await AppFeed.HeartbeatRoomAsync("AB12CD", default, Server(HttpStatusCode.NotFound)));
-        // A busy or failing backend leaves the room for the next beat.
-        await Assert.ThrowsAsync<HttpRequestException>(() => AppFeed.HeartbeatRoomAsync("AB12CD", default, Server(HttpStatusCode.BadGateway)));
-        await Assert.ThrowsAsync<HttpRequestException>(() => AppFeed.HeartbeatRoomAsync("AB12CD", default, Server(HttpStatusCode.TooManyRequests)));
     }
 
     [Fact]

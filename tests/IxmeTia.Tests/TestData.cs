@@ -1,4 +1,3 @@
-using System.Net;
 using System.Runtime.CompilerServices;
 
 namespace IxmeTia.Tests;
@@ -21,17 +20,5 @@ internal static class TestData
         string path = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
         return path;
-    }
-}
-
-// Answers every request with one status and body and keeps the body sent, for an HttpClient the code takes.
-internal sealed class ReplyHandler(HttpStatusCode status, string body = "") : HttpMessageHandler
-{
-    public string Sent { get; private set; } = "";
-
-    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-    {
-        if (request.Content is { } content) Sent = await content.ReadAsStringAsync(cancellationToken);
-        return new HttpResponseMessage(status) { Content = new StringContent(body) };
     }
 }
