@@ -65,11 +65,11 @@ public partial class LayoutEditorWindow : Window
 
     private void ResetClicked(object sender, RoutedEventArgs e)
     {
-        // Rows are replaced with fresh objects, discarding the user's edits. The caller sees the
-        // result only if the dialog is then confirmed.
+        // Rows are replaced with fresh objects, discarding the user's edits; every row that can be
+        // hidden is shown again. The caller sees the result only if the dialog is then confirmed.
         _items.Clear();
         foreach (var item in _defaults.OrderBy(item => _defaultOrder.IndexOf(item.Key)))
-            _items.Add(new LayoutEditorItem(item.Key, item.Title, item.Subtitle, item.Visible, item.CanHide));
+            _items.Add(new LayoutEditorItem(item.Key, item.Title, item.Subtitle, item.Visible || item.CanHide, item.CanHide));
         UpdateMoveAvailability();
         HintText.Text = "已恢复默认布局，点击「保存」生效。";
     }

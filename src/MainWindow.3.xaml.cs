@@ -472,8 +472,9 @@ public partial class MainWindow : Window
                 var path = Path.GetFullPath(Path.Combine(modsRoot, item.Filename));
                 if (!IsInsideDirectory(modsRoot, path))
                     throw new InvalidOperationException($"文件名无效：{item.Filename}");
-                // 同名或同一项目（含 .disabled、旧版）也算已有，不重下、不恢复
-                if (!File.Exists(path) && !File.Exists(path + ".disabled") && !projects.Contains(item.ProjectId))
+                // 同名文件（含 .disabled）算已有，不重下、不恢复；依赖项目已装（含旧版）也跳过，所选版本本身照常下载
+                if (!File.Exists(path) && !File.Exists(path + ".disabled")
+                    && (item.ProjectId == version.ProjectId || !projects.Contains(item.ProjectId)))
                     await ModrinthApi.DownloadAsync(item, path, token);
                 // Skipped files are counted too, so progress always reaches the total.
                 done++;
