@@ -472,8 +472,13 @@ public partial class MainWindow : Window
         {
             string name = Path.GetFileName(entry);
             // The lock file stays behind because this process still holds it open; every other
-            // entry is moved.
+            // entry but the new folder is moved.
             if (name.Equals("launcher.lock", StringComparison.OrdinalIgnoreCase)) continue; // 当前进程仍持有锁
+            // A new folder chosen inside the old one is not moved into itself; one deeper inside
+            // an entry cannot be copied into it.
+            if (entry.Equals(target, StringComparison.OrdinalIgnoreCase)) continue;
+            if (target.StartsWith(entry + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                throw new IOException("新数据目录不能位于旧数据目录的子文件夹中。");
             string destination = Path.Combine(target, name);
             if (Directory.Exists(entry))
             {

@@ -157,11 +157,12 @@ public partial class MainWindow {
     }
 
     private void UserSignOutClicked(object sender, RoutedEventArgs e) {
-        // The in-memory session is dropped even if the commit fails; the status message is then
-        // shown regardless.
+        // The in-memory session is dropped even if the commit fails; the view follows it, and
+        // Commit's error stays shown in place of the success message.
         _userAccount.SignOut();
-        if (Commit(_data with { MicrosoftSessionEncrypted = "" })) RefreshAccount();
-        Status("已退出方境中的 user 会话。", false);
+        bool saved = Commit(_data with { MicrosoftSessionEncrypted = "" });
+        RefreshAccount();
+        if (saved) Status("已退出方境中的 user 会话。", false);
     }
 
     private void RefreshAccount() {

@@ -343,6 +343,15 @@ public partial class MainWindow
 			Status("当前实例已经使用方境独立目录。", false);
 			return;
 		}
+		if (Busy)
+		{
+			return;
+		}
+		if (IsRunning(instance))
+		{
+			Status("请先退出该实例正在运行的游戏。", true);
+			return;
+		}
 		if (MessageBox.Show(this, "恢复为方境独立目录后，实例会使用方境数据目录下的独立文件夹；原自定义目录中的游戏文件与存档不会被删除。是否继续？",
 			"恢复默认目录", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
 		{

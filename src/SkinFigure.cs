@@ -27,11 +27,10 @@ internal static class SkinFigure
     private static readonly (int X, int Y, int W, int H, double Ux, double Uy) RightSleeve = (44, 36, 4, 12, 0, 8);
 
     /// <summary>
-    /// Accepts 64 or 128 wide with 32 or 64 tall, so a 128x32 texture passes and is treated as
-    /// legacy.
+    /// Accepts 64 or 128 wide, square or half as tall (legacy).
     /// </summary>
     public static bool IsSupported(BitmapSource skin) =>
-        skin.PixelWidth is 64 or 128 && skin.PixelHeight is 32 or 64;
+        skin.PixelWidth is 64 or 128 && (skin.PixelHeight == skin.PixelWidth || skin.PixelHeight * 2 == skin.PixelWidth);
 
     /// <param name="showLayers">Draw the second skin layer (jacket, hat, sleeves).</param>
     public static void Fill(Canvas canvas, BitmapSource skin, bool showLayers)
@@ -42,7 +41,7 @@ internal static class SkinFigure
         canvas.Width = 16 * Scale;
         canvas.Height = 32 * Scale;
 
-        var legacy = skin.PixelHeight < 64;
+        var legacy = skin.PixelHeight < skin.PixelWidth;
         // On 128-wide skins each texel is 2x2 pixels, so Head crops from (16,16) with size 16x16.
         var unit = skin.PixelWidth == 128 ? 2 : 1;
         void Add((int X, int Y, int W, int H, double Ux, double Uy) part)
@@ -79,7 +78,7 @@ internal static class SkinFigure
         // top.
         Add(Body);
         Add(Head);
-        // Legacy skins have no second-layer texels, so overlays are drawn only for 64-tall
+        // Legacy skins have no second-layer texels, so overlays are drawn only for square
         // textures.
         if (showLayers && !legacy)
         {

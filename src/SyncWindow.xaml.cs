@@ -49,6 +49,8 @@ public partial class SyncWindow : Window
             StatusText.Text = "请输入或生成同步码（8–64 位字母/数字/下划线/短横线）。";
             return;
         }
+        // An upload or restore that holds the flag keeps it; this refresh clears only its own.
+        bool owner = !_busy;
         _busy = true;
         StatusText.Text = "正在读取云端版本…";
         try
@@ -68,7 +70,7 @@ public partial class SyncWindow : Window
         {
             StatusText.Text = "读取失败：" + ex.Message;
         }
-        finally { _busy = false; }
+        finally { if (owner) _busy = false; }
     }
 
     private void GenerateClicked(object sender, RoutedEventArgs e)

@@ -118,6 +118,9 @@ internal static class YggdrasilClient
                 throw new InvalidDataException(
                     $"认证服务器返回 HTTP {(int)response.StatusCode} 重定向，但未提供有效的 API 地址，已停止。");
             }
+            // 没有元数据端点的服务器对根地址返回 404，同样保留用户填写的根地址。
+            if (response.StatusCode == HttpStatusCode.NotFound)
+                return (metadataUrl, "");
             response.EnsureSuccessStatusCode();
 
             string text = await response.Content.ReadAsStringAsync(cancellationToken);
