@@ -18,10 +18,12 @@ internal static class CrashAnalyzer
     private static readonly Regex ModSection = new("^-- MOD (\\S+) --$", RegexOptions.Compiled);
     /// <summary>
     /// Captures the parenthesised id in a line such as "Example Mod (examplemod)"; tried before the
-    /// Fabric form.
+    /// Fabric form. Words with a ':' are left out, so "Operating System: Windows 10 (amd64)" is
+    /// no mod.
     /// </summary>
-    private static readonly Regex SystemDetailMod = new("^\\s*[^\\s(]+\\s+\\(([a-zA-Z0-9_.-]+)\\)", RegexOptions.Compiled);
-    private static readonly Regex FabricModsLine = new("^\\s*([a-zA-Z0-9_.-]+):\\s", RegexOptions.Compiled);
+    private static readonly Regex SystemDetailMod = new("^\\s*(?:[^\\s(:]+\\s+)+\\(([a-zA-Z0-9_.-]+)\\)", RegexOptions.Compiled);
+    // Fabric lists its mods two tabs deep; one-tab details such as "Memory: …" are no mods.
+    private static readonly Regex FabricModsLine = new("^\\t\\t\\s*([a-zA-Z0-9_.-]+):\\s", RegexOptions.Compiled);
 
     /// <summary>（模式，建议，可选：模式中用于捕获模组名的命名组），纯数据，便于后续从索引下发更新。</summary>
     internal sealed record CrashRuleDefinition(string Id, string Title, string Pattern, string[] Advice, string? ModGroup = null);

@@ -157,21 +157,28 @@ public class WorldToolTests
     }
 
     [Fact]
-    public void SuspectModsLeaveOutTheSystemDetailsList()
+    public void SystemDetailsListTheModsButNotTheSuspects()
     {
         string game = TestData.NewFolder();
         string report = Write(Path.Combine(game, "crash-reports", "crash.txt"), Crash.Replace("examplemod", "badmod") + """
 
             -- System Details --
+            	Operating System: Windows 10 (amd64) version 10.0
+            	Memory: 1024 bytes (1 MiB)
+            	CPUs: 8
             	Mod List:
             		Bad Mod (badmod)
             		Good Mod (goodmod)
             		Other Mod (othermod)
+            	Fabric Mods: 
+            		fabric-api: Fabric API 0.92.0
             """);
         foreach (string id in new[] { "badmod", "goodmod", "othermod" })
             Jar(Path.Combine(game, "mods", id + ".jar"), $$"""{"id":"{{id}}"}""");
 
-        Assert.Equal(["badmod"], CrashAnalyzer.SuspectMods(CrashAnalyzer.Parse(report)!, game));
+        CrashReportInfo info = CrashAnalyzer.Parse(report)!;
+        Assert.Equal(["badmod", "goodmod", "othermod", "fabric-api"], info.MentionedModIds);
+        Assert.Equal(["badmod"], CrashAnalyzer.SuspectMods(info, game));
     }
 
     [Fact]
