@@ -37,9 +37,11 @@ public partial class CrashReportWindow : Window
         // report are cleared here.
         if (ReportPicker.SelectedItem is null)
         {
+            _current = null;
             ReportDescription.Text = "暂无崩溃报告";
             ReportTime.Text = "";
             MainException.Text = "";
+            RootCauseText.Visibility = Visibility.Collapsed;
             AdviceList.ItemsSource = null;
             DiagnosisTitle.Text = "";
             StackText.Text = "";
@@ -163,8 +165,15 @@ public partial class CrashReportWindow : Window
             // Only the first 12 stack lines are copied to keep the summary short enough to paste.
             foreach (string line in _current.StackLines.Take(12)) builder.AppendLine(line);
         }
-        Clipboard.SetText(builder.ToString());
-        ViewerStatus.Text = "已复制关键信息，可直接粘贴给他人求助。";
+        try
+        {
+            Clipboard.SetText(builder.ToString());
+            ViewerStatus.Text = "已复制关键信息，可直接粘贴给他人求助。";
+        }
+        catch (System.Runtime.InteropServices.ExternalException)
+        {
+            ViewerStatus.Text = "复制失败，请重试。";
+        }
     }
 
     private async void UploadMclogsClicked(object sender, RoutedEventArgs e)
@@ -204,8 +213,15 @@ public partial class CrashReportWindow : Window
             // A successful status with no "url" field is treated as a failure, so the clipboard is
             // never overwritten with an empty value.
             if (string.IsNullOrWhiteSpace(url)) throw new InvalidDataException("服务没有返回链接。");
-            Clipboard.SetText(url);
-            ViewerStatus.Text = "已上传并复制链接：" + url;
+            try
+            {
+                Clipboard.SetText(url);
+                ViewerStatus.Text = "已上传并复制链接：" + url;
+            }
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                ViewerStatus.Text = "已上传，复制链接失败，请手动复制：" + url;
+            }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException or InvalidDataException)
         {
@@ -220,9 +236,9 @@ public partial class CrashReportWindow : Window
     internal static string Redact(string text)
     {
         text = Regex.Replace(text, @"\b(?:\d{1,3}\.){3}\d{1,3}\b", "<ip>");
-        // Needs at least three colon-separated hex groups, so "a1:b2:c3" style text matches while
-        // a single "12:34" time stamp does not.
-        text = Regex.Replace(text, @"\b(?:[0-9a-fA-F]{1,4}:){2,7}[0-9a-fA-F]{1,4}\b", "<ip>");
+        // Needs at least four colon-separated hex groups, so "a1:b2:c3:d4" style text matches while
+        // a "12:34:56" time stamp does not.
+        text = Regex.Replace(text, @"\b(?:[0-9a-fA-F]{1,4}:){3,7}[0-9a-fA-F]{1,4}\b", "<ip>");
         // Swallows everything after Users up to whitespace or a quote, so the user name and the
         // rest of the path are replaced together.
         text = Regex.Replace(text, @"[A-Za-z]:[\\/]Users[\\/][^\s""']*", "<user-path>");

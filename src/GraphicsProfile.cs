@@ -201,9 +201,9 @@ internal static class GraphicsProfile
                 lines.Add(key + ":" + value);
             }
         }
-        // The backup is taken just before the write and replaces any earlier backup, so it holds
-        // the state before this apply.
-        if (File.Exists(optionsFile))
+        // The backup is taken before the first apply only and never replaced, so it keeps the
+        // user's own options through later applies.
+        if (File.Exists(optionsFile) && !File.Exists(optionsFile + ".ixmetia-backup"))
         {
             File.Copy(optionsFile, optionsFile + ".ixmetia-backup", overwrite: true);
         }
@@ -323,7 +323,7 @@ public partial class GraphicsProfileWindow : Window
                 StatusText.Text = "请先退出游戏后再修改游戏文件。";
             }
         }
-        else if (previous && announce)
+        else if (previous)
         {
             StatusText.Text = "游戏已退出，现在可以应用画质方案。";
         }

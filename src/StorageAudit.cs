@@ -115,13 +115,18 @@ internal static class StorageAudit
             cancellationToken.ThrowIfCancellationRequested();
             var mods = Path.Combine(directory, "mods");
             if (!Directory.Exists(mods)) continue;
-            foreach (var jar in Directory.EnumerateFiles(mods, "*.jar"))
+            // An unreadable mods folder, or a jar removed during the scan, ends only that folder.
+            try
             {
-                var name = Path.GetFileName(jar);
-                var length = new FileInfo(jar).Length;
-                if (!map.TryGetValue(name, out var sizes)) map[name] = sizes = [];
-                sizes.Add(length);
+                foreach (var jar in Directory.EnumerateFiles(mods, "*.jar"))
+                {
+                    var name = Path.GetFileName(jar);
+                    var length = new FileInfo(jar).Length;
+                    if (!map.TryGetValue(name, out var sizes)) map[name] = sizes = [];
+                    sizes.Add(length);
+                }
             }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
         return map
             .Where(group => group.Value.Count > 1)

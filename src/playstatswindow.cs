@@ -98,8 +98,8 @@ public partial class PlayStatsWindow : Window
         {
             var value = _report.MonthlyMinutes[month];
             // Scaled to the busiest month, e.g. 380 width, 120 of 300 minutes gives 152; nonzero
-            // bars are kept at least 2 wide, and an all-zero year draws no bars.
-            var width = maxMonthly == 0 ? 0 : Math.Max(2, barArea * value / maxMonthly);
+            // bars are kept at least 2 wide, and a month without play draws no bar.
+            var width = value == 0 ? 0 : Math.Max(2, barArea * value / maxMonthly);
             return new MonthRow($"{month + 1} 月", $"{FormatMinutes(value)} · {_report.MonthlyLaunches[month]} 次", width);
         }).ToArray();
     }
