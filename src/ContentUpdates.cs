@@ -166,9 +166,9 @@ internal static class ContentUpdates
 
                 if (text is not null)
                 {
-                    // Control characters are dropped but spaces are kept. The next step then
+                    // Control characters (line breaks too) become spaces. The next step then
                     // collapses runs of whitespace to single spaces.
-                    text = new string(text.Where(ch => !char.IsControl(ch) || ch == ' ').ToArray());
+                    text = new string(text.Select(ch => char.IsControl(ch) ? ' ' : ch).ToArray());
                     text = System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " ").Trim();
                     // The description is capped at 120 characters plus an ellipsis. A text that
                     // becomes empty after cleaning is treated as having no description.
@@ -186,9 +186,10 @@ internal static class ContentUpdates
 
             string? packFormat = null;
             if (pack.TryGetProperty("pack_format", out JsonElement formatElement)
-                && formatElement.ValueKind == JsonValueKind.Number)
+                && formatElement.ValueKind == JsonValueKind.Number
+                && formatElement.TryGetInt32(out int format))
             {
-                packFormat = formatElement.GetInt32().ToString();
+                packFormat = format.ToString();
             }
 
             return (description, packFormat);
@@ -311,7 +312,7 @@ internal static class ContentUpdates
             ModrinthFile? file = null;
             // Only the first five versions, in the order the API returns them, are searched for a
             // primary .zip. If none has one, the first version's primary file is used whatever its
-            // extension.
+            // extension; with no primary file at all the row fails.
             foreach (ModrinthVersion candidate in versions.Take(5))
             {
                 file = candidate.Files.FirstOrDefault(item => item.Primary
@@ -324,7 +325,8 @@ internal static class ContentUpdates
                 }
             }
 
-            file ??= chosen.Files.First(item => item.Primary && item.Url.Length > 0);
+            file ??= chosen.Files.FirstOrDefault(item => item.Primary && item.Url.Length > 0)
+                ?? throw new InvalidDataException("该版本没有可下载的主文件。");
 
             // "Up to date" is decided only by a case-insensitive match of the local file name
             // against the catalogue file name. Any rename counts as an update.

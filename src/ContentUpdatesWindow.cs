@@ -96,7 +96,7 @@ public partial class ContentUpdatesWindow : Window
             // already shown is not reset each time.
             if (announce || StatusText.Text != _blockedMessage) StatusText.Text = _blockedMessage;
         }
-        else if (wasBlocked && announce)
+        else if (wasBlocked)
         {
             StatusText.Text = "限制已解除，现在可以继续更新内容。";
         }
@@ -181,6 +181,7 @@ public partial class ContentUpdatesWindow : Window
                     succeeded++;
                     StatusText.Text = $"已下载 {name}。";
                 }
+                catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { return; }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
                                               or HttpRequestException or OperationCanceledException)
                 {

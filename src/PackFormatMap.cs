@@ -103,9 +103,9 @@ internal static class PackFormatMap
     private static int? ReadNumber(System.Text.Json.JsonElement parent, string name)
     {
         if (parent.TryGetProperty(name, out System.Text.Json.JsonElement element) &&
-            element.ValueKind == System.Text.Json.JsonValueKind.Number)
+            element.ValueKind == System.Text.Json.JsonValueKind.Number && element.TryGetInt32(out int value))
         {
-            return element.GetInt32();
+            return value;
         }
 
         return null;
@@ -122,14 +122,15 @@ internal static class PackFormatMap
             return null;
         }
 
-        if (element.ValueKind == System.Text.Json.JsonValueKind.Number)
+        if (element.ValueKind == System.Text.Json.JsonValueKind.Number && element.TryGetInt32(out int value))
         {
-            return element.GetInt32();
+            return value;
         }
 
-        if (element.ValueKind == System.Text.Json.JsonValueKind.Array && element.GetArrayLength() > 0)
+        if (element.ValueKind == System.Text.Json.JsonValueKind.Array && element.GetArrayLength() > 0
+            && element[0].ValueKind == System.Text.Json.JsonValueKind.Number && element[0].TryGetInt32(out int first))
         {
-            return element[0].GetInt32();
+            return first;
         }
 
         return null;

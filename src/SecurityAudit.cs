@@ -66,7 +66,8 @@ internal static class SecurityAudit
                     known[hash] = version;
                 }
             }
-            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidDataException)
+            catch (Exception exception) when (exception is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidDataException
+                && !cancellationToken.IsCancellationRequested)
             {
                 // Offline audit should still return local blocklist results instead of looking frozen.
                 report("无法连接 Modrinth，来源识别将不完整。");
@@ -114,9 +115,14 @@ internal static class SecurityAudit
         var entry = new QuarantineEntry(Path.GetFileName(stored), finding.Path, DateTimeOffset.Now.ToString("o"), finding.Sha1);
         var entries = ReadIndex(gameDirectory);
         entries.Add(entry);
-        // The jar is moved before the index is written; if the write fails the file stays
-        // quarantined but is not listed.
-        WriteIndex(gameDirectory, entries);
+        // The jar is moved before the index is written; if the write fails it goes back to mods,
+        // so no quarantined file is left unlisted.
+        if (!WriteIndex(gameDirectory, entries))
+        {
+            File.Move(stored, finding.Path);
+            throw new IOException("写入隔离区索引失败，文件已放回 mods。");
+        }
+
         return entry;
     }
 
@@ -179,16 +185,18 @@ internal static class SecurityAudit
         }
     }
 
-    private static void WriteIndex(string gameDirectory, List<QuarantineEntry> entries)
+    private static bool WriteIndex(string gameDirectory, List<QuarantineEntry> entries)
     {
         try
         {
             Directory.CreateDirectory(QuarantineFolder(gameDirectory));
             File.WriteAllText(QuarantineIndex(gameDirectory), System.Text.Json.JsonSerializer.Serialize(entries));
+            return true;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            // Index is advisory; a missing index only hides quarantined entries until the next successful write.
+            // Restore goes on without it: its jar is already back in mods and only the stale entry stays listed.
+            return false;
         }
     }
 }

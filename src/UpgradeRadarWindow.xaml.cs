@@ -177,7 +177,7 @@ public partial class UpgradeRadarWindow : Window
             if (announce || StatusText.Text != _blockedMessage)
                 StatusText.Text = _blockedMessage;
         }
-        else if (wasBlocked && announce)
+        else if (wasBlocked)
         {
             StatusText.Text = "限制已解除，现在可以继续升级 Mod。";
         }
@@ -325,6 +325,11 @@ public partial class UpgradeRadarWindow : Window
                     var oldFile = await UpgradeRadar.UpgradeAsync(rows[index], _gameDirectory, _lifetime.Token);
                     succeeded++;
                     StatusText.Text = "已下载 " + oldFile + "。";
+                }
+                catch (System.OperationCanceledException) when (_lifetime.IsCancellationRequested)
+                {
+                    // 窗口关闭中止升级：不再继续其余项目。
+                    return;
                 }
                 catch (System.Exception exception) when (exception is System.IO.IOException
                     or System.UnauthorizedAccessException or System.IO.InvalidDataException
