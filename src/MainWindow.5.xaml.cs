@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         {
             var use = envFormat!.ToLowerInvariant() is "curseforge" or "cf" or "multimc" or "mmc";
             dialog.FilterIndex = use ? 2 : 1;
-            dialog.FileName = item.Name + (use ? ".zip" : ".mrpack");
+            dialog.FileName = Path.ChangeExtension(dialog.FileName, use ? ".zip" : ".mrpack");
         }
         // When set, this environment variable overrides the format chosen in the dialog.
         var envOverride = Environment.GetEnvironmentVariable("IXMETIA_EXPORT_FORMAT");

@@ -171,7 +171,9 @@ public partial class MigrateWindow : Window
         var gameDirectory = versionsDirectory.Equals(normalized, StringComparison.OrdinalIgnoreCase)
             ? Path.GetDirectoryName(normalized) ?? normalized
             : normalized;
-        if (!Directory.Exists(versionsDirectory))
+        // A folder taken as the versions folder itself must hold at least one version folder.
+        if (versionsDirectory == normalized
+            && !Directory.EnumerateDirectories(normalized).Any(directory => File.Exists(Path.Combine(directory, Path.GetFileName(directory) + ".json"))))
         {
             MigrateStatus.Text = "该目录下没有 versions 文件夹，可能不是完整的游戏目录：" + normalized;
             return 0;

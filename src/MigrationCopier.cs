@@ -34,16 +34,17 @@ internal static class MigrationCopier
         {
             Directory.CreateDirectory(targetGameDirectory);
             var copied = 0;
+            var failed = 0;
             // 版本文件夹本身
             var sourceVersion = Path.Combine(sourceGameDirectory, "versions", versionFolder);
             if (Directory.Exists(sourceVersion))
-                copied += CopyTree(sourceVersion, Path.Combine(targetGameDirectory, "versions", versionFolder), hardLink, report, cancellationToken);
+                copied += CopyTree(sourceVersion, Path.Combine(targetGameDirectory, "versions", versionFolder), hardLink, report, ref failed, cancellationToken);
             // 游戏数据目录
             foreach (var directory in Files)
             {
                 var source = Path.Combine(sourceGameDirectory, directory);
                 if (!Directory.Exists(source)) continue;
-                copied += CopyTree(source, Path.Combine(targetGameDirectory, directory), hardLink, report, cancellationToken);
+                copied += CopyTree(source, Path.Combine(targetGameDirectory, directory), hardLink, report, ref failed, cancellationToken);
             }
             // 选项/服务器列表/用户缓存是文件
             foreach (var looseFile in LooseFiles)
@@ -54,15 +55,16 @@ internal static class MigrationCopier
                 var source = Path.Combine(sourceGameDirectory, looseFile);
                 if (!File.Exists(source)) continue;
                 report(looseFile);
-                CopyFile(source, Path.Combine(targetGameDirectory, looseFile), hardLink);
-                copied++;
+                if (CopyFile(source, Path.Combine(targetGameDirectory, looseFile), hardLink)) copied++;
+                else failed++;
             }
-            report(hardLink ? $"已硬链接/复制 {copied} 个文件" : $"已复制 {copied} 个文件");
+            report((hardLink ? $"已硬链接/复制 {copied} 个文件" : $"已复制 {copied} 个文件")
+                + (failed > 0 ? $"，{failed} 个文件被占用或无权访问，未能复制" : ""));
         }, cancellationToken);
     }
 
-    /// <summary>复制一棵目录树，返回复制的文件数。</summary>
-    private static int CopyTree(string source, string target, bool hardLink, Action<string> report, CancellationToken cancellationToken)
+    /// <summary>复制一棵目录树，返回复制的文件数；未能复制的计入 failed。</summary>
+    private static int CopyTree(string source, string target, bool hardLink, Action<string> report, ref int failed, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(target);
         var copied = 0;
@@ -75,8 +77,8 @@ internal static class MigrationCopier
             // folder is created before its file is written.
             Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
             report(Path.GetFileName(file));
-            CopyFile(file, destination, hardLink);
-            copied++;
+            if (CopyFile(file, destination, hardLink)) copied++;
+            else failed++;
         }
         return copied;
     }
@@ -84,19 +86,20 @@ internal static class MigrationCopier
     /// <summary>
     /// 先尝试 NTFS 硬链接，失败（跨卷/非 NTFS/目标已存在）时回退为普通拷贝。
     /// </summary>
-    private static void CopyFile(string source, string destination, bool hardLink)
+    private static bool CopyFile(string source, string destination, bool hardLink)
     {
         // CreateHardLinkW returns false when the destination already exists, when the two paths
         // are on different volumes, or when the file system is not NTFS; every such case falls
         // through to a normal copy.
-        if (hardLink && CreateHardLinkW(destination, source, nint.Zero)) return;
+        if (hardLink && CreateHardLinkW(destination, source, nint.Zero)) return true;
         try
         {
             // overwrite lets a repeated import replace earlier files. A file that fails to copy is
-            // skipped so one locked file does not stop the rest.
+            // skipped and counted, so one locked file does not stop the rest.
             File.Copy(source, destination, overwrite: true);
+            return true;
         }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
+        catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 }

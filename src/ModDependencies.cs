@@ -52,9 +52,11 @@ internal static class ModDependencies
                 {
                     using var doc = JsonDocument.Parse(ReadEntry(entry));
                     var root = doc.RootElement;
+                    // quilt.mod.json keeps the id, version and provides under quilt_loader.
+                    if (root.TryGetProperty("quilt_loader", out var quiltLoader)) root = quiltLoader;
                     var id = root.TryGetProperty("id", out var x) ? x.GetString() : null;
                     var name = root.TryGetProperty("name", out var n) ? n.GetString() : null;
-                    var version = root.TryGetProperty("version", out var v) ? v.GetString() : null;
+                    var version = root.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
                     var environment = root.TryGetProperty("environment", out var env) && env.ValueKind == JsonValueKind.String ? env.GetString() ?? "both" : "both";
                     var dependsDetails = ReadJsonRanges(root, "depends");
                     var breaks = ReadJsonRanges(root, "breaks");
@@ -309,10 +311,13 @@ internal static class ModDependencies
 
     private static string Unquote(string value)
     {
+        // A quoted value first loses a trailing " #" comment after its closing quote.
+        if (value.Length > 0 && value[0] is '"' or '\'' && value.IndexOf(value[0], 1) is > 0 and var end
+            && value.IndexOf(" #", end, StringComparison.Ordinal) is >= 0 and var cut)
+            value = value[..cut].TrimEnd();
         if (value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[^1] == value[0])
             return value[1..^1];
-        // An unquoted value has a trailing " #" comment removed; a quoted value is returned as is,
-        // even if it holds " #".
+        // An unquoted value has a trailing " #" comment removed; a " #" inside the quotes is kept.
         var comment = value.IndexOf(" #", StringComparison.Ordinal);
         return comment >= 0 ? value[..comment].Trim() : value;
     }

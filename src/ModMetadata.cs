@@ -35,7 +35,9 @@ internal static class ModMetadata
                 var entry = FindEntry(archive, entryName);
                 if (entry is null) continue;
 
-                using var document = JsonDocument.Parse(ReadEntry(entry));
+                // A malformed file is skipped, so the next file, the TOML and the manifest are still tried.
+                using var document = ParseOrNull(ReadEntry(entry));
+                if (document is null) continue;
                 // For mcmod.info, the first entry with a non-empty name is used; entries without a
                 // name are skipped, and there is no id-only fallback.
                 if (entryName == "mcmod.info")
@@ -54,7 +56,11 @@ internal static class ModMetadata
                 else
                 {
                     var root = document.RootElement;
-                    if (root.TryGetProperty("name", out var name)
+                    // quilt.mod.json keeps the id and version under quilt_loader, the name under its metadata.
+                    var names = root;
+                    if (root.TryGetProperty("quilt_loader", out var loader))
+                        (root, names) = (loader, loader.TryGetProperty("metadata", out var metadata) ? metadata : loader);
+                    if (names.TryGetProperty("name", out var name)
                         && Text(name) is { Length: > 0 })
                         return (
                             Clean(name.GetString(), MaxNameLength),
@@ -116,6 +122,12 @@ internal static class ModMetadata
         using var stream = entry.Open();
         using var reader = new StreamReader(stream, Encoding.UTF8, true);
         return reader.ReadToEnd();
+    }
+
+    private static JsonDocument? ParseOrNull(string text)
+    {
+        try { return JsonDocument.Parse(text); }
+        catch (JsonException) { return null; }
     }
 
     private static IEnumerable<JsonElement> EnumerateInfoMods(JsonElement root)
@@ -195,6 +207,10 @@ internal static class ModMetadata
     /// <summary>去掉 TOML 字符串两边的可选引号和行尾注释。</summary>
     private static string Unquote(string value)
     {
+        // A quoted value first loses a trailing " #" comment after its closing quote.
+        if (value.Length > 0 && value[0] is '"' or '\'' && value.IndexOf(value[0], 1) is > 0 and var end
+            && value.IndexOf(" #", end, StringComparison.Ordinal) is >= 0 and var cut)
+            value = value[..cut].TrimEnd();
         if (value.Length >= 2 && (value[0] == '"' || value[0] == '\'') && value[^1] == value[0])
             return value[1..^1];
         var comment = value.IndexOf(" #", StringComparison.Ordinal);

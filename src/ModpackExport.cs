@@ -114,7 +114,10 @@ internal static class ModpackExport
 		report(new GameProgress("导出完成", done, total));
 
 		// In the other formats every file is bundled, so nothing counts as resolved.
-		var resolved = format == ModpackExportFormat.Mrpack ? remote.Count : 0;
+		// Only jars whose match offers a primary file are linked, as in WriteMrpackAsync.
+		var resolved = format == ModpackExportFormat.Mrpack
+			? mods.Count(mod => remote.TryGetValue(hashes[mod.Relative].Sha1, out var version) && version.Files.Any(file => file.Primary && file.Url.Length > 0))
+			: 0;
 		var local = format == ModpackExportFormat.Mrpack
 			? mods.Count - resolved + overrides.Count
 			: mods.Count + overrides.Count;

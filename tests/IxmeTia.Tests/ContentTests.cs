@@ -56,6 +56,20 @@ public class ContentTests
     }
 
     [Fact]
+    public void ModMetadataReadsQuiltAndCommentedToml()
+    {
+        string dir = TestData.NewFolder();
+        string quilt = Zip(Path.Combine(dir, "q.jar"), ("quilt.mod.json",
+            """{"schema_version":1,"quilt_loader":{"id":"quiltmod","version":"2.0","metadata":{"name":"Quilt Mod"}}}"""));
+        Assert.Equal(("Quilt Mod", "2.0", "quiltmod"), ModMetadata.Read(quilt));
+        Assert.Equal("quiltmod", ModDependencies.ReadDetails(quilt).Id);
+        // The template's trailing comments sit outside the quotes.
+        string forge = Zip(Path.Combine(dir, "f.jar"), ("META-INF/mods.toml",
+            "[[mods]]\nmodId=\"examplemod\" #mandatory\nversion=\"1.0\" #mandatory\ndisplayName=\"Example Mod\" #mandatory\n"));
+        Assert.Equal(("Example Mod", "1.0", "examplemod"), ModMetadata.Read(forge));
+    }
+
+    [Fact]
     public async Task DependencyCheckFindsMissingAndDuplicateIds()
     {
         string dir = TestData.NewFolder();
@@ -77,7 +91,8 @@ public class ContentTests
     public async Task DependencyCheckCountsProvidedIds()
     {
         string dir = TestData.NewFolder();
-        Zip(Path.Combine(dir, "mods", "fabric-api.jar"), ("fabric.mod.json", """{"id":"fabric-api","provides":["fabric"]}"""));
+        // A non-string version is read as missing.
+        Zip(Path.Combine(dir, "mods", "fabric-api.jar"), ("fabric.mod.json", """{"id":"fabric-api","version":1.2,"provides":["fabric"]}"""));
         FabricJar(dir, "a.jar", "alpha", """{"fabric":"*"}""");
 
         var report = await ModDependencies.CheckAsync(Instance(dir), dir, CancellationToken.None);
@@ -103,6 +118,27 @@ public class ContentTests
         var report = await ModDependencies.CheckAsync(Instance(dir), dir, CancellationToken.None);
 
         Assert.Equal("jei", Assert.Single(report.Missing).ModId);
+    }
+
+    [Fact]
+    public async Task DependencyCheckReadsTomlValuesWithInlineComments()
+    {
+        string dir = TestData.NewFolder();
+        Zip(Path.Combine(dir, "mods", "j.jar"), ("META-INF/mods.toml", "[[mods]]\nmodId=\"jei\" #mandatory\n"));
+        Zip(Path.Combine(dir, "mods", "n.jar"), ("META-INF/mods.toml", """
+            [[mods]]
+            modId="needsjei"
+            [[dependencies.needsjei]]
+            modId="jei"
+            mandatory=true
+            [[dependencies.needsjei]]
+            modId="kotlin" #mandatory
+            type="required" # the NeoForge form
+            """));
+
+        var report = await ModDependencies.CheckAsync(Instance(dir), dir, CancellationToken.None);
+
+        Assert.Equal("kotlin", Assert.Single(report.Missing).ModId);
     }
 
     [Fact]

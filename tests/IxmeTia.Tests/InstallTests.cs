@@ -223,12 +223,14 @@ public class InstallTests
     {
         string source = Path.Combine(TestData.NewFolder(), ".minecraft");
         foreach (var file in new[] { "versions/1.20.1-forge/1.20.1-forge.json", "versions/other/other.json",
-            "libraries/net/minecraftforge/forge/1.20.1-47.2.0/forge-1.20.1-47.2.0-client.jar", "mods/a.jar", "saves/World/level.dat", "options.txt" })
+            "libraries/net/minecraftforge/forge/1.20.1-47.2.0/forge-1.20.1-47.2.0-client.jar", "mods/a.jar", "mods/b.jar", "saves/World/level.dat", "options.txt" })
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, file))!);
             File.WriteAllText(Path.Combine(source, file), "{}");
         }
         string target = TestData.NewFolder();
+        // A file that cannot be copied is not counted as copied.
+        Directory.CreateDirectory(Path.Combine(target, "mods", "b.jar"));
         var reports = new List<string>();
         await MigrationCopier.CopyInstanceAsync(source, target, "1.20.1-forge", false, reports.Add, CancellationToken.None);
 
@@ -236,7 +238,7 @@ public class InstallTests
         // The installer's output has no download address, so the libraries come along.
         Assert.True(File.Exists(Path.Combine(target, "libraries", "net", "minecraftforge", "forge", "1.20.1-47.2.0", "forge-1.20.1-47.2.0-client.jar")));
         Assert.False(Directory.Exists(Path.Combine(target, "versions", "other")));
-        Assert.Equal("已复制 5 个文件", reports[^1]);
+        Assert.Equal("已复制 5 个文件，1 个文件被占用或无权访问，未能复制", reports[^1]);
         Assert.True(Instance(target, "1.20.1-forge", LoaderKind.Forge).IsInstalled);
     }
 
