@@ -16,6 +16,34 @@ internal sealed record AppServer(string Name, string Address, string Description
 internal sealed record AppModpack(string Name, string McVersion, string DownloadUrl, string Description = "");
 internal sealed record AppRelease(string Version, string Notes, string DownloadUrl);
 
+/// <summary>
+/// All counters default to zero, so omitted values read as zero rather than unknown.
+/// </summary>
+internal sealed record AppCommunityStats(
+    int Installs = 0,
+    int ActiveWeek = 0,
+    int ActiveToday = 0,
+    int Rooms = 0,
+    int News = 0);
+
+internal sealed record AppSkin(
+    string Name,
+    string Description = "",
+    string Url = "");
+
+internal sealed record AppSkinRoster(
+    AppSkin[] Skins);
+
+/// <summary>
+/// Pinned defaults to false, so only announcements that set it explicitly are pinned.
+/// </summary>
+internal sealed record AppAnnouncement(
+    string Id,
+    string Title,
+    string Body,
+    DateTimeOffset UpdatedAt,
+    bool Pinned = false);
+
 internal sealed record AssistantSettings(string Endpoint = "https://api.deepseek.com/v1",
     string Model = "deepseek-chat", string ProtectedKey = "")
 {
