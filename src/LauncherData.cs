@@ -93,7 +93,7 @@ internal sealed record LauncherData
         {
             bool marked = File.Exists(PortableMarker);
             bool hasLauncherRecord = File.Exists(Path.Combine(exeDir, "launcher.json"));
-            if ((marked || hasLauncherRecord))
+            if (marked || hasLauncherRecord)
                 return exeDir;
         }
 
