@@ -4,7 +4,7 @@ using System.Text;
 
 namespace IxmeTia.Tests;
 
-// Jobs 9, 10 and 20: accounts, the offline skin, the skin library.
+// Accounts, the offline skin, the skin library.
 public class AccountTests
 {
     [Fact]

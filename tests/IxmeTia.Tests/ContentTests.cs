@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace IxmeTia.Tests;
 
-// Jobs 7, 11-14 and 39: mods, packs, datapacks, Modrinth replies, modpacks, translations.
+// Mods, packs, datapacks, Modrinth replies, modpacks, translations.
 public class ContentTests
 {
     static string Zip(string path, params (string Name, string Text)[] entries)

@@ -6,7 +6,7 @@ using CmlLib.Core.Auth;
 
 namespace IxmeTia.Tests;
 
-// Jobs 2, 3, 4, 8 and 25: versions, install, launch, migration and preflight, on files laid out
+// Versions, install, launch, migration and preflight, on files laid out
 // here so that nothing is downloaded.
 public class InstallTests
 {

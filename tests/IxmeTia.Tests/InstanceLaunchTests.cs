@@ -1,6 +1,6 @@
 namespace IxmeTia.Tests;
 
-// Jobs 4 and 25: under shared isolation the versions live in the instance's folder while the game
+// Under shared isolation the versions live in the instance's folder while the game
 // runs in another; the preflight looks for each where it is.
 public class InstanceLaunchTests
 {
@@ -24,7 +24,7 @@ public class InstanceLaunchTests
         Assert.Equal(PreflightFix.Reinstall, PreflightCheck.Run(instance, runDirectory, "", 4096, 4096)[0].Fix);
     }
 
-    // Job 6: by default each instance runs in its own folder; a chosen folder is used in every mode.
+    // By default each instance runs in its own folder; a chosen folder is used in every mode.
     [Fact]
     public void GameRunsInTheInstanceFolderByDefaultAndInAChosenOneInEveryMode()
     {

@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace IxmeTia.Tests;
 
-// Jobs 27, 34 to 38 and 40: the instance tools over folders made here. Every Modrinth or Mojang call
+// The instance tools over folders made here. Every Modrinth or Mojang call
 // sits after the local work, so the tests stop short of it.
 public class InstanceToolTests
 {
@@ -22,7 +22,7 @@ public class InstanceToolTests
         writer.Write(content);
     }
 
-    // Job 35: the report shown and copied for one file Modrinth knows and one nobody knows.
+    // The report shown and copied for one file Modrinth knows and one nobody knows.
     [Fact]
     public void ProvenanceReportCountsAndGuidesTheUnknownFile()
     {
@@ -41,7 +41,7 @@ public class InstanceToolTests
         Assert.Contains("[未知来源] mods/odd.jar", text);
     }
 
-    // Job 27: a flagged jar goes to the quarantine, is listed from its JSON index and comes back.
+    // A flagged jar goes to the quarantine, is listed from its JSON index and comes back.
     [Fact]
     public void QuarantinedJarIsListedAndRestoredBesideASameNamedMod()
     {
@@ -70,7 +70,7 @@ public class InstanceToolTests
         Assert.Empty(SecurityAudit.ListQuarantine(game));
     }
 
-    // Job 38: each round keeps only NextTest enabled; the game crashes while the culprit is on.
+    // Each round keeps only NextTest enabled; the game crashes while the culprit is on.
     static BisectPlanner Run(string[] mods, Func<string[], bool> crashes)
     {
         var planner = new BisectPlanner(mods);
@@ -94,7 +94,7 @@ public class InstanceToolTests
         Assert.Equal(BisectStage.NoRepro, Run(mods, _ => false).Stage);
     }
 
-    // Job 36: packs are found per kind, datapacks per world, and the search name comes from the file.
+    // Packs are found per kind, datapacks per world, and the search name comes from the file.
     [Fact]
     public void ContentUpdatesScanPacksOfEveryKind()
     {
@@ -140,7 +140,7 @@ public class InstanceToolTests
         writer.Write(json);
     }
 
-    // Job 37: a duplicate id, a missing dependency (only present disabled) and a version range not
+    // A duplicate id, a missing dependency (only present disabled) and a version range not
     // met; warnings sort before errors.
     [Fact]
     public void ConflictScanFindsDuplicatesMissingDependenciesAndRanges()
@@ -164,7 +164,7 @@ public class InstanceToolTests
         Assert.True(ModConflictScan.Satisfies("1.2.9", "~1.2.0"));
     }
 
-    // Job 37: a break counts only when the installed version is in its range, and "1.2" meets
+    // A break counts only when the installed version is in its range, and "1.2" meets
     // ">=1.2.0".
     [Fact]
     public void ConflictScanReportsABreakOnlyInItsRange()
@@ -179,7 +179,7 @@ public class InstanceToolTests
         Assert.True(ModConflictScan.Satisfies("1.2", ">=1.2.0"));
     }
 
-    // Job 34: an empty mods folder gives the empty verdict without asking Modrinth; an upgrade
+    // An empty mods folder gives the empty verdict without asking Modrinth; an upgrade
     // whose file name leaves mods/ is refused before anything is downloaded.
     [Fact]
     public async Task UpgradeRadarGuardsItsFolder()
@@ -195,7 +195,7 @@ public class InstanceToolTests
         await Assert.ThrowsAsync<InvalidDataException>(() => UpgradeRadar.UpgradeAsync(row with { Download = null }, game, CancellationToken.None));
     }
 
-    // Job 40: the phone pack holds mods, config and loose files under .minecraft/, not the worlds.
+    // The phone pack holds mods, config and loose files under .minecraft/, not the worlds.
     [Fact]
     public async Task MobilePackKeepsTheDesktopLayoutWithoutSaves()
     {

@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace IxmeTia.Tests;
 
-// Jobs 17, 18, 19, 21, 23, 24: the backend's replies as the pages read them, cloud sync, guardian.
+// The backend's replies as the pages read them, cloud sync, guardian.
 public class OnlineTests
 {
     static Task<T?> Reply<T>(string json) => JsonHttp.ReadAsync<T>(new StringContent(json), default);

@@ -1,6 +1,6 @@
 namespace IxmeTia.Tests;
 
-// Job 22: the layout and appearance settings as the settings page saves and the shell applies them.
+// The layout and appearance settings as the settings page saves and the shell applies them.
 public class ShellTests
 {
     static readonly string[] Sidebar = ["home", "instances", "versions", "mods", "settings"];

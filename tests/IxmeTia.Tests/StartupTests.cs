@@ -1,6 +1,6 @@
 namespace IxmeTia.Tests;
 
-// Job 1: what App relies on at start.
+// What App relies on at start.
 public class StartupTests
 {
     [Fact]

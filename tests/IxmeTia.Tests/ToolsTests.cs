@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace IxmeTia.Tests;
 
-// Job 29: the instance's logs and crash reports, scrubbed, in one zip.
+// The instance's logs and crash reports, scrubbed, in one zip.
 public class ToolsTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using System.IO.Compression;
 
 namespace IxmeTia.Tests;
 
-// Jobs 5, 15, 16, 26, 31 to 33, 41, 42: worlds, snapshots, crashes, play stats, storage,
+// Worlds, snapshots, crashes, play stats, storage,
 // graphics, performance and the assistant, on folders made here.
 public class WorldToolTests
 {
@@ -150,7 +150,7 @@ public class WorldToolTests
         Assert.Equal("模组与游戏或加载器版本不匹配", CrashAnalyzer.Diagnose(info)!.Title);
         Assert.Equal(["examplemod"], CrashAnalyzer.SuspectMods(info, game));
 
-        // Game exit (job 5): a new report after the launch marks the exit as a crash.
+        // A new report after the launch marks the game's exit as a crash.
         Assert.True(CrashDiagnosis.HasRecentCrashReport(game, before));
         Assert.False(CrashDiagnosis.HasRecentCrashReport(game, DateTime.UtcNow.AddMinutes(5)));
         Assert.Contains("0xC0000005", CrashDiagnosis.Explain(-1073741819));
