@@ -13,7 +13,7 @@ internal static class MigrationCopier
     /// These are whole directory trees copied per instance; a tree is skipped when the source lacks
     /// it.
     /// </summary>
-    private static readonly string[] Files = ["libraries", "mods", "config", "saves", "resourcepacks", "shaderpacks"];
+    private static readonly string[] Directories = ["libraries", "mods", "config", "saves", "resourcepacks", "shaderpacks"];
     // 这些是源目录里存在时才搬运的散装文件。
     private static readonly string[] LooseFiles = ["options.txt", "servers.dat", "usercache.json"];
 
@@ -40,7 +40,7 @@ internal static class MigrationCopier
             if (Directory.Exists(sourceVersion))
                 copied += CopyTree(sourceVersion, Path.Combine(targetGameDirectory, "versions", versionFolder), hardLink, report, ref failed, cancellationToken);
             // 游戏数据目录
-            foreach (var directory in Files)
+            foreach (var directory in Directories)
             {
                 var source = Path.Combine(sourceGameDirectory, directory);
                 if (!Directory.Exists(source)) continue;
