@@ -34,9 +34,9 @@ internal static class ModpackExport
 		var overrides = new List<(string Source, string Relative)>();
 		var mods = new List<(string Source, string Relative)>();
 
-		foreach (var id in OverrideFolders)
+		foreach (var folder in OverrideFolders)
 		{
-			var root = Path.Combine(gameDirectory, id);
+			var root = Path.Combine(gameDirectory, folder);
 			if (!Directory.Exists(root))
 			{
 				continue;
@@ -55,7 +55,7 @@ internal static class ModpackExport
 				var relative = Path.GetRelativePath(gameDirectory, file).Replace('\\', '/');
 				// Only .jar files are treated as mods. Other files under "mods", at any depth, are
 				// bundled as plain overrides.
-				if (id == "mods" && file.EndsWith(".jar", StringComparison.OrdinalIgnoreCase))
+				if (folder == "mods" && file.EndsWith(".jar", StringComparison.OrdinalIgnoreCase))
 				{
 					mods.Add((file, relative));
 				}
@@ -94,7 +94,6 @@ internal static class ModpackExport
 		// The extra 1 stands for the index or manifest step. The progress bar reaches total only
 		// at the final report.
 		var total = overrides.Count + mods.Count + 1;
-		long done = 0;
 		report(new GameProgress("正在准备整合包…", 0, total));
 
 		switch (format)
@@ -110,8 +109,7 @@ internal static class ModpackExport
 				break;
 		}
 
-		done = total;
-		report(new GameProgress("导出完成", done, total));
+		report(new GameProgress("导出完成", total, total));
 
 		// In the other formats every file is bundled, so nothing counts as resolved.
 		// Only jars whose match offers a primary file are linked, as in WriteMrpackAsync.
