@@ -121,21 +121,20 @@ internal static class UpgradeRadar
     {
         // Only active mods are scanned. With none, an empty report is returned without any network
         // calls.
-        var mods = new LocalMods(gameDirectory).Read(false).Where(add => add.Active).ToArray();
+        var mods = new LocalMods(gameDirectory).Read(false).Where(mod => mod.Active).ToArray();
         var rows = new List<RadarRow>();
         if (mods.Length == 0)
             return new RadarReport([], targetVersion);
 
         // A file whose metadata cannot be read is skipped here. It falls back to its file name and
         // an empty version below, and it can still be matched by hash.
-        var hashes = new Dictionary<string, ModFileDetails>();
+        var detailsByPath = new Dictionary<string, ModFileDetails>();
         foreach (var mod in mods)
         {
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                var details = ModDependencies.ReadDetails(mod.Path);
-                hashes[mod.Path] = details;
+                detailsByPath[mod.Path] = ModDependencies.ReadDetails(mod.Path);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
             {
@@ -198,7 +197,7 @@ internal static class UpgradeRadar
         foreach (var mod in mods)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            hashes.TryGetValue(mod.Path, out var details);
+            detailsByPath.TryGetValue(mod.Path, out var details);
             string currentVersion = details?.Version ?? "";
             if (!sha1ByPath.TryGetValue(mod.Path, out var digest) ||
                 !bySha1.TryGetValue(digest, out string? projectId))

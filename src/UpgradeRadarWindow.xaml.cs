@@ -322,9 +322,9 @@ public partial class UpgradeRadarWindow : Window
                 StatusText.Text = $"正在升级（{index + 1}/{rows.Length}）：{rows[index].ModName}…";
                 try
                 {
-                    var oldFile = await UpgradeRadar.UpgradeAsync(rows[index], _gameDirectory, _lifetime.Token);
+                    var fileName = await UpgradeRadar.UpgradeAsync(rows[index], _gameDirectory, _lifetime.Token);
                     succeeded++;
-                    StatusText.Text = "已下载 " + oldFile + "。";
+                    StatusText.Text = "已下载 " + fileName + "。";
                 }
                 catch (System.OperationCanceledException) when (_lifetime.IsCancellationRequested)
                 {
