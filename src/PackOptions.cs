@@ -49,7 +49,7 @@ internal static class PackOptions
         {
             EnsureOptionsFile(gameDirectory);
             var packs = ReadResourcePacks(gameDirectory).ToList();
-            string unit = "file/" + pack.FileName;
+            string entry = "file/" + pack.FileName;
 
             // Matching ignores the prefix, so both "folder/x" and "file/x" are removed. This also
             // leaves no duplicate behind when the pack is re-enabled.
@@ -60,7 +60,7 @@ internal static class PackOptions
                 int vanillaIndex = packs.FindIndex(existing => existing.Equals("vanilla", StringComparison.OrdinalIgnoreCase));
                 // For example, with ["vanilla", "file/a.zip"], enabling b inserts it at index 1,
                 // which gives ["vanilla", "file/b.zip", "file/a.zip"].
-                packs.Insert(vanillaIndex >= 0 ? vanillaIndex + 1 : 0, unit);
+                packs.Insert(vanillaIndex >= 0 ? vanillaIndex + 1 : 0, entry);
             }
 
             WriteResourcePacks(Path.Combine(gameDirectory, "options.txt"), packs);
