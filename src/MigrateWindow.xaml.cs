@@ -155,9 +155,8 @@ public partial class MigrateWindow : Window
     /// </summary>
     private int Scan(string root)
     {
-        var text = root;
         // Surrounding quotes are stripped because paths copied from Explorer often arrive quoted.
-        var normalized = text.Trim().Trim('"');
+        var normalized = root.Trim().Trim('"');
         if (normalized.Length == 0 || !Directory.Exists(normalized))
         {
             MigrateStatus.Text = "目录不存在，请检查路径。";

@@ -54,7 +54,7 @@ internal static class ModDependencies
                     var root = doc.RootElement;
                     // quilt.mod.json keeps the id, version and provides under quilt_loader.
                     if (root.TryGetProperty("quilt_loader", out var quiltLoader)) root = quiltLoader;
-                    var id = root.TryGetProperty("id", out var x) ? x.GetString() : null;
+                    var id = root.TryGetProperty("id", out var idElement) ? idElement.GetString() : null;
                     var name = root.TryGetProperty("name", out var n) ? n.GetString() : null;
                     var version = root.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
                     var environment = root.TryGetProperty("environment", out var env) && env.ValueKind == JsonValueKind.String ? env.GetString() ?? "both" : "both";
@@ -209,9 +209,8 @@ internal static class ModDependencies
         {
             if (pendingModId is { Length: > 0 })
             {
-                var dependencyId = pendingModId;
                 if (pendingMandatory == true)
-                    depends[dependencyId] = string.IsNullOrWhiteSpace(pendingRange) ? "*" : pendingRange;
+                    depends[pendingModId] = string.IsNullOrWhiteSpace(pendingRange) ? "*" : pendingRange;
             }
 
             pendingModId = null;
@@ -291,9 +290,9 @@ internal static class ModDependencies
             root = root[0];
         }
 
-        var id = root.TryGetProperty("modid", out var n) ? n.GetString() : null;
-        var name = root.TryGetProperty("name", out var v) ? v.GetString() : null;
-        var version = root.TryGetProperty("version", out var vv) ? vv.GetString() : null;
+        var id = root.TryGetProperty("modid", out var idElement) ? idElement.GetString() : null;
+        var name = root.TryGetProperty("name", out var nameElement) ? nameElement.GetString() : null;
+        var version = root.TryGetProperty("version", out var versionElement) ? versionElement.GetString() : null;
 
         var deps = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (root.TryGetProperty("dependencies", out var arr) && arr.ValueKind == JsonValueKind.Array)

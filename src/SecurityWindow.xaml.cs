@@ -44,7 +44,7 @@ public partial class SecurityWindow : Window
         try
         {
             var findings = await SecurityAudit.ScanAsync(_gameDirectory, _security,
-                message => Dispatcher.BeginInvoke(new Func<string>(() => StatusText.Text = message)),
+                message => Dispatcher.BeginInvoke(() => StatusText.Text = message),
                 _lifetime.Token);
             FindingList.ItemsSource = findings;
             EmptyText.Visibility = findings.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
