@@ -46,12 +46,12 @@ internal sealed record LaunchSettings
     // 实际使用的游戏目录：选定了目录或需要隔离时用实例自己的目录，否则用共享目录。
     public string GameDirectory(GameInstance instance, string catalogType)
     {
-        var local = instance.VersionType ?? catalogType;    // 版本类型（实例没有时用归类类型）
+        var versionType = instance.VersionType ?? catalogType;    // 版本类型（实例没有时用归类类型）
         // A missing version type counts as not "release", so such instances are not treated as
         // non-release and are not isolated by the non-release rule.
-        var nonRelease = local is not null and not "release";
+        var nonRelease = versionType is not null and not "release";
         // Any mode not listed here, including values added later, isolates every instance.
-        var needs = Isolation switch
+        var isolate = Isolation switch
         {
             IsolationMode.Shared => false,
             IsolationMode.Mods   => instance.EffectiveLoader != LoaderKind.None,
@@ -60,7 +60,7 @@ internal sealed record LaunchSettings
             _ => true  // 其余模式：全部隔离
         };
         // 共享目录位于启动器数据目录下的 shared-game
-        return needs || !string.IsNullOrWhiteSpace(instance.GameDirectoryOverride) ? instance.GameDirectory : Path.Combine(LauncherData.Root, "shared-game");
+        return isolate || !string.IsNullOrWhiteSpace(instance.GameDirectoryOverride) ? instance.GameDirectory : Path.Combine(LauncherData.Root, "shared-game");
     }
 
     // 实际生效的最大内存(MB)：自动模式取可用内存的 1/4（按 256 对齐），限制在 1024 到 4096 之间

@@ -70,15 +70,15 @@ internal sealed class MirrorHttpHandler : DelegatingHandler
             {
                 // A fresh request is sent, so the caller's headers are not carried over; the
                 // caller keeps ownership of its own message.
-                var forgeResponse = await base.SendAsync(new HttpRequestMessage(
+                var officialResponse = await base.SendAsync(new HttpRequestMessage(
                     HttpMethod.Get,
                     rawRequestUri), cancellationToken).ConfigureAwait(false);
-                if (forgeResponse.IsSuccessStatusCode)
+                if (officialResponse.IsSuccessStatusCode)
                 {
-                    return forgeResponse;
+                    return officialResponse;
                 }
 
-                forgeResponse.Dispose();
+                officialResponse.Dispose();
             }
             catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException)
                 && !cancellationToken.IsCancellationRequested)

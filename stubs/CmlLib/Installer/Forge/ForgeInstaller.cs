@@ -17,11 +17,11 @@ public class ForgeInstaller(MinecraftLauncher launcher, HttpClient httpClient)
         string? recommended = Json.Str(promotions, gameVersion + "-recommended");
         string? latest = Json.Str(promotions, gameVersion + "-latest");
         // Maven versions read "<game>-<forge>", some old ones with a "-<game>" suffix too.
-        bool Is(string name, string? promoted) => promoted is not null && (name == promoted || name.StartsWith(promoted + "-", StringComparison.Ordinal));
+        bool IsPromoted(string name, string? promoted) => promoted is not null && (name == promoted || name.StartsWith(promoted + "-", StringComparison.Ordinal));
         return [.. (builds[gameVersion] as JsonArray ?? []).Select(item => item?.GetValue<string>()).OfType<string>()
             .Where(full => full.StartsWith(gameVersion + "-", StringComparison.Ordinal)).Reverse()
             .Select(full => full[(gameVersion.Length + 1)..])
-            .Select(name => new ForgeVersion(gameVersion, name, Is(name, recommended), Is(name, latest)))];
+            .Select(name => new ForgeVersion(gameVersion, name, IsPromoted(name, recommended), IsPromoted(name, latest)))];
     }
 
     /// <summary>Installs a Forge build; javaPath runs the installer's processors. Returns the version id.</summary>
