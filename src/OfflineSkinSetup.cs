@@ -76,7 +76,7 @@ internal static class OfflineSkinSetup
     {
         using var stream = File.OpenRead(source);
         // Size is limited to 8 MiB before decoding so an oversized file is never decoded.
-        if (stream.Length > 8 * 1024 * 1024) throw new InvalidDataException("皮肤图片过大。");
+        if (stream.Length > MaxSkinBytes) throw new InvalidDataException("皮肤图片过大。");
         var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.None).Frames[0];
         var width = frame.PixelWidth;
         var height = frame.PixelHeight;

@@ -57,13 +57,11 @@ internal static class RegionPolicy
     {
         // allowDownload gates everything. Only Auto mode consults the region, and it allows
         // downloads when the region is not mainland.
-        bool userAllows = allowDownload && mode switch
+        return allowDownload && mode switch
         {
             DownloadRegionMode.AlwaysAllow => true,
             DownloadRegionMode.AlwaysBlock => false,
             _ => !mainland,
         };
-
-        return userAllows;
     }
 }
