@@ -261,18 +261,18 @@ internal static class AppFeed
         // No cursor reads the newest page. A missing page or list becomes an empty page, never null.
         string path = after is { Length: > 0 } ? "v1/comments?after=" + Uri.EscapeDataString(after) : "v1/comments";
         AppCommentPage? page = await JsonHttp.GetAsync<AppCommentPage>(Http, path, cancellationToken);
-        return page is null ? new AppCommentPage(Array.Empty<PaperpostMessage>())
-            : page with { Items = page.Items ?? Array.Empty<PaperpostMessage>() };
+        return page is null ? new AppCommentPage(Array.Empty<AppComment>())
+            : page with { Items = page.Items ?? Array.Empty<AppComment>() };
     }
 
-    public static async Task<PaperpostMessage> PostCommentAsync(string installationId, string author, string body,
+    public static async Task<AppComment> PostCommentAsync(string installationId, string author, string body,
                                                                 CancellationToken cancellationToken)
     {
         using HttpResponseMessage response = await Http.PostAsJsonAsync("v1/comments",
             new { InstallationId = installationId, AppVersion = Version, Author = author, Body = body }, cancellationToken);
         response.EnsureSuccessStatusCode();
         // The stored message comes back, with Pending set while it waits for review.
-        return await JsonHttp.ReadAsync<PaperpostMessage>(response.Content, cancellationToken)
+        return await JsonHttp.ReadAsync<AppComment>(response.Content, cancellationToken)
             ?? throw new HttpRequestException("服务没有返回留言。");
     }
 }

@@ -557,7 +557,7 @@ public partial class MainWindow
     private LocalPack[] _localDatapacks = Array.Empty<LocalPack>();
     private LocalMod[] _localMods = Array.Empty<LocalMod>();
     private LocalPack[] _localPacks = Array.Empty<LocalPack>();
-    private readonly ObservableCollection<PaperpostMessage> _comments = new();
+    private readonly ObservableCollection<AppComment> _comments = new();
     private string _prefetchedModsDirectory = "";
     private readonly List<ModrinthItem> _resultItems = new();
     private ModrinthVersion[] _resourceVersions = Array.Empty<ModrinthVersion>();

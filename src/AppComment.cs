@@ -1,7 +1,7 @@
 namespace IxmeTia;
 
 /// <summary>留言区的一条留言：后端 v1/comments 的记录，也是留言列表显示的一项。</summary>
-internal sealed record PaperpostMessage(string Id, string Author, string Body, DateTimeOffset CreatedAt,
+internal sealed record AppComment(string Id, string Author, string Body, DateTimeOffset CreatedAt,
     bool Pending = false)
 {
     public string AuthorText => string.IsNullOrWhiteSpace(Author) ? "匿名玩家" : Author;
@@ -13,4 +13,4 @@ internal sealed record PaperpostMessage(string Id, string Author, string Body, D
 /// <summary>
 /// 留言的一页，从新到旧。Next 是下一页的游标，没有更多时为空；Open 为 false 时留言区暂停发言。
 /// </summary>
-internal sealed record AppCommentPage(PaperpostMessage[] Items, string? Next = null, bool Open = true);
+internal sealed record AppCommentPage(AppComment[] Items, string? Next = null, bool Open = true);
