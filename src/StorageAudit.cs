@@ -17,7 +17,7 @@ internal static class StorageAudit
     private static StorageReport Scan(Action<string> report, CancellationToken cancellationToken)
     {
         var entries = new List<StorageEntry>();
-        var mods = new List<StorageEntry>();
+        var instanceEntries = new List<StorageEntry>();
         long cleanable = 0;
 
         report("正在统计缓存…");
@@ -52,7 +52,7 @@ internal static class StorageAudit
                 var size = DirectorySize(directory);
                 var modsDir = Path.Combine(directory, "mods");
                 var modCount = CountFiles(modsDir, "*.jar");
-                mods.Add(new StorageEntry(info.Name, directory, size,
+                instanceEntries.Add(new StorageEntry(info.Name, directory, size,
                     $"{modCount} 个 Mod · {CountDirectories(Path.Combine(directory, "saves"))} 个存档", false));
                 snapshots += DirectorySize(Path.Combine(directory, "snapshots"));
                 backups += DirectorySize(Path.Combine(directory, "world-backups"));
@@ -61,7 +61,7 @@ internal static class StorageAudit
                 logs += DirectorySize(Path.Combine(directory, "logs"));
             }
         }
-        mods.Sort((left, right) => right.Bytes.CompareTo(left.Bytes));
+        instanceEntries.Sort((left, right) => right.Bytes.CompareTo(left.Bytes));
 
         report("正在统计实例文件…");
         // These folder totals are summed across all instances, so the path uses "*" as a readable
@@ -96,9 +96,9 @@ internal static class StorageAudit
         // four fixed folders are passed on as the entry list.
         return new StorageReport(
             entries.Where(entry => entry.Label is "下载缓存" or "分享卡片" or "排查报告" or "共享游戏目录").Sum(entry => entry.Bytes)
-                + mods.Sum(entry => entry.Bytes),
+                + instanceEntries.Sum(entry => entry.Bytes),
             entries.Where(entry => entry.Label is "下载缓存" or "分享卡片" or "排查报告" or "共享游戏目录").ToArray(),
-            mods.ToArray(), hints.ToArray(), duplicateJars, cleanable);
+            instanceEntries.ToArray(), hints.ToArray(), duplicateJars, cleanable);
     }
 
     /// <summary>
