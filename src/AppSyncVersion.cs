@@ -3,11 +3,11 @@ using System.Text.Json;
 
 namespace IxmeTia;
 
-/// <summary>클라우드에 보관된 설정 버전 하나의 요약.</summary>
+/// <summary>云端保存的一个设置版本的摘要。</summary>
 public sealed record AppSyncVersion(string Id, string Label, DateTimeOffset At, int Bytes = 0);
 
-/// <summary>보관된 버전 목록과 최신 버전.</summary>
+/// <summary>保存的版本列表与最新版本。</summary>
 public sealed record AppSyncList(AppSyncVersion[] Versions, AppSyncVersion? Latest);
 
-/// <summary>보관된 버전 하나의 설정 묶음.</summary>
+/// <summary>保存的一个版本的设置包。</summary>
 public sealed record AppSyncSnapshot(string Id, string Label, DateTimeOffset At, JsonElement Payload);

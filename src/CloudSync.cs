@@ -6,12 +6,12 @@ using System.Text.Json.Serialization;
 
 namespace IxmeTia;
 
-/// <summary>클라우드 인증 코드에 동기화할 설정 묶음. 로그인 없는 단일 자격 증명 방식이다.</summary>
+/// <summary>按同步码同步到云端的设置包。无需登录，同步码是唯一凭据。</summary>
 /// <remarks>
-/// 동기화하는 것: 외형, 실행 설정, 다운로드 소스·지역, 세계 백업(자동·보관 개수),
-/// 특별 보호(안전 스냅샷·개수), 오류 보고, 사이드바 모드·순서·숨김, 홈 화면 배치.
+/// 同步：外观、启动设置、下载源·地区、世界备份（自动·保留份数）、
+/// 启动保险（安全快照·份数）、错误报告、侧边栏模式·顺序·隐藏、主页布局。
 ///
-/// 동기화하지 않는 것: 계정, 창 위치·크기, 인스턴스 등 페이로드에 담기지 않는 나머지 모두.
+/// 不同步：账号、窗口位置·大小、实例等未放进载荷的其余一切。
 /// </remarks>
 public sealed record SyncPayload
 {
@@ -31,12 +31,12 @@ public sealed record SyncPayload
 }
 
 /// <summary>
-/// 로그인 대신 쓰는 ‘인증 코드’ 동기화(단일 자격 증명).
-/// 코드가 곧 자격 증명이라 코드가 있는 기기는 어디서나 설정을 받는다 — 코드를 안전하게 보관할 것.
+/// 以「同步码」代替登录的同步（单一凭据）。
+/// 同步码即凭据，持有它的设备在任何地方都能取得设置——请妥善保管同步码。
 /// </summary>
 internal static class CloudSync
 {
-    /// <summary>웹 기본 직렬화 옵션에 속성 이름 대소문자 무시.</summary>
+    /// <summary>Web 默认序列化选项，属性名不区分大小写。</summary>
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
     {
         PropertyNameCaseInsensitive = true
@@ -44,18 +44,18 @@ internal static class CloudSync
 
     private static string CodePath => Path.Combine(LauncherData.Root, "sync-code.txt");
 
-    /// <summary>인증 코드 구조 검사. 8자 이상 64자 이하 그리고 허용 문자(영숫자·
-    /// 밑줄·하이픈)만. <see cref="CloudSync.CreateCode"/>가 만든 코드는 항상 통과한다.</summary>
+    /// <summary>同步码格式检查：8 到 64 个字符，且只含允许的字符（字母数字·
+    /// 下划线·短横线）。<see cref="CloudSync.CreateCode"/> 生成的同步码总能通过。</summary>
     private static bool LooksLikeSyncCode(string value)
         => value.Length is >= 8 and <= 64 &&
            value.All(c => char.IsAsciiLetterOrDigit(c) || c is '_' or '-');
 
-    /// <summary>저장된 인증 코드. 예전의 평문 파일이 남아 있으면 코드 구조인지 확인해 넘긴 뒤
-    /// 암호화본으로 바꿔 저장한다.</summary>
+    /// <summary>已保存的同步码。旧的明文文件还在时，确认是同步码格式后返回，
+    /// 并改存为加密版本。</summary>
     public static string LoadCode()
         => LoadCode(out _);
 
-    /// <summary>loadFailed가 true면 코드 파일은 있는데 읽거나 복호화하지 못한 것이다.</summary>
+    /// <summary>loadFailed 为 true 表示同步码文件存在，但无法读取或解密。</summary>
     public static string LoadCode(out bool loadFailed)
     {
         loadFailed = false;
@@ -71,7 +71,7 @@ internal static class CloudSync
             catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException
                 or FormatException or PlatformNotSupportedException or ArgumentException)
             {
-                // DPAPI 보호 안 된 파일 — 코드 구조인지 확인한 뒤 디스크 즉시 암호화(마이그레이션)
+                // 未经 DPAPI 保护的文件——确认是同步码格式后立即在磁盘上加密（迁移）
                 if (LooksLikeSyncCode(raw))
                 {
                     // Rewriting here replaces the plain file with the encrypted form, so the next
@@ -92,8 +92,8 @@ internal static class CloudSync
         return "";
     }
 
-    /// <summary>인증 코드를 DPAPI로 암호화해 저장한다. 빈 코드는 빈 파일로 남긴다.
-    /// 저장 실패는 조용히 넘긴다.</summary>
+    /// <summary>用 DPAPI 加密后保存同步码。空同步码保存为空文件。
+    /// 保存失败时静默忽略。</summary>
     public static void SaveCode(string code)
     {
         try
@@ -110,10 +110,10 @@ internal static class CloudSync
         }
     }
 
-    /// <summary>새 인증 코드 — "CV-" 뒤에 Crockford식(0·1·I·O 제외) 16자.</summary>
+    /// <summary>新同步码——"CV-" 后接 16 个 Crockford 式字符（不含 0·1·I·O）。</summary>
     public static string CreateCode()
     {
-        const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"; // 0·1·I·O 제외(Crockford식)
+        const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"; // 不含 0·1·I·O（Crockford 式）
         var bytes = new byte[16];
         System.Security.Cryptography.RandomNumberGenerator.Fill(bytes);
         var chars = new char[bytes.Length];
@@ -162,8 +162,8 @@ internal static class CloudSync
     }
 
     /// <summary>
-    /// 받은 내역의 무해한 값만 덮어쓴다. 잘못된 값은 비우지 않고 기존 값을 유지한다.
-    /// 계정·창·인스턴스는 애초에 페이로드에 없으니 건드릴 일이 없다.
+    /// 只覆盖收到内容中无害的值。无效的值不清空，保留现有值。
+    /// 账号·窗口·实例本就不在载荷里，不会被改动。
     /// </summary>
     public static LauncherData Apply(LauncherData data, SyncPayload payload)
     {
@@ -201,7 +201,7 @@ internal static class CloudSync
         if (payload.SafetySnapshot is { } safety)
             result = result with { SafetySnapshot = safety };
         if (payload.SafetySnapshotKeep is { } safetyKeep)
-            // 동기화 경유값은 허용값(3·5·10)으로 맞춘다
+            // 经同步传来的值对齐到允许值（3·5·10）
             result = result with { SafetySnapshotKeep = NearestSafetySnapshotKeep(safetyKeep) };
         // Empty strings count as absent here, so they never replace the current value.
         if (payload.ErrorReporting is { Length: > 0 } er)
@@ -213,13 +213,13 @@ internal static class CloudSync
         if (payload.SidebarOrder is { Count: > 0 } order)
             result = result with { SidebarOrder = order.ToList() };
         if (payload.SidebarHidden is { } hidden)
-            result = result with { SidebarHidden = hidden.ToList() };   // 빈 목록은 '전부 노출'이라는 뜻
+            result = result with { SidebarHidden = hidden.ToList() };   // 空列表表示「全部显示」
         if (payload.HomeLayout is { } layout)
             result = result with { HomeLayout = layout.ToList() };
         return result;
     }
 
-    /// <summary>보관 개수를 허용값(3·5·10) 중 넘지 않는 가장 큰 값으로 맞춘다(3 미만은 3).</summary>
+    /// <summary>把保留份数对齐到允许值（3·5·10）中不超过它的最大值（小于 3 取 3）。</summary>
     private static int NearestSafetySnapshotKeep(int keep)
         => keep >= 10 ? 10 : keep >= 5 ? 5 : 3;
 }

@@ -6,32 +6,32 @@ using System.Windows;
 namespace IxmeTia;
 
 /// <summary>
-/// IxmeTia のログビューアウィンドウ。アプリケーションのログを表示し、
-/// ログのコピーやファイルの場所を開く機能を提供します。
+/// IxmeTia 的日志查看窗口：显示应用的日志，
+/// 并提供复制日志与打开文件位置的功能。
 /// </summary>
 public partial class LogViewerWindow : Window
 {
-    #region 定数
+    #region 常量
 
-    /// <summary>最大表示バイト数 (512KB)</summary>
+    /// <summary>最多显示的字节数（512KB）</summary>
     private const long MaxDisplayBytes = 512 * 1024;
 
-    /// <summary>コピー可能な最大バイト数 (4MB)</summary>
+    /// <summary>最多可复制的字节数（4MB）</summary>
     private const long MaxCopyBytes = 4L * 1024 * 1024;
-    #endregion 定数
+    #endregion 常量
 
-    #region フィールド
+    #region 字段
     
     private readonly string _logPath;
     
-    #endregion ]フィールド
+    #endregion 字段
     
-    #region コンストラクタ
+    #region 构造函数
     
     /// <summary>
-    /// LogViewerWindow コンストラクタ
+    /// LogViewerWindow 构造函数
     /// </summary>
-    /// <param name="logPath">ログファイルのパス</param>
+    /// <param name="logPath">日志文件的路径</param>
     internal LogViewerWindow(string logPath)
     {
         _logPath = logPath;
@@ -40,11 +40,11 @@ public partial class LogViewerWindow : Window
         LoadLog();
     }
     
-    #endregion コンストラクタ
+    #endregion 构造函数
     
-    #region プライベートメソッド
+    #region 私有方法
     
-    /// <summary>ログファイルの読み込みと表示</summary>
+    /// <summary>读取并显示日志文件</summary>
     private void LoadLog()
     {
         try
@@ -70,7 +70,7 @@ public partial class LogViewerWindow : Window
             // everything up to the first newline is dropped.
             if (start > 0)
             {
-                // 最初の不完全な行をスキップ
+                // 跳过开头不完整的一行
                 int index = text.IndexOf('\n');
                 if (index >= 0)
                 {
@@ -150,5 +150,5 @@ public partial class LogViewerWindow : Window
 
     private void CloseClicked(object sender, RoutedEventArgs e) => Close();
     
-    #endregion プライベートメソッド
+    #endregion 私有方法
 }
