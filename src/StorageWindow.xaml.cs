@@ -46,7 +46,7 @@ public partial class StorageWindow : Window
             suggestions.AddRange(report.DuplicateJars.Select(item => "重复模组：" + item));
             // An empty list shows a single placeholder line so the section is never blank.
             SuggestionList.ItemsSource = suggestions.Count == 0 ? new[] { "空间使用正常，暂无清理建议。" } : suggestions;
-            SuggestionTitle.Text = suggestions.Count == 0 ? "清理建议" : "清理建议";
+            SuggestionTitle.Text = "清理建议";
             StatusText.Text = "统计完成。";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
