@@ -4,40 +4,40 @@ using System.IO.Compression;
 namespace IxmeTia;
 
 /// <summary>
-/// IxmeTia のローカルリソースパック管理クラス。
+/// IxmeTia 的本地资源包管理类。
 /// 
-/// 機能:
-/// - リソースパックの一覧取得（アクティブ / リムーブド）
-/// - リソースパックのインポート（ZIP）
-/// - リソースパックの削除 / 復元
-/// - 一時ファイル経由の ZIP インポート
+/// 功能：
+/// - 读取资源包列表（启用 / 已移出）
+/// - 导入资源包（ZIP）
+/// - 移出 / 恢复资源包
+/// - 经临时文件导入 ZIP
 /// </summary>
 internal sealed class LocalPacks
 {
-    #region 定数
+    #region 常量
     
-    /// <summary>pack.mcmeta ファイルの最大サイズ (64KB)</summary>
+    /// <summary>pack.mcmeta 文件的最大大小 (64KB)</summary>
     private const int MaxMcmetaSize = 65536;
     
-    #endregion 定数
+    #endregion 常量
 
-    #region プロパティ
+    #region 属性
     
-    /// <summary>アクティブなリソースパックディレクトリ</summary>
+    /// <summary>启用的资源包目录</summary>
     public string ActiveDirectory { get; }
     
-    /// <summary>リムーブドリソースパックディレクトリ</summary>
+    /// <summary>已移出的资源包目录</summary>
     public string RemovedDirectory { get; }
     
-    #endregion プロパティ
+    #endregion 属性
     
-    #region コンストラクタ
+    #region 构造函数
     
     /// <summary>
-    /// LocalPacks のコンストラクタ
+    /// LocalPacks 的构造函数
     /// </summary>
-    /// <param name="gameDirectory">Minecraft のゲームディレクトリ</param>
-    /// <param name="folderName">リソースパックのフォルダ名</param>
+    /// <param name="gameDirectory">Minecraft 的游戏目录</param>
+    /// <param name="folderName">资源包的文件夹名</param>
     public LocalPacks(string gameDirectory, string folderName)
     {
         ActiveDirectory = Path.Combine(gameDirectory, folderName);
@@ -46,16 +46,16 @@ internal sealed class LocalPacks
         RemovedDirectory = Path.Combine(gameDirectory, ".ixmetia-removed-" + folderName);
     }
     
-    #endregion コンストラクタ
+    #endregion 构造函数
     
-    #region パブリックメソッド
+    #region 公共方法
 
     /// <summary>
-    /// リソースパックの一覧を取得
+    /// 读取资源包列表
     /// </summary>
-    /// <param name="removed">リムーブドパックを取得する場合は true</param>
-    /// <param name="shaders">シェーダーパックの場合は true</param>
-    /// <returns>リソースパックの配列（ファイル名でソート済み）</returns>
+    /// <param name="removed">读取已移出的包时为 true</param>
+    /// <param name="shaders">光影包时为 true</param>
+    /// <returns>资源包数组（按文件名排序）</returns>
     public LocalPack[] Read(bool removed, bool shaders)
     {
         // Active packs are listed from directly inside ActiveDirectory, while set-aside packs sit
@@ -92,7 +92,7 @@ internal sealed class LocalPacks
     }
     
     /// <summary>
-    /// pack.mcmeta の読み込み
+    /// 读取 pack.mcmeta
     /// </summary>
     public static string? ReadPackFormat(string zipPath)
     {
@@ -124,11 +124,11 @@ internal sealed class LocalPacks
     }
 
     /// <summary>
-    /// リソースパックをインポート
+    /// 导入资源包
     /// </summary>
-    /// <param name="source">インポート元のファイルパス</param>
-    /// <param name="shaders">シェーダーパックの場合は true</param>
-    /// <param name="cancellationToken">キャンセルトークン</param>
+    /// <param name="source">导入来源的文件路径</param>
+    /// <param name="shaders">光影包时为 true</param>
+    /// <param name="cancellationToken">取消令牌</param>
     public async Task ImportAsync(string source, bool shaders, CancellationToken cancellationToken)
     {
         if (Directory.Exists(source))
@@ -140,9 +140,9 @@ internal sealed class LocalPacks
     }
 
     /// <summary>
-    /// リソースパックを削除（リムーブ）
+    /// 移出资源包
     /// </summary>
-    /// <param name="pack">削除するリソースパック情報</param>
+    /// <param name="pack">要移出的资源包信息</param>
     public void MoveOut(LocalPack pack)
     {
         // A fresh GUID subfolder per pack lets two packs with the same file name both be set aside
@@ -161,9 +161,9 @@ internal sealed class LocalPacks
     }
     
     /// <summary>
-    /// リソースパックを復元
+    /// 恢复资源包
     /// </summary>
-    /// <param name="pack">復元するリソースパック情報</param>
+    /// <param name="pack">要恢复的资源包信息</param>
     public void Restore(LocalPack pack)
     {
         Directory.CreateDirectory(ActiveDirectory);
@@ -193,16 +193,16 @@ internal sealed class LocalPacks
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
-            // クリーンアップ失敗は無視する
+            // 清理失败时忽略
         }
     }
     
-    #endregion パブリックメソッド
+    #endregion 公共方法
     
-    #region プライベートメソッド
+    #region 私有方法
     
     /// <summary>
-    /// リソースパック情報の取得
+    /// 读取资源包信息
     /// </summary>
     private static void AddPack(List<LocalPack> result, string path, bool shaders, bool removed)
     {
@@ -233,7 +233,7 @@ internal sealed class LocalPacks
     }
 
     /// <summary>
-    /// ZIP ファイルのインポート
+    /// 导入 ZIP 文件
     /// </summary>
     private async Task ImportZipAsync(string source, bool shaders, CancellationToken cancellationToken)
     {
@@ -284,10 +284,10 @@ internal sealed class LocalPacks
             try { File.Delete(staging); }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                // クリーンアップ失敗は無視する
+                // 清理失败时忽略
             }
         }
     }
 
-    #endregion プライベートメソッド
+    #endregion 私有方法
 }
