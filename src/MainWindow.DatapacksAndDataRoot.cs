@@ -571,7 +571,7 @@ public partial class MainWindow : Window
             var third = _data.ThirdParty;
             // The launcher's own skin site with a profile is reported first, ahead of the enabled
             // and token checks.
-            if (third.ApiRoot == "https://auth-portal.example/api/yggdrasil/" && third.HasProfile)
+            if (third.ApiRoot == SkinSiteApiRoot && third.HasProfile)
                 lines.Add("✓ 方境皮肤站角色：" + third.ProfileName);
             else if (!third.Enabled) lines.Add("· 外置登录未启用（使用离线皮肤或原版账号）。");
             else if (!third.HasProfile) lines.Add("✗ 外置登录已启用但没有角色信息，请重新登录。");

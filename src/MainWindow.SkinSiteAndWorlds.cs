@@ -102,8 +102,8 @@ public partial class MainWindow
             // attempt from overwriting the saved account.
             token.ThrowIfCancellationRequested();
             if (SaveThirdParty(
-                "https://auth-portal.example/api/yggdrasil/",
-                "https://auth-portal.example/api/yggdrasil/",
+                SkinSiteApiRoot,
+                SkinSiteApiRoot,
                 "方境皮肤站",
                 result))
             {
@@ -186,8 +186,8 @@ public partial class MainWindow
                 var result = await SkinSiteLogin.SwitchRoleAsync(current, token);
                 token.ThrowIfCancellationRequested();
                 SaveThirdParty(
-                    "https://auth-portal.example/api/yggdrasil/",
-                    "https://auth-portal.example/api/yggdrasil/",
+                    SkinSiteApiRoot,
+                    SkinSiteApiRoot,
                     "方境皮肤站",
                     result);
             }
@@ -211,8 +211,8 @@ public partial class MainWindow
                 var result = await SkinSiteLogin.SwitchRoleAsync(current, selected, token);
                 token.ThrowIfCancellationRequested();
                 SaveThirdParty(
-                    "https://auth-portal.example/api/yggdrasil/",
-                    "https://auth-portal.example/api/yggdrasil/",
+                    SkinSiteApiRoot,
+                    SkinSiteApiRoot,
                     "方境皮肤站",
                     result);
             }
