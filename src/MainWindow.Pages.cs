@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
-using VFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 
 namespace IxmeTia;
 
@@ -290,7 +289,7 @@ public partial class MainWindow
 		{
 			return;
 		}
-		using var dialog = new VFolderBrowserDialog
+		using var dialog = new WinForms.FolderBrowserDialog
 		{
 			Description = "选择该实例使用的游戏目录（包含 versions 文件夹，通常是 .minecraft）",
 			UseDescriptionForTitle = true,
