@@ -402,9 +402,9 @@ public partial class MainWindow
     {
         if (e.ChangedButton != MouseButton.Left) return;
         _instanceDragStart = e.GetPosition(null);
-        _instanceDragItem = (e.OriginalSource as DependencyObject) is { } src
-            && ItemsControl.ContainerFromElement(InstanceList, src) is ListBoxItem { DataContext: GameInstance gi }
-            ? gi : null;
+        _instanceDragItem = e.OriginalSource is DependencyObject src
+            && ItemsControl.ContainerFromElement(InstanceList, src) is ListBoxItem { DataContext: GameInstance instance }
+            ? instance : null;
     }
 
     void InstanceItemMouseMove(object sender, MouseEventArgs e)
