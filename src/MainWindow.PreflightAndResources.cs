@@ -221,9 +221,9 @@ public partial class MainWindow : Window
         // The memory floor is a quarter of physical RAM, clamped to 2048–8192 MB. For example,
         // 16384 MB gives 4096, 4096 MB gives 1024 and is raised to 2048, and 65536 MB gives 16384
         // and is capped at 8192.
-        var physical = Math.Clamp(PreflightCheck.PhysicalMemoryMb() / 4, 2048, 8192);
+        var recommended = Math.Clamp(PreflightCheck.PhysicalMemoryMb() / 4, 2048, 8192);
         PreflightItem[] result;
-        try { result = PreflightCheck.Run(item, directory, java, memory, physical); }
+        try { result = PreflightCheck.Run(item, directory, java, memory, recommended); }
         catch (Exception ex)
         {
             LauncherDiagnostics.Write("启动体检基础检查失败", ex);
