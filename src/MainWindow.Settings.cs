@@ -178,8 +178,8 @@ public partial class MainWindow {
         var thirdPartyAvailable = launch.Account == AccountMode.Offline && thirdParty.HasProfile;
         // The skin-site UUID uses TryParseExact instead, so a malformed stored value just hides
         // the player id rather than throwing.
-        var officialUuid = thirdPartyAvailable && Guid.TryParseExact(thirdParty.ProfileUuid, "N", out var thirdPartyUuid) ? thirdPartyUuid.ToString("D") : null;
-        var railUuid = launch.Account == AccountMode.Microsoft ? uuid : officialUuid;
+        var thirdPartyPlayerId = thirdPartyAvailable && Guid.TryParseExact(thirdParty.ProfileUuid, "N", out var thirdPartyUuid) ? thirdPartyUuid.ToString("D") : null;
+        var railUuid = launch.Account == AccountMode.Microsoft ? uuid : thirdPartyPlayerId;
         RailAccount.Text = launch.Account switch {
             AccountMode.Microsoft => profile?.Name ?? "正版待授权",
             AccountMode.Offline => thirdPartyAvailable ? thirdParty.ProfileName : launch.OfflineName,
