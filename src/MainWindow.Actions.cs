@@ -97,11 +97,11 @@ public partial class MainWindow
         {
             Status("正在重新获取版本目录。");
         }
-        var dip = VisualTreeHelper.GetDpi(this);
+        var dpi = VisualTreeHelper.GetDpi(this);
         LauncherDiagnostics.Write(
             $"主窗口已加载：可见={IsVisible}；渲染模式={RenderOptions.ProcessRenderMode}；" +
             $"渲染层级={RenderCapability.Tier >> 16}；屏幕={SystemParameters.PrimaryScreenWidth}x{SystemParameters.PrimaryScreenHeight}；" +
-            $"DPI缩放={dip.DpiScaleX:0.##}x{dip.DpiScaleY:0.##}");
+            $"DPI缩放={dpi.DpiScaleX:0.##}x{dpi.DpiScaleY:0.##}");
         // Three seconds after load, logs whether the window actually got an HwndSource and
         // composition target, for diagnosing blank-window reports; it fires once and then stops.
         var renderCheck = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
