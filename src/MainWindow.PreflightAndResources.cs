@@ -34,7 +34,7 @@ using MessageBoxResult = System.Windows.MessageBoxResult;
 using Orientation = System.Windows.Controls.Orientation;
 using Path = System.IO.Path;
 namespace IxmeTia;
-/// <summary>具体的配置、保存、下载、启动和异常反馈流程。</summary>
+/// <summary>性能处方、游玩统计、启动体检、资源库搜索下载、安全检查与侧栏收起。</summary>
 public partial class MainWindow : Window
 {
     /// <summary>打开性能处方：后台读硬件+统计模组数，讲清逐项改哪里、怎么改。</summary>
