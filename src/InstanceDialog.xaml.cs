@@ -138,7 +138,7 @@ public partial class InstanceDialog : Window
         // Uses the selected version's own download page when it has one, otherwise the general
         // downloads page.
         string url = (LoaderVersions.SelectedItem as LoaderVersion)?.DownloadPage?.AbsoluteUri
-                     ?? "https://optifine.net/downloads";
+                     ?? LoaderCatalog.OptiFineSite;
         try
         {
             using Process? opened = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
