@@ -116,7 +116,7 @@ internal static class YggdrasilClient
             if (status is >= 300 and < 400)
             {
                 throw new InvalidDataException(
-                    $"认证服务器返回 HTTP {(int)response.StatusCode} 重定向，但未提供有效的 API 地址，已停止。");
+                    $"认证服务器返回 HTTP {status} 重定向，但未提供有效的 API 地址，已停止。");
             }
             // 没有元数据端点的服务器对根地址返回 404，同样保留用户填写的根地址。
             if (response.StatusCode == HttpStatusCode.NotFound)
@@ -374,7 +374,7 @@ internal static class YggdrasilClient
         if (status is >= 300 and < 400)
         {
             throw new InvalidDataException(
-                $"认证服务器在{action}时返回 HTTP {(int)response.StatusCode} 重定向，已拒绝跟随（不会把凭据发送到其他主机）。");
+                $"认证服务器在{action}时返回 HTTP {status} 重定向，已拒绝跟随（不会把凭据发送到其他主机）。");
         }
     }
 
