@@ -22,8 +22,8 @@ internal sealed record StorageReport(
     /// </summary>
     public static string Size(long bytes) => bytes switch
     {
-        >= 1024L * 1024 * 1024 => $"{bytes / 1.073741824e+9:0.##} GB",
-        >= 1024L * 1024 => $"{bytes / 1.048576e+6:0.#} MB",
+        >= 1024L * 1024 * 1024 => $"{bytes / 1_073_741_824.0:0.##} GB",
+        >= 1024L * 1024 => $"{bytes / 1_048_576.0:0.#} MB",
         >= 1024L => $"{bytes / 1024.0:0.#} KB",
         _ => $"{bytes} B"
     };
