@@ -39,13 +39,13 @@ public partial class MainWindow
 			// The handler fires during XAML initialisation before later controls exist, hence the
 			// null checks. Index 1 is the custom-size window mode, the only one that needs
 			// explicit dimensions.
-			GameDimensions.Visibility = GameWindowModeInput.SelectedIndex == 1
+			GameDimensions.Visibility = (GameWindowMode)GameWindowModeInput.SelectedIndex == GameWindowMode.Custom
 				? Visibility.Visible : Visibility.Collapsed;
 		}
 		if (CustomGameMemoryInput is not null)
 		{
 			// Index 2 is GameMemoryMode.Custom, matching the check in SaveLaunchOptionsClicked.
-			CustomGameMemoryInput.Visibility = GameMemoryModeInput.SelectedIndex == 2
+			CustomGameMemoryInput.Visibility = (GameMemoryMode)GameMemoryModeInput.SelectedIndex == GameMemoryMode.Custom
 				? Visibility.Visible : Visibility.Collapsed;
 		}
 	}

@@ -146,14 +146,14 @@ public partial class MainWindow : Window
         }
         // Index 2 of the title mode takes custom text and index 3 takes a folder; each input shows
         // only for its mode.
-        AppearanceTitleText.Visibility = AppearanceTitleMode.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
-        AppearanceTitleFolder.Visibility = AppearanceTitleMode.SelectedIndex == 3 ? Visibility.Visible : Visibility.Collapsed;
-        AppearanceLocalPicker.Visibility = AppearanceHomeMode.SelectedIndex == 2 ? Visibility.Visible : Visibility.Collapsed;
+        AppearanceTitleText.Visibility = (LauncherTitleMode)AppearanceTitleMode.SelectedIndex == LauncherTitleMode.Text ? Visibility.Visible : Visibility.Collapsed;
+        AppearanceTitleFolder.Visibility = (LauncherTitleMode)AppearanceTitleMode.SelectedIndex == LauncherTitleMode.Folder ? Visibility.Visible : Visibility.Collapsed;
+        AppearanceLocalPicker.Visibility = (LauncherHomeMode)AppearanceHomeMode.SelectedIndex == LauncherHomeMode.Local ? Visibility.Visible : Visibility.Collapsed;
         // The online home box may still be null during initialization even when the local picker
         // exists.
         if (AppearanceOnlineHome != null)
         {
-            AppearanceOnlineHome.Visibility = AppearanceHomeMode.SelectedIndex == 3 ? Visibility.Visible : Visibility.Collapsed;
+            AppearanceOnlineHome.Visibility = (LauncherHomeMode)AppearanceHomeMode.SelectedIndex == LauncherHomeMode.Online ? Visibility.Visible : Visibility.Collapsed;
         }
     }
 
