@@ -50,9 +50,9 @@ public partial class MainWindow : Window
         var envFormat = Environment.GetEnvironmentVariable("IXMETIA_EXPORT_FORMAT");
         if (!string.IsNullOrEmpty(envFormat))
         {
-            var use = envFormat!.ToLowerInvariant() is "curseforge" or "cf" or "multimc" or "mmc";
-            dialog.FilterIndex = use ? 2 : 1;
-            dialog.FileName = Path.ChangeExtension(dialog.FileName, use ? ".zip" : ".mrpack");
+            var zip = envFormat!.ToLowerInvariant() is "curseforge" or "cf" or "multimc" or "mmc";
+            dialog.FilterIndex = zip ? 2 : 1;
+            dialog.FileName = Path.ChangeExtension(dialog.FileName, zip ? ".zip" : ".mrpack");
         }
         // When set, this environment variable overrides the format chosen in the dialog.
         var envOverride = Environment.GetEnvironmentVariable("IXMETIA_EXPORT_FORMAT");

@@ -395,10 +395,10 @@ public partial class MainWindow
         var parts = new List<string>();
         // Each field is compared without case and only listed when it differs, so a missing field
         // adds no line.
-        if (result.Version is { } v && !string.Equals(v.Room, v.Client, StringComparison.OrdinalIgnoreCase))
-            parts.Add($"游戏版本不一致：房间 {v.Room}，你 {v.Client}");
-        if (result.Loader is { } l && !string.Equals(l.Room, l.Client, StringComparison.OrdinalIgnoreCase))
-            parts.Add($"加载器不一致：房间 {LoaderText(l.Room)}，你 {LoaderText(l.Client)}");
+        if (result.Version is { } version && !string.Equals(version.Room, version.Client, StringComparison.OrdinalIgnoreCase))
+            parts.Add($"游戏版本不一致：房间 {version.Room}，你 {version.Client}");
+        if (result.Loader is { } loader && !string.Equals(loader.Room, loader.Client, StringComparison.OrdinalIgnoreCase))
+            parts.Add($"加载器不一致：房间 {LoaderText(loader.Room)}，你 {LoaderText(loader.Client)}");
         if (result.Missing is { Length: > 0 } missing)
             parts.Add("缺少房间里的 Mod：" + string.Join("、", missing.Take(10)) + (missing.Length > 10 ? "…" : ""));
         if (result.Extra is { Length: > 0 } extra)
