@@ -55,8 +55,8 @@ internal static class ModDependencies
                     // quilt.mod.json keeps the id, version and provides under quilt_loader.
                     if (root.TryGetProperty("quilt_loader", out var quiltLoader)) root = quiltLoader;
                     var id = root.TryGetProperty("id", out var idElement) ? idElement.GetString() : null;
-                    var name = root.TryGetProperty("name", out var n) ? n.GetString() : null;
-                    var version = root.TryGetProperty("version", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+                    var name = root.TryGetProperty("name", out var nameElement) ? nameElement.GetString() : null;
+                    var version = root.TryGetProperty("version", out var versionElement) && versionElement.ValueKind == JsonValueKind.String ? versionElement.GetString() : null;
                     var environment = root.TryGetProperty("environment", out var env) && env.ValueKind == JsonValueKind.String ? env.GetString() ?? "both" : "both";
                     var dependsDetails = ReadJsonRanges(root, "depends");
                     var breaks = ReadJsonRanges(root, "breaks");

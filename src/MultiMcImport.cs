@@ -29,8 +29,8 @@ internal static class MultiMcImport
                 if (document.RootElement.TryGetProperty("components", out var components) && components.ValueKind == JsonValueKind.Array)
                     foreach (var component in components.EnumerateArray())
                     {
-                        string uid = component.TryGetProperty("uid", out var u) ? u.GetString() ?? "" : "";
-                        string value = component.TryGetProperty("version", out var v) ? v.GetString() ?? "" : "";
+                        string uid = component.TryGetProperty("uid", out var uidElement) ? uidElement.GetString() ?? "" : "";
+                        string value = component.TryGetProperty("version", out var versionElement) ? versionElement.GetString() ?? "" : "";
                         switch (uid)
                         {
                             case "net.minecraft": version = value; break;
