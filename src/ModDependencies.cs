@@ -96,9 +96,9 @@ internal static class ModDependencies
                             var internalModEntry = FindEntry(internalArchive, "fabric.mod.json");
                             if (internalModEntry is null) continue;
                             using var internalDoc = JsonDocument.Parse(ReadEntry(internalModEntry));
-                            if (internalDoc.RootElement.TryGetProperty("id", out var intIdProp)
-                                && intIdProp.GetString() is { Length: > 0 } intId)
-                                provides.Add(intId);
+                            if (internalDoc.RootElement.TryGetProperty("id", out var internalIdElement)
+                                && internalIdElement.GetString() is { Length: > 0 } internalId)
+                                provides.Add(internalId);
                         }
                         catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException)
                         {
