@@ -148,10 +148,9 @@ internal static class UpgradeRadar
             try
             {
                 await using var stream = File.OpenRead(mod.Path);
-                string digest = Convert.ToHexStringLower(await SHA1.HashDataAsync(
+                sha1ByPath[mod.Path] = Convert.ToHexStringLower(await SHA1.HashDataAsync(
                     stream,
                     cancellationToken));
-                sha1ByPath[mod.Path] = digest;
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
